@@ -1,0 +1,11 @@
+namespace DRABEBEX;
+
+/// <summary>The outcome of a licence check.</summary>
+public enum LicenseStatus
+{
+    Valid,
+    Trial,
+    Invalid,
+    Expired,
+    Conflict
+}
