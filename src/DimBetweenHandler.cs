@@ -8,7 +8,6 @@ using Autodesk.Revit.Exceptions;
 using System.Collections.Generic;
 using System.Linq;
 using System;
-    using Grid    = Autodesk.Revit.DB.Grid;
     using Level   = Autodesk.Revit.DB.Level;
     using Element = Autodesk.Revit.DB.Element;
     using View    = Autodesk.Revit.DB.View;

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Grid = System.Windows.Controls.Grid;
 
 namespace DRABEBEX
 {

@@ -14,7 +14,7 @@ namespace DRABEBEX
         /// tree = pipe-list merged mode: each panel is hung below the panel it is fed from
         /// and joined to the feeder that leads to it.
         /// </summary>
-        private static UI.Result DrawMerged(UIApplication app, List<KeyValuePair<FamilyInstance, SldPanel>> items, out ViewDrafting resultView, ref string message, bool tree = false)
+        private static Result DrawMerged(UIApplication app, List<KeyValuePair<FamilyInstance, SldPanel>> items, out ViewDrafting resultView, ref string message, bool tree = false)
         {
             resultView = null;
             var uidoc = app.ActiveUIDocument; var doc = uidoc.Document;
@@ -25,12 +25,12 @@ namespace DRABEBEX
             // The cache is only written with a found type, so a null lookup never replaces a good
             // cached value.
             if (batch != null && vft != null) batch.Vft = vft;            // warm — but NEVER over an invalid cache
-            if (vft == null) { DrabebexMsg.Task("DRABEBEX – Panel SLD", "No Drafting View type found."); return UI.Result.Cancelled; }
+            if (vft == null) { DrabebexMsg.Task("DRABEBEX – Panel SLD", "No Drafting View type found."); return Result.Cancelled; }
             // a drafting view ALWAYS needs a text note type
             var tnt = (batch != null && batch.Tnt != null) ? batch.Tnt
                 : (TextNoteType)new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).FirstElement();
             if (batch != null && tnt != null) batch.Tnt = tnt;            // warm — never an invalid cache
-            if (tnt == null) { DrabebexMsg.Task("DRABEBEX – Panel SLD", "No Text Note type found."); return UI.Result.Cancelled; }
+            if (tnt == null) { DrabebexMsg.Task("DRABEBEX – Panel SLD", "No Text Note type found."); return Result.Cancelled; }
             var existing = new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).Cast<ViewDrafting>()
                 .FirstOrDefault(v => v.Name == _multiName);
             bool replace = false;
@@ -45,7 +45,7 @@ namespace DRABEBEX
                     "(Replace removes only what DRABEBEX drew in that view - anything you added by hand stays.)",
                     DrabebexMsgKind.Question, "Replace", "New copy", "Cancel");
                 if (ans == 0) replace = true;
-                else if (ans != 1) return UI.Result.Cancelled;                    // Cancel
+                else if (ans != 1) return Result.Cancelled;                    // Cancel
             }
 
             // The grid is as close to square as possible. For example, n = 5 gives cols =
@@ -181,10 +181,10 @@ namespace DRABEBEX
                     // elements.
                     WriteSldItems(view, allIds);
                 t.Commit(); resultView = view; LastViewId = view.Id;
-                LiveMsg = "Drawn: " + view.Name; return UI.Result.Succeeded;
+                LiveMsg = "Drawn: " + view.Name; return Result.Succeeded;
                 }
                 catch (Exception ex) { t.RollBack(); var stk = string.Join("\n", (ex.StackTrace ?? "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Take(6).Select(l => l.Trim()));
-                    message = ex.GetType().Name + ": " + ex.Message + "\n" + stk; return UI.Result.Failed; }
+                    message = ex.GetType().Name + ": " + ex.Message + "\n" + stk; return Result.Failed; }
             }
         }
 

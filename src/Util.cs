@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Color = System.Windows.Media.Color;
@@ -32,14 +31,14 @@ namespace DRABEBEX
             var cp = new FrameworkElementFactory(typeof(ContentPresenter), "cp");
             cp.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
             cp.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-            cp.SetValue(TextElement.ForegroundProperty, fg);
+            cp.SetValue(System.Windows.Documents.TextElement.ForegroundProperty, fg);
             border.AppendChild(cp);
             var t = new ControlTemplate(typeof(Button)) { VisualTree = border };
             var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             hover.Setters.Add(new Setter(UIElement.OpacityProperty, 0.85, "bd"));
             var off = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
             off.Setters.Add(new Setter(Border.BackgroundProperty, offBg, "bd"));
-            off.Setters.Add(new Setter(TextElement.ForegroundProperty, offFg, "cp"));
+            off.Setters.Add(new Setter(System.Windows.Documents.TextElement.ForegroundProperty, offFg, "cp"));
             t.Triggers.Add(hover);
             t.Triggers.Add(off);
             return t;
@@ -90,16 +89,18 @@ namespace DRABEBEX
             };
         }
 
-        /// <summary>Puts a window's content above the DRABEBEX strip. The callers' display flags
-        /// are taken by name; a dark strip is used unless one of them asks otherwise.</summary>
-        public static UIElement WrapWithLogo(UIElement content, bool dark = true,
+        /// <summary>Docks the DRABEBEX strip at the top of a window and lets the content fill the
+        /// rest. Callers may insert more docked parts after the strip. The callers' display flags are
+        /// taken by name; the strip is dark unless one of them asks otherwise.</summary>
+        public static DockPanel WrapWithLogo(UIElement content, bool dark = true,
             bool withLeftStrip = false, bool showNavButtons = false, bool useRoot = false,
             bool isTitleDialog = false, bool logoLarge = false, bool closable = false,
-            bool darkBackground = true, bool hasX = false, bool showCloudButton = false, bool showDog = false)
+            bool darkBackground = true, bool hasX = false, bool showCloudButton = false, bool showDog = false,
+            bool showTabs = false, bool showButtons = false, bool keepBottom = false)
         {
             var dp = new DockPanel { LastChildFill = true };
             var bar = DrabebexLogoBar(dark && darkBackground);
-            DockPanel.SetDock(bar, Dock.Bottom);
+            DockPanel.SetDock(bar, Dock.Top);
             dp.Children.Add(bar);
             dp.Children.Add(content);
             return dp;

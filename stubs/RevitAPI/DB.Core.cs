@@ -55,13 +55,18 @@ namespace Autodesk.Revit.DB
         internal Guid Guid;
         public Guid GUID => Guid;
         public bool UserModifiable => !IsReadOnly;
-        public ElementId Id => Definition is InternalDefinition d ? d.Id
+        public ElementId Id => Definition is InternalDefinition d && d.Id != ElementId.InvalidElementId ? d.Id
             : Definition.BuiltIn != BuiltInParameter.INVALID ? new ElementId(Definition.BuiltIn) : ElementId.InvalidElementId;
-        public bool HasValue { get; private set; }
-        internal object Raw;
+        private object _raw;
+        private bool _has;
+        /// <summary>A parameter that reads and writes a property of its element.</summary>
+        internal Func<object> Getter;
+        internal Action<object> Setter;
+        internal object Raw => Getter != null ? Getter() : _raw;
+        public bool HasValue => Getter != null ? Getter() != null : _has;
         public string AsString() => StorageType == StorageType.String ? (string)Raw : null;
         public double AsDouble() => Raw is double d ? d : Raw is int i ? i : 0;
-        public int AsInteger() => Raw is int i ? i : 0;
+        public int AsInteger() => Raw is int i ? i : Raw is bool b ? (b ? 1 : 0) : 0;
         public ElementId AsElementId() => Raw as ElementId ?? ElementId.InvalidElementId;
         public string AsValueString()
         {
@@ -69,14 +74,13 @@ namespace Autodesk.Revit.DB
             {
                 case StorageType.String: return AsString();
                 case StorageType.Integer: return HasValue ? AsInteger().ToString() : null;
-                case StorageType.Double: return HasValue ? AsDouble().ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) : null;
+                case StorageType.Double: return HasValue ? (AsDouble() * 304.8).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + " mm" : null;
                 case StorageType.ElementId:
                     var e = Element?.Document?.GetElement(AsElementId());
                     return e?.Name ?? (HasValue ? AsElementId().ToString() : null);
             }
             return null;
         }
-        public ForgeTypeId GetUnitTypeId() => new ForgeTypeId("autodesk.unit.unit:feet");
         public bool Set(string v) { if (IsReadOnly || StorageType != StorageType.String) return false; return Store(v ?? ""); }
         public bool Set(double v) { if (IsReadOnly) return false; if (StorageType == StorageType.Integer) return Store((int)v); if (StorageType != StorageType.Double) return false; return Store(v); }
         public bool Set(int v) { if (IsReadOnly) return false; if (StorageType == StorageType.Double) return Store((double)v); if (StorageType != StorageType.Integer) return false; return Store(v); }
@@ -88,19 +92,21 @@ namespace Autodesk.Revit.DB
             {
                 case StorageType.String: return Store(s);
                 case StorageType.Integer: return int.TryParse(s, out int i) && Store(i);
-                case StorageType.Double: return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) && Store(d);
+                case StorageType.Double: return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) && Store(d / 304.8);
             }
             return false;
         }
         internal bool Store(object v)
         {
             Element?.Document?.CheckModifiable();
-            Raw = v; HasValue = v != null;
+            if (Setter != null) Setter(v); else { _raw = v; _has = v != null; }
             Element?.OnParameterChanged(this);
             return true;
         }
-        internal void Init(object v) { Raw = v; HasValue = v != null; }
+        internal void Init(object v) { if (Setter != null) Setter(v); else { _raw = v; _has = v != null; } }
     }
+
+    public enum StorageType { None, Integer, Double, String, ElementId }
 
     public class ParameterSet : IEnumerable<Parameter>
     {
@@ -115,7 +121,7 @@ namespace Autodesk.Revit.DB
     public class Element : IDisposable
     {
         private static long _uid;
-        internal readonly List<Parameter> _params = new List<Parameter>();
+        internal List<Parameter> _params = new List<Parameter>();
 
         public Element(Document doc)
         {
@@ -126,7 +132,7 @@ namespace Autodesk.Revit.DB
         }
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; }
-        public string UniqueId { get; }
+        public string UniqueId { get; private set; }
         private string _name = "";
         public virtual string Name { get => _name; set { Document?.CheckModifiable(); _name = value ?? ""; } }
         internal void InitName(string n) { _name = n ?? ""; }
@@ -152,24 +158,39 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetValidTypes() =>
             Document == null ? new List<ElementId>() :
             Document.AllElements.OfType<ElementType>().Where(t => t.Category?.Id == Category?.Id && Category != null).Select(t => t.Id).ToList();
-        public ParameterSet Parameters => new ParameterSet(_params);
-        public IList<Parameter> GetOrderedParameters() => _params.ToList();
-        public IList<Parameter> GetParameters(string name) => _params.Where(p => p.Definition.Name == name).ToList();
+        private bool _ready;
+        /// <summary>Built-in parameters and bound project parameters are added on first use,
+        /// once the element's own constructor has set its category.</summary>
+        internal List<Parameter> Params
+        {
+            get
+            {
+                if (!_ready && Document != null)
+                {
+                    _ready = true;
+                    AddBuiltInParameters();
+                    Document.ParameterBindings.ApplyTo(this);
+                }
+                return _params;
+            }
+        }
+        public ParameterSet Parameters => new ParameterSet(Params);
+        public IList<Parameter> GetOrderedParameters() => Params.ToList();
+        public IList<Parameter> GetParameters(string name) => Params.Where(p => p.Definition.Name == name).ToList();
 
-        public Parameter LookupParameter(string name) => _params.FirstOrDefault(p => p.Definition.Name == name);
+        public Parameter LookupParameter(string name) => Params.FirstOrDefault(p => p.Definition.Name == name);
         public Parameter get_Parameter(BuiltInParameter bip)
         {
             if (bip == BuiltInParameter.INVALID) return null;
-            return _params.FirstOrDefault(p => p.Definition.BuiltIn == bip) ?? Document?.DerivedParameter(this, bip);
+            return Params.FirstOrDefault(p => p.Definition.BuiltIn == bip);
         }
-        public Parameter get_Parameter(Guid guid) => _params.FirstOrDefault(p => p.Guid == guid);
-        public Parameter get_Parameter(Definition def) => def == null ? null : _params.FirstOrDefault(p => p.Definition == def || (p.Definition.Name == def.Name && def is ExternalDefinition ed && ed.GUID == p.Guid));
-        public Parameter GetParameter(ForgeTypeId id) => null;
+        public Parameter get_Parameter(Guid guid) => Params.FirstOrDefault(p => p.Guid == guid);
+        public Parameter get_Parameter(Definition def) => def == null ? null : Params.FirstOrDefault(p => p.Definition == def || (p.Definition.Name == def.Name && def is ExternalDefinition ed && ed.GUID == p.Guid));
 
         /// <summary>Adds (or returns) a parameter of this element; the stand-in's model-building call.</summary>
         public Parameter AddParameter(string name, StorageType st, BuiltInParameter bip = BuiltInParameter.INVALID, object value = null, bool readOnly = false)
         {
-            var p = bip != BuiltInParameter.INVALID ? _params.FirstOrDefault(x => x.Definition.BuiltIn == bip) : LookupParameter(name);
+            var p = bip != BuiltInParameter.INVALID ? Params.FirstOrDefault(x => x.Definition.BuiltIn == bip) : LookupParameter(name);
             if (p != null) { if (value != null) p.Init(value); return p; }
             p = new Parameter(this, new InternalDefinition { Name = name, BuiltIn = bip }, st) { IsReadOnly = readOnly };
             if (value != null) p.Init(value);
@@ -178,7 +199,7 @@ namespace Autodesk.Revit.DB
         }
         internal Parameter AddDefinedParameter(Definition def, StorageType st)
         {
-            var existing = _params.FirstOrDefault(x => x.Definition == def);
+            var existing = Params.FirstOrDefault(x => x.Definition == def);
             if (existing != null) return existing;
             var p = new Parameter(this, def, st);
             if (def is ExternalDefinition ed) p.Guid = ed.GUID;
@@ -188,10 +209,53 @@ namespace Autodesk.Revit.DB
         internal void RemoveDefinedParameter(Definition def) => _params.RemoveAll(p => p.Definition == def);
         internal virtual void OnParameterChanged(Parameter p) { Document?.NoteModified(Id); }
 
-        public virtual BoundingBoxXYZ get_BoundingBox(View view) => Box?.Copy();
-        internal BoundingBoxXYZ Box;
-        public virtual GeometryElement get_Geometry(Options options) => Geometry == null ? (Box != null ? GeometryElement.FromBox(Box) : null) : new GeometryElement(Geometry);
-        internal List<GeometryObject> Geometry;
+        public BoundingBoxXYZ get_BoundingBox(View view) => Bounds()?.Copy();
+        /// <summary>A box given to the element when it is built (model building); else its geometry's.</summary>
+        public BoundingBoxXYZ Box { get; set; }
+        internal virtual BoundingBoxXYZ Bounds() => Box;
+        public virtual GeometryElement get_Geometry(Options options)
+        {
+            var b = Bounds();
+            return b == null ? null : GeometryElement.FromBox(b, Id);
+        }
+        internal virtual void OnMoved() { }
+        internal virtual void OnTranslated(XYZ d) { if (Box != null) Box = new BoundingBoxXYZ { Min = Box.Min.Add(d), Max = Box.Max.Add(d) }; }
+        /// <summary>A copy of this element in another (or the same) document, moved by t.</summary>
+        internal virtual Element CopyInto(Document dst, Transform t)
+        {
+            var c = (Element)MemberwiseClone();
+            c.UniqueId = Guid.NewGuid().ToString();
+            c._params = new List<Parameter>();
+            foreach (var p in Params.Where(p => p.Getter == null)) { var np = new Parameter(c, p.Definition, p.StorageType) { IsReadOnly = p.IsReadOnly, Guid = p.Guid }; np.Init(p.Raw); c._params.Add(np); }
+            if (Location is LocationCurve lc) c.Location = new LocationCurve(c, lc.Curve.CreateTransformed(t));
+            else if (Location is LocationPoint lp) c.Location = new LocationPoint(c, t.OfPoint(lp.Point)) { Rotation = lp.Rotation };
+            c._ready = false;
+            c.AfterCopy(this);
+            dst.AddElement(c);
+            return c;
+        }
+        internal virtual void AfterCopy(Element source) { }
+        /// <summary>The built-in parameters every element of this kind has.</summary>
+        internal virtual void AddBuiltInParameters()
+        {
+            if (this is ElementType)
+            {
+                Live("Type Name", StorageType.String, BuiltInParameter.SYMBOL_NAME_PARAM, () => Name, null);
+                Live("Family Name", StorageType.String, BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM, () => ((ElementType)this).FamilyName, null);
+                return;
+            }
+            if (LookupParameter("Comments") == null) AddParameter("Comments", StorageType.String, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+            if (LookupParameter("Mark") == null) AddParameter("Mark", StorageType.String, BuiltInParameter.ALL_MODEL_MARK);
+            Live("Workset", StorageType.Integer, BuiltInParameter.ELEM_PARTITION_PARAM, () => WorksetId.IntegerValue,
+                v => { if (Document == null || !Document.IsWorkshared || Document.GetWorksetTable().GetWorkset(new WorksetId((int)v)) == null) throw new Exceptions.ArgumentException("No such workset."); WorksetId = new WorksetId((int)v); });
+        }
+        internal Parameter Live(string name, StorageType st, BuiltInParameter bip, Func<object> get, Action<object> set)
+        {
+            _params.RemoveAll(x => x.Definition.BuiltIn == bip && bip != BuiltInParameter.INVALID);
+            var p = new Parameter(this, new InternalDefinition { Name = name, BuiltIn = bip }, st) { Getter = get, Setter = set, IsReadOnly = set == null };
+            _params.Add(p);
+            return p;
+        }
 
         internal readonly Dictionary<Guid, ExtensibleStorage.Entity> _entities = new Dictionary<Guid, ExtensibleStorage.Entity>();
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema)
@@ -200,6 +264,8 @@ namespace Autodesk.Revit.DB
         public bool DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
         public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
 
+        public bool IsHidden(View view) => view != null && view.Hidden.Contains(Id);
+        public GeometryObject GetGeometryObjectFromReference(Reference r) => get_Geometry(new Options())?.FirstOrDefault();
         public ICollection<ElementId> GetDependentElements(ElementFilter filter)
             => Document.AllElements.Where(e => e.DependsOn(Id) && (filter == null || filter.PassesElement(e))).Select(e => e.Id).ToList();
         internal virtual bool DependsOn(ElementId id) => false;
@@ -217,26 +283,16 @@ namespace Autodesk.Revit.DB
         public virtual ElementType Duplicate(string name)
         {
             Document.CheckModifiable();
-            var t = (ElementType)MemberwiseClone();
-            t.Rebase(Document, name);
+            if (Document.AllElements.Any(e => e.GetType() == GetType() && e.Name == name))
+                throw new Exceptions.ArgumentException("The name \"" + name + "\" is already in use.");
+            var t = (ElementType)CopyInto(Document, Transform.Identity);
+            t.InitName(name);
             return t;
-        }
-        internal void Rebase(Document doc, string name)
-        {
-            typeof(Element).GetField("<UniqueId>k__BackingField", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(this, Guid.NewGuid().ToString());
-            var old = _params.ToList();
-            _params.Clear();
-            foreach (var p in old) { var np = new Parameter(this, p.Definition, p.StorageType) { IsReadOnly = p.IsReadOnly, Guid = p.Guid }; np.Init(p.Raw); _params.Add(np); }
-            InitName(name);
-            doc.AddElement(this);
         }
         public bool CanBeRenamed => true;
         public bool CanBeDeleted => true;
-        public Image GetPreviewImage(System.Drawing.Size size) => null;
     }
 
-    public class Image { }
 
     /// <summary>A document kept in memory: its elements by id and unique id.</summary>
     public class Document : IDisposable
@@ -280,15 +336,23 @@ namespace Autodesk.Revit.DB
         public View ActiveView { get; set; }
         public PrintManager PrintManager => _print ??= new PrintManager(this);
         private PrintManager _print;
-        public DisplayUnit DisplayUnitSystem => DisplayUnit.METRIC;
         private Units _units = new Units(UnitSystem.Metric);
         public Units GetUnits() => _units;
-        public void SetUnits(Units u) => _units = u;
         internal WorksetTable Worksets;
         public WorksetTable GetWorksetTable() => Worksets ??= new WorksetTable(this);
         public void EnableWorksharing(string a, string b) { IsWorkshared = true; GetWorksetTable(); }
 
         internal IEnumerable<Element> AllElements => _elements.Values.ToList();
+        internal Category Cat(BuiltInCategory bic) => Settings.Categories.get_Item(bic);
+        private Element _thin;
+        /// <summary>The line style new curves get: the "Thin Lines" subcategory of Lines.</summary>
+        internal Element DefaultLineStyle()
+        {
+            if (_thin != null) return _thin;
+            var lines = Cat(BuiltInCategory.OST_Lines);
+            var c = lines.SubCategories.get_Item("Thin Lines") ?? Category.NewSub(this, lines, "Thin Lines");
+            return _thin = c.GetGraphicsStyle(GraphicsStyleType.Projection);
+        }
         internal bool Contains(Element e) => e.Id != null && _elements.TryGetValue(e.Id.Value, out var x) && ReferenceEquals(x, e);
 
         internal void AddElement(Element e)
@@ -300,7 +364,6 @@ namespace Autodesk.Revit.DB
             if (IsWorkshared && e.WorksetId == WorksetId.InvalidWorksetId) e.WorksetId = GetWorksetTable().GetActiveWorksetId();
             Added.Add(e.Id);
             IsModified = true;
-            ParameterBindings.ApplyTo(e);
         }
         internal void CheckModifiable()
         {
@@ -310,7 +373,6 @@ namespace Autodesk.Revit.DB
         /// <summary>True while a host or test builds the model outside a transaction.</summary>
         internal bool Loading;
         internal void NoteModified(ElementId id) { if (id != null && id != ElementId.InvalidElementId) { Modified.Add(id); IsModified = true; } }
-        internal virtual Parameter DerivedParameter(Element e, BuiltInParameter bip) => null;
 
         public Element GetElement(ElementId id)
         {
@@ -384,7 +446,6 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> GetWarningsIds() => new List<ElementId>();
         public IList<FailureMessage> GetWarnings() => new List<FailureMessage>();
-        public bool Export(string folder, string name, ICollection<ElementId> views, PDFExportOptions options) => StandIn.Export(folder, name, "pdf", this, views, options.Combine);
         public bool Export(string folder, IList<ElementId> views, PDFExportOptions options)
         {
             if (options.Combine) return StandIn.Export(folder, options.FileName, "pdf", this, views, true);
@@ -392,14 +453,7 @@ namespace Autodesk.Revit.DB
             return true;
         }
         public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions options) => StandIn.Export(folder, name, "dwg", this, views, false);
-        public bool Export(string folder, string name, ViewSet views, DWFExportOptions options) => StandIn.Export(folder, name, "dwf", this, views.Cast<View>().Select(v => v.Id).ToList(), options.MergedViews);
-        public bool Export(string folder, string name, IFCExportOptions options) => StandIn.Export(folder, name, "ifc", this, new ElementId[0], true);
-        public void ExportImage(ImageExportOptions options) => StandIn.ExportImage(this, options);
-        public bool Import(string file, DWGImportOptions options, View view, out ElementId id) { id = ElementId.InvalidElementId; return false; }
-        public bool Link(string file, DWGImportOptions options, View view, out ElementId id) { id = ElementId.InvalidElementId; return false; }
 
-        public event EventHandler<Events.DocumentChangedEventArgs> DocumentChanged;
-        internal void RaiseChanged(Events.DocumentChangedEventArgs e) => DocumentChanged?.Invoke(this, e);
     }
 
     public class SaveOptions { }

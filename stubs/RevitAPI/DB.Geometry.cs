@@ -279,6 +279,12 @@ namespace Autodesk.Revit.DB
 
     internal static class Geom
     {
+        internal static BoundingBoxXYZ Box(IEnumerable<XYZ> pts)
+        {
+            var l = pts?.ToList();
+            if (l == null || l.Count == 0) return null;
+            return new BoundingBoxXYZ { Min = new XYZ(l.Min(p => p.X), l.Min(p => p.Y), l.Min(p => p.Z)), Max = new XYZ(l.Max(p => p.X), l.Max(p => p.Y), l.Max(p => p.Z)) };
+        }
         /// <summary>Crossing points of two curves in the XY plane (lines exactly, arcs by sampling).</summary>
         internal static List<XYZ> Intersections(Curve a, Curve b)
         {
@@ -353,7 +359,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<GeometryObject> _objs;
         internal GeometryElement(IEnumerable<GeometryObject> objs) { _objs = objs.ToList(); }
-        internal static GeometryElement FromBox(BoundingBoxXYZ b) => new GeometryElement(new GeometryObject[] { Solid.Box(b.Min, b.Max) });
+        internal static GeometryElement FromBox(BoundingBoxXYZ b, ElementId owner) => new GeometryElement(new GeometryObject[] { Solid.Box(b.Min, b.Max, owner) });
         public IEnumerator<GeometryObject> GetEnumerator() => _objs.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _objs.GetEnumerator();
         public GeometryElement GetTransformed(Transform t) => new GeometryElement(_objs.Select(o => o is Curve c ? c.CreateTransformed(t) : o is Solid s ? s.Transformed(t) : o));
@@ -397,15 +403,17 @@ namespace Autodesk.Revit.DB
         public ViewDetailLevel DetailLevel { get; set; }
     }
 
-    /// <summary>A solid kept as an axis-aligned box (a geometry kernel is not rebuilt).</summary>
+    /// <summary>A solid kept as an axis-aligned box (a geometry kernel is not rebuilt): six planar
+    /// faces and twelve edges.</summary>
     public class Solid : GeometryObject
     {
         internal XYZ Min, Max;
-        internal static Solid Box(XYZ min, XYZ max) => new Solid { Min = min, Max = max };
+        internal ElementId Owner = ElementId.InvalidElementId;
+        internal static Solid Box(XYZ min, XYZ max, ElementId owner = null) => new Solid { Min = min, Max = max, Owner = owner ?? ElementId.InvalidElementId };
         internal Solid Transformed(Transform t)
         {
             var a = t.OfPoint(Min); var b = t.OfPoint(Max);
-            return Box(new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)), new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)));
+            return Box(new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)), new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)), Owner);
         }
         public double Volume => Math.Max(0, Max.X - Min.X) * Math.Max(0, Max.Y - Min.Y) * Math.Max(0, Max.Z - Min.Z);
         public double SurfaceArea
@@ -414,15 +422,103 @@ namespace Autodesk.Revit.DB
         }
         public BoundingBoxXYZ GetBoundingBox() => new BoundingBoxXYZ { Min = Min, Max = Max };
         public XYZ ComputeCentroid() => Min.Add(Max).Divide(2);
-        public FaceArray Faces => new FaceArray();
-        public EdgeArray Edges => new EdgeArray();
+        public FaceArray Faces
+        {
+            get
+            {
+                var f = new FaceArray();
+                if (Volume <= 0) return f;
+                var c = ComputeCentroid();
+                double dx = Max.X - Min.X, dy = Max.Y - Min.Y, dz = Max.Z - Min.Z;
+                void Add(XYZ n, XYZ o, double area) => f.L.Add(new PlanarFace { FaceNormal = n, Origin = o, Area = area, Reference = new Reference(Owner) { GlobalPoint = o, ElementReferenceType = ElementReferenceType.REFERENCE_TYPE_SURFACE } });
+                Add(XYZ.BasisX.Negate(), new XYZ(Min.X, c.Y, c.Z), dy * dz); Add(XYZ.BasisX, new XYZ(Max.X, c.Y, c.Z), dy * dz);
+                Add(XYZ.BasisY.Negate(), new XYZ(c.X, Min.Y, c.Z), dx * dz); Add(XYZ.BasisY, new XYZ(c.X, Max.Y, c.Z), dx * dz);
+                Add(XYZ.BasisZ.Negate(), new XYZ(c.X, c.Y, Min.Z), dx * dy); Add(XYZ.BasisZ, new XYZ(c.X, c.Y, Max.Z), dx * dy);
+                return f;
+            }
+        }
+        public EdgeArray Edges
+        {
+            get
+            {
+                var e = new EdgeArray();
+                if (Volume <= 0) return e;
+                var pts = new List<XYZ>();
+                foreach (var z in new[] { Min.Z, Max.Z }) foreach (var y in new[] { Min.Y, Max.Y }) foreach (var x in new[] { Min.X, Max.X }) pts.Add(new XYZ(x, y, z));
+                for (int i = 0; i < 8; i++) for (int j = i + 1; j < 8; j++)
+                {
+                    int diff = (i ^ j);
+                    if (diff == 1 || diff == 2 || diff == 4)
+                    {
+                        var l = Line.CreateBound(pts[i], pts[j]);
+                        l.Reference = new Reference(Owner) { ElementReferenceType = ElementReferenceType.REFERENCE_TYPE_LINEAR };
+                        e.L.Add(new Edge(l));
+                    }
+                }
+                return e;
+            }
+        }
+        /// <summary>The parts of a line inside the box.</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve c, SolidCurveIntersectionOptions o)
+        {
+            var r = new SolidCurveIntersection();
+            if (!(c is Line l) || Volume <= 0) return r;
+            XYZ p = l.GetEndPoint(0), d = l.GetEndPoint(1) - p;
+            double t0 = 0, t1 = 1;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(d[i]) < 1e-12) { if (p[i] < Min[i] || p[i] > Max[i]) return r; continue; }
+                double a = (Min[i] - p[i]) / d[i], b = (Max[i] - p[i]) / d[i];
+                t0 = Math.Max(t0, Math.Min(a, b)); t1 = Math.Min(t1, Math.Max(a, b));
+            }
+            if (t1 - t0 > 1e-9) r.L.Add(Line.CreateBound(p + d * t0, p + d * t1));
+            return r;
+        }
     }
 
-    public class Face : GeometryObject { public Reference Reference { get; internal set; } public double Area { get; internal set; } }
-    public class PlanarFace : Face { public XYZ FaceNormal { get; internal set; } = XYZ.BasisZ; public XYZ Origin { get; internal set; } = XYZ.Zero; }
-    public class Edge : GeometryObject { }
-    public class FaceArray : IEnumerable { public int Size => 0; public IEnumerator GetEnumerator() { yield break; } }
-    public class EdgeArray : IEnumerable { public int Size => 0; public IEnumerator GetEnumerator() { yield break; } }
+    public class SolidCurveIntersectionOptions { }
+    public class SolidCurveIntersection
+    {
+        internal readonly List<Curve> L = new List<Curve>();
+        public int SegmentCount => L.Count;
+        public Curve GetCurveSegment(int i) => L[i];
+    }
+
+    public abstract class Face : GeometryObject
+    {
+        public Reference Reference { get; internal set; }
+        public double Area { get; internal set; }
+        public abstract XYZ ComputeNormal(UV uv);
+    }
+    public class PlanarFace : Face
+    {
+        internal PlanarFace() { }
+        public XYZ FaceNormal { get; internal set; } = XYZ.BasisZ;
+        public XYZ Origin { get; internal set; } = XYZ.Zero;
+        public override XYZ ComputeNormal(UV uv) => FaceNormal;
+    }
+    /// <summary>Curved faces and curves that the stand-in's box solids never have.</summary>
+    public abstract class RevolvedFace : Face { private RevolvedFace() { } }
+    public abstract class RuledFace : Face { private RuledFace() { } }
+    public abstract class HermiteFace : Face { private HermiteFace() { } }
+    public abstract class Ellipse : Curve { private Ellipse() { } }
+    public abstract class HermiteSpline : Curve { private HermiteSpline() { } }
+    public abstract class NurbSpline : Curve { private NurbSpline() { } }
+
+    public class Edge : GeometryObject
+    {
+        private readonly Curve _c;
+        internal Edge(Curve c) { _c = c; }
+        public Curve AsCurve() => _c;
+        public Reference Reference => _c.Reference;
+    }
+    public class FaceArray : IEnumerable { internal readonly List<Face> L = new List<Face>(); public int Size => L.Count; public IEnumerator GetEnumerator() => L.GetEnumerator(); }
+    public class EdgeArray : IEnumerable { internal readonly List<Edge> L = new List<Edge>(); public int Size => L.Count; public IEnumerator GetEnumerator() => L.GetEnumerator(); }
+
+    public static class SolidUtils
+    {
+        public static Solid CreateTransformed(Solid s, Transform t) => s.Transformed(t);
+    }
 
     public enum BooleanOperationsType { Union, Difference, Intersect }
 

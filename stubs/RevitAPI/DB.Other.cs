@@ -10,17 +10,17 @@ namespace Autodesk.Revit.DB.Plumbing
 }
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public class Space : SpatialElement { public Space(Document d) : base(d) { } }
+    public class Space : SpatialElement { public Space(Document d) : base(d) { _category = d.Cat(BuiltInCategory.OST_MEPSpaces); } public bool IsPointInSpace(XYZ p) => Inside(p); }
     public class Duct : MEPCurve { public Duct(Document d) : base(d) { } }
 }
 namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
-    public class Rebar : Element { public Rebar(Document d) : base(d) { } }
+    public class Rebar : Element { public Rebar(Document d) : base(d) { _category = d.Cat(BuiltInCategory.OST_Rebar); } internal ElementId Host = ElementId.InvalidElementId; public ElementId GetHostId() => Host; }
 }
 namespace Autodesk.Revit.DB.Architecture
 {
-    public class Room : SpatialElement { public Room(Document d) : base(d) { } }
+    public class Room : SpatialElement { public Room(Document d) : base(d) { _category = d.Cat(BuiltInCategory.OST_Rooms); } public bool IsPointInRoom(XYZ p) => Inside(p); }
 }
 namespace Autodesk.Revit.DB.Visual
 {

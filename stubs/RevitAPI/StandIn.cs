@@ -13,7 +13,14 @@ namespace Autodesk.Revit.DB
         internal static Family LoadFamily(Document target, Document fam, IFamilyLoadOptions o, string path) => null;
         internal static Family LoadFamilyFile(Document target, string path, IFamilyLoadOptions o) => null;
         internal static bool Export(string folder, string name, string fmt, Document d, IEnumerable<ElementId> views, bool combined) => false;
-        internal static void ExportImage(Document d, ImageExportOptions o) { }
-        internal static void AfterCommit(Document d, bool committed) { }
+        /// <summary>When the outermost transaction ends: a commit tells the document's change listeners.</summary>
+        internal static void AfterCommit(Document d, bool committed)
+        {
+            var a = d.Added.ToList(); var m = d.Modified.ToList(); var x = d.Deleted.ToList();
+            d.Added.Clear(); d.Modified.Clear(); d.Deleted.Clear();
+            if (!committed || a.Count + m.Count + x.Count == 0) return;
+            var e = new Events.DocumentChangedEventArgs(d, a.Where(i => d.GetElement(i) != null), m.Where(i => d.GetElement(i) != null), x);
+            d.Application?.RaiseChanged(e);
+        }
     }
 }

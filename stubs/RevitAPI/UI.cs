@@ -47,7 +47,7 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument { get; set; }
         public IntPtr MainWindowHandle => IntPtr.Zero;
         public event EventHandler<Events.IdlingEventArgs> Idling;
-        public IList<RibbonPanel> GetRibbonPanels(string tab) => new List<RibbonPanel>();
+        public void PostCommand(RevitCommandId id) { }
     }
 
     public class UIDocument
@@ -56,7 +56,7 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Selection.Selection Selection { get; }
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
-        public ApplicationServices.Application Application => Document.Application;
+        public UIApplication Application => UIApplication.Current;
         public void RefreshActiveView() { }
         public void ShowElements(ICollection<ElementId> ids) { }
         public void ShowElements(ElementId id) { }
@@ -65,10 +65,17 @@ namespace Autodesk.Revit.UI
         public void RequestViewChange(View v) { ActiveView = v; }
     }
 
+    /// <summary>An open view window: the stand-in's window is a fixed 1000 x 600 pixels showing the view's crop box.</summary>
     public class UIView
     {
-        internal UIView(View v) { ViewId = v.Id; }
+        private readonly View _v;
+        internal UIView(View v) { _v = v; ViewId = v.Id; }
         public ElementId ViewId { get; }
+        private XYZ _min, _max;
+        public Rectangle GetWindowRectangle() => new Rectangle(0, 0, 1000, 600);
+        public IList<XYZ> GetZoomCorners() => new List<XYZ> { _min ?? _v.CropBox.Min, _max ?? _v.CropBox.Max };
+        public void ZoomAndCenterRectangle(XYZ a, XYZ b) { _min = a; _max = b; }
+        public void ZoomToFit() { _min = null; _max = null; }
     }
 
     /// <summary>Revit's message box: here the text goes to the console and the default button is returned.</summary>
@@ -94,16 +101,100 @@ namespace Autodesk.Revit.UI
     public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close, CommandLink1, CommandLink2, CommandLink3, CommandLink4 }
     [Flags] public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
 
-    public class RibbonPanel { }
-    public class RibbonItem { }
-    public class PushButton : RibbonItem { }
-    public class PushButtonData { }
-    public class SplitButton : RibbonItem { }
-    public class SplitButtonData { }
-    public class UIControlledApplication { }
-    public interface IDockablePaneProvider { void SetupDockablePane(DockablePaneProviderData data); }
-    public class DockablePaneProviderData { }
+    /// <summary>What the add-in gets at start-up: its id and the ribbon it builds (recorded, so a host can print it).</summary>
+    public class UIControlledApplication
+    {
+        private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
+        public UIControlledApplication(AddInId id) { ActiveAddInId = id; }
+        public AddInId ActiveAddInId { get; }
+        public IReadOnlyDictionary<string, List<RibbonPanel>> Tabs => _tabs;
+        public void CreateRibbonTab(string name)
+        {
+            if (_tabs.ContainsKey(name)) throw new Exceptions.ArgumentException("The tab already exists.");
+            _tabs[name] = new List<RibbonPanel>();
+        }
+        public RibbonPanel CreateRibbonPanel(string tab, string name)
+        {
+            if (!_tabs.TryGetValue(tab, out var l)) throw new Exceptions.ArgumentException("No such tab.");
+            if (l.Any(p => p.Name == name)) throw new Exceptions.ArgumentException("The panel already exists.");
+            var p = new RibbonPanel(name); l.Add(p); return p;
+        }
+        public List<RibbonPanel> GetRibbonPanels(string tab) => _tabs.TryGetValue(tab, out var l) ? l.ToList() : new List<RibbonPanel>();
+    }
+
+    public class RibbonPanel
+    {
+        internal RibbonPanel(string name) { Name = name; }
+        public string Name { get; }
+        public bool Enabled { get; set; } = true;
+        public List<RibbonItem> Items { get; } = new List<RibbonItem>();
+        public RibbonItem AddItem(RibbonItemData d) { var i = d.Make(); Items.Add(i); return i; }
+        public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b) => Stack(a, b);
+        public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b, RibbonItemData c) => Stack(a, b, c);
+        private IList<RibbonItem> Stack(params RibbonItemData[] ds) { var l = ds.Select(d => d.Make()).ToList(); Items.AddRange(l); return l; }
+    }
+
+    public abstract class RibbonItemData
+    {
+        protected RibbonItemData(string name, string text) { Name = name; Text = text; }
+        public string Name { get; }
+        public string Text { get; }
+        public string ToolTip { get; set; }
+        public System.Windows.Media.ImageSource Image { get; set; }
+        public System.Windows.Media.ImageSource LargeImage { get; set; }
+        internal abstract RibbonItem Make();
+    }
+    public class PushButtonData : RibbonItemData
+    {
+        public PushButtonData(string name, string text, string assembly, string className) : base(name, text) { AssemblyName = assembly; ClassName = className; }
+        public string AssemblyName { get; }
+        public string ClassName { get; }
+        internal override RibbonItem Make() => new PushButton(this);
+    }
+    public class SplitButtonData : RibbonItemData
+    {
+        public SplitButtonData(string name, string text) : base(name, text) { }
+        internal override RibbonItem Make() => new SplitButton(this);
+    }
+
+    public abstract class RibbonItem
+    {
+        protected RibbonItem(RibbonItemData d) { Name = d.Name; ItemText = d.Text; ToolTip = d.ToolTip; Image = d.Image; LargeImage = d.LargeImage; }
+        public string Name { get; }
+        public string ItemText { get; set; }
+        public string ToolTip { get; set; }
+        public System.Windows.Media.ImageSource Image { get; set; }
+        public System.Windows.Media.ImageSource LargeImage { get; set; }
+    }
+    public class PushButton : RibbonItem
+    {
+        internal PushButton(PushButtonData d) : base(d) { ClassName = d.ClassName; }
+        public string ClassName { get; }
+    }
+    public class SplitButton : RibbonItem
+    {
+        internal SplitButton(SplitButtonData d) : base(d) { }
+        public bool IsSynchronizedWithCurrentItem { get; set; } = true;
+        public List<PushButton> Buttons { get; } = new List<PushButton>();
+        public PushButton AddPushButton(PushButtonData d) { var b = new PushButton(d); Buttons.Add(b); return b; }
+    }
+
+    /// <summary>Revit's own commands that an add-in can post; the stand-in has none of them.</summary>
     public enum PostableCommand { }
+    public class RevitCommandId
+    {
+        private RevitCommandId() { }
+        public static RevitCommandId LookupPostableCommandId(PostableCommand c) => null;
+    }
+
+    public interface IDockablePaneProvider { void SetupDockablePane(DockablePaneProviderData data); }
+    public class DockablePaneProviderData
+    {
+        public System.Windows.FrameworkElement FrameworkElement { get; set; }
+        public DockablePaneState InitialState { get; set; }
+    }
+    public class DockablePaneState { public DockPosition DockPosition { get; set; } }
+    public enum DockPosition { Top, Left, Right, Bottom, Floating, Tabbed }
 }
 
 namespace Autodesk.Revit.UI.Selection
@@ -180,5 +271,5 @@ namespace Autodesk.Revit.UI.Selection
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class IdlingEventArgs : EventArgs { }
+    public class IdlingEventArgs : EventArgs { public void SetRaiseWithoutDelay() { } }
 }
