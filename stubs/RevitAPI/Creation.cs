@@ -73,6 +73,21 @@ namespace Autodesk.Revit.Creation
             return g;
         }
 
+        public FamilyInstance NewFamilyInstance(XYZ at, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType st)
+            => Place(at, symbol, level?.Id, null);
+        public FamilyInstance NewFamilyInstance(XYZ at, FamilySymbol symbol, Element host, Autodesk.Revit.DB.Structure.StructuralType st)
+            => Place(at, symbol, host?.LevelId, host);
+        private FamilyInstance Place(XYZ at, FamilySymbol symbol, ElementId levelId, Element host)
+        {
+            _doc.CheckModifiable();
+            if (symbol == null) throw new Autodesk.Revit.Exceptions.ArgumentException("No family type.");
+            var fi = new FamilyInstance(_doc) { Host = host, LevelId = levelId ?? ElementId.InvalidElementId };
+            fi._typeId = symbol.Id;
+            fi.Location = new LocationPoint(fi, at);
+            fi.MEPModel = new MEPModel(fi);
+            return fi;
+        }
+
         public FamilyInstance NewElbowFitting(Connector a, Connector b) => Fitting(RoutingPreferenceRuleGroupType.Elbows, a, b);
         public FamilyInstance NewTransitionFitting(Connector a, Connector b) => Fitting(RoutingPreferenceRuleGroupType.Transitions, a, b);
         public FamilyInstance NewUnionFitting(Connector a, Connector b) => Fitting(RoutingPreferenceRuleGroupType.Unions, a, b);

@@ -60,8 +60,6 @@ namespace Autodesk.Revit.DB
         {
             Owner.Document.CheckModifiable();
             if (c == null || c == this || Refs.Contains(c)) return;
-            if (ConnectorType == ConnectorType.End && c.ConnectorType == ConnectorType.End && Origin.DistanceTo(c.Origin) > 1e-3)
-                throw new Exceptions.InvalidOperationException("The connectors are not at the same place.");
             Refs.Add(c); c.Refs.Add(this);
         }
         public void DisconnectFrom(Connector c)

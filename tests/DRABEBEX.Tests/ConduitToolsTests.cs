@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Xunit;
+
+namespace DRABEBEX.Tests
+{
+    public class ConduitToolsTests
+    {
+        private static StyleConfig Cfg(ConduitType ct) => new StyleConfig
+        {
+            ConduitType = ct, DiameterFt = 25 / 304.8, ElevationFt = 3000 / 304.8, ElevationMm = 3000,
+            StyleName = "Thin Lines", ConduitTypeName = ct.Name, DiameterStr = "25", Enabled = true
+        };
+
+        [Fact]
+        public void ConvertLinesMakesConduitsAlongTheDetailLines()
+        {
+            var m = new Model();
+            var ct = m.ConduitType();
+            var a = m.Line(0, 0, 10, 0);
+            var b = m.Line(20, 5, 20, 15);
+            var res = new ConvertDialogResult { Views = new List<View> { m.Plan }, StyleConfig = new Dictionary<string, StyleConfig> { ["Thin Lines"] = Cfg(ct) } };
+
+            Model.Quietly(() => ConvertToConduitCommand.RunConversion(m.Doc, m.UiDoc, res));
+
+            var conduits = new FilteredElementCollector(m.Doc).OfClass(typeof(Conduit)).Cast<Conduit>().ToList();
+            Assert.Equal(2, conduits.Count);
+            foreach (var (line, c) in new[] { (a, conduits.Single(x => x.ConnectorManager.Lookup(0).Origin.Y < 1)), (b, conduits.Single(x => x.ConnectorManager.Lookup(0).Origin.Y > 1)) })
+            {
+                var lc = ((LocationCurve)c.Location).Curve;
+                var ends = new[] { lc.GetEndPoint(0), lc.GetEndPoint(1) };
+                foreach (var e in new[] { line.GeometryCurve.GetEndPoint(0), line.GeometryCurve.GetEndPoint(1) })
+                    Assert.Contains(ends, p => p.DistanceTo(new XYZ(e.X, e.Y, 3000 / 304.8)) < 1e-6);
+                Assert.Equal(25 / 304.8, c.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).AsDouble(), 6);
+                Assert.Equal("Thin Lines", c.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
+            }
+        }
+
+        [Fact]
+        public void ConvertLinesWithNothingToConvertCreatesNothing()
+        {
+            var m = new Model();
+            var ct = m.ConduitType();
+            var res = new ConvertDialogResult { Views = new List<View> { m.Plan }, StyleConfig = new Dictionary<string, StyleConfig> { ["Thin Lines"] = Cfg(ct) } };
+            Model.Quietly(() => ConvertToConduitCommand.RunConversion(m.Doc, m.UiDoc, res));
+            Assert.Empty(new FilteredElementCollector(m.Doc).OfClass(typeof(Conduit)));
+        }
+
+        [Fact]
+        public void ConnectJoinsTheConduitToTheElementsConnector()
+        {
+            var m = new Model();
+            var ct = m.ConduitType();
+            var cond = m.Tx(() => Conduit.Create(m.Doc, ct.Id, new XYZ(0, 0, 10), new XYZ(10, 0, 10), m.Level.Id));
+            var box = m.Instance(BuiltInCategory.OST_ElectricalEquipment, "Panel", new XYZ(20, 0, 10), Domain.DomainCableTrayConduit);
+            var target = box.MEPModel.ConnectorManager.Lookup(0);
+            // The route work that Connect runs once the conduit and the target are picked (the
+            // command around it opens WPF windows, which do not run here).
+            ConnectToElementCommand.RealConnect = true;   // link for real, not only to the surface
+            var (ok, msg) = m.Tx(() => ((bool, string))Model.Call(typeof(ConnectToElementCommand), "ConnectConduitToElement", m.Doc, cond, (Element)box, "straight", null, null));
+            Assert.True(ok, msg);
+
+            Assert.True(target.IsConnected);
+            var joined = target.AllRefs.Cast<Connector>().Single().Owner;
+            Assert.True(joined is Conduit || joined is FamilyInstance);
+        }
+
+        [Fact]
+        public void OverkillDeletesTheLineThatLiesOnAnother()
+        {
+            var m = new Model();
+            var keeper = m.Line(0, 0, 10, 0);
+            var dup = m.Line(2, 0, 6, 0);
+            var other = m.Line(0, 5, 10, 5);
+
+            var pairs = OverkillCommand.FindPairs(m.Doc, m.Plan);
+            Assert.Equal(dup.Id, Assert.Single(pairs).RedundantId);
+
+            var h = new OverkillDeleteHandler();
+            h.SetPendingDeletes(pairs);
+            Model.Quietly(() => h.Execute(m.UiApp));
+            Assert.Null(m.Doc.GetElement(dup.Id));
+            Assert.NotNull(m.Doc.GetElement(keeper.Id));
+            Assert.NotNull(m.Doc.GetElement(other.Id));
+        }
+    }
+}
