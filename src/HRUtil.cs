@@ -508,13 +508,13 @@ namespace DRABEBEX
         }
 
         /// <summary>
-        /// Рисует копию хода chain, начиная с длины startS, со смещением dist в сторону isLeft
+        /// Рисует копию хода chain, начиная с длины startS, со смещением dist в сторону isRight
         /// (участок ствола начиная с кривой trunkFrom — со смещением trunkDist в сторону trunkLeft).
         /// Соседние отрезки стыкуются через пересечение, дуги заменяются углом — результат одна
         /// ломаная. Возвращает созданные линии.
         /// </summary>
         public static List<DetailLine> DrawParallelBranch(Document doc, View view, List<Curve> chain,
-            double startS, double dist, bool isLeft, XYZ viewDir, GraphicsStyle gs,
+            double startS, double dist, bool isRight, XYZ viewDir, GraphicsStyle gs,
             int trunkFrom = -1, bool trunkLeft = false, double trunkDist = 0.0)
         {
             var detAdded = new List<DetailLine>();
@@ -531,7 +531,7 @@ namespace DRABEBEX
                 // The trunk starts at path index trunkFrom. Pieces from there on use the trunk's
                 // own side and distance.
                 bool isTrunk = trunkFrom >= 0 && si < segIndices.Count && segIndices[si] >= trunkFrom;
-                bool useLeft = isTrunk ? trunkLeft : isLeft;
+                bool useLeft = isTrunk ? trunkLeft : isRight;
                 double useDist = isTrunk ? trunkDist : dist;
                 if (s is Line l)
                 {

@@ -140,6 +140,7 @@ namespace Autodesk.Revit.DB
         private readonly List<Leader> _leaders = new List<Leader>();
         public int LeaderCount => _leaders.Count;
         public IList<Leader> GetLeaders() => _leaders.ToList();
+        public void SetLeaders(IList<Leader> leaders) { Document.CheckModifiable(); _leaders.Clear(); _leaders.AddRange(leaders); }
         public Leader AddLeader(TextNoteLeaderTypes t)
         {
             Document.CheckModifiable();
@@ -170,29 +171,63 @@ namespace Autodesk.Revit.DB
 
     public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY, TM_ADDBY_MATERIAL }
     public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
-    public enum LeaderEndCondition { Attached, Free }
+    public enum LeaderEndCondition { Attached = 0, Free = 1 }
 
-    /// <summary>A tag of an element in a view: its head, and its leader to the element.</summary>
+    /// <summary>A tag of an element in a view: its head, and its leader (end and elbow) to the element.</summary>
     public class IndependentTag : Element
     {
         public IndependentTag(Document d) : base(d) { }
         internal ElementId Tagged = ElementId.InvalidElementId;
-        private XYZ _head;
+        private XYZ _head, _end, _elbow;
         public XYZ TagHeadPosition { get => _head; set { Document.CheckModifiable(); _head = value; } }
         public bool HasLeader { get; set; }
         public TagOrientation TagOrientation { get; set; }
         public LeaderEndCondition LeaderEndCondition { get; set; } = LeaderEndCondition.Attached;
         public ICollection<ElementId> GetTaggedLocalElementIds() => new List<ElementId> { Tagged };
+        public IList<Reference> GetTaggedReferences() => new List<Reference> { new Reference(Tagged) };
+        private XYZ TaggedPoint()
+        {
+            var e = Document.GetElement(Tagged);
+            if (e?.Location is LocationPoint lp) return lp.Point;
+            if (e?.Location is LocationCurve lc) return lc.Curve.Evaluate(0.5, true);
+            var b = e?.get_BoundingBox(null);
+            return b == null ? _head : (b.Min + b.Max) / 2;
+        }
+        private void Check(Reference r)
+        {
+            if (!HasLeader) throw new Exceptions.InvalidOperationException("The tag has no leader.");
+            if (r == null || r.ElementId != Tagged) throw new Exceptions.ArgumentException("The reference is not tagged by this tag.");
+        }
+        public XYZ GetLeaderEnd(Reference r)
+        {
+            Check(r);
+            if (LeaderEndCondition == LeaderEndCondition.Attached) return TaggedPoint();
+            return _end ?? TaggedPoint();
+        }
+        public void SetLeaderEnd(Reference r, XYZ p)
+        {
+            Check(r); Document.CheckModifiable();
+            if (LeaderEndCondition != LeaderEndCondition.Free) throw new Exceptions.InvalidOperationException("The leader end is attached.");
+            _end = p;
+        }
+        public bool HasLeaderElbow(Reference r) { Check(r); return _elbow != null; }
+        public XYZ GetLeaderElbow(Reference r) { Check(r); return _elbow ?? throw new Exceptions.InvalidOperationException("The leader has no elbow."); }
+        public void SetLeaderElbow(Reference r, XYZ p) { Check(r); Document.CheckModifiable(); _elbow = p; }
+        public void RemoveLeaderElbow(Reference r) { Check(r); Document.CheckModifiable(); _elbow = null; }
         public static IndependentTag Create(Document doc, ElementId viewId, Reference r, bool leader, TagMode mode, TagOrientation o, XYZ head)
+            => Create(doc, ElementId.InvalidElementId, viewId, r, leader, o, head);
+        public static IndependentTag Create(Document doc, ElementId typeId, ElementId viewId, Reference r, bool leader, TagOrientation o, XYZ head)
         {
             doc.CheckModifiable();
             var e = doc.GetElement(r.ElementId) ?? throw new Exceptions.ArgumentException("The reference does not resolve to an element.");
             var t = new IndependentTag(doc) { OwnerViewId = viewId, Tagged = e.Id, _head = head, HasLeader = leader, TagOrientation = o };
+            t._typeId = typeId;
             t._category = doc.Cat(e.Category?.BuiltInCategory == BuiltInCategory.OST_CableTray ? BuiltInCategory.OST_CableTrayTags : BuiltInCategory.OST_MultiCategoryTags);
             return t;
         }
         internal override BoundingBoxXYZ Bounds() => _head == null ? null : new BoundingBoxXYZ { Min = _head - new XYZ(0.02, 0.01, 0), Max = _head + new XYZ(0.02, 0.01, 0) };
         internal override bool DependsOn(ElementId id) => id == Tagged || id == OwnerViewId;
+        internal override void OnTranslated(XYZ d) { }
     }
 
     public enum DimensionStyleType { Linear, Angular, Radial, Diameter, ArcLength, SpotElevation, SpotCoordinate, SpotSlope, Alignment, LinearFixed, DiameterLinked }

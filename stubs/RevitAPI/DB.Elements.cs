@@ -207,7 +207,7 @@ namespace Autodesk.Revit.DB
         public override GeometryElement get_Geometry(Options o) => new GeometryElement(new GeometryObject[] { new GeometryInstance(Symbol, Placement) });
         internal override BoundingBoxXYZ Bounds() => get_Geometry(null).GetBoundingBox();
         /// <summary>Places CAD geometry in the document; layers are subcategories of the import's category (model building).</summary>
-        public static ImportInstance Create(Document doc, View view, string fileName, IEnumerable<(string layer, Curve curve)> curves, Transform placement = null)
+        public static ImportInstance Create(Document doc, View view, string fileName, IEnumerable<(string layer, GeometryObject curve)> curves, Transform placement = null)
         {
             doc.CheckModifiable();
             var imp = new ImportInstance(doc) { Placement = placement ?? Transform.Identity };
@@ -217,7 +217,7 @@ namespace Autodesk.Revit.DB
             foreach (var (layer, c) in curves)
             {
                 var sub = parent.SubCategories.get_Item(layer) ?? Category.NewSub(doc, parent, layer);
-                var cc = c.Clone();
+                var cc = c is Curve cv ? cv.Clone() : c;
                 cc.GraphicsStyleId = sub.GetGraphicsStyle(GraphicsStyleType.Projection).Id;
                 imp.Symbol.Add(cc);
             }

@@ -362,7 +362,12 @@ namespace Autodesk.Revit.DB
         internal static GeometryElement FromBox(BoundingBoxXYZ b, ElementId owner) => new GeometryElement(new GeometryObject[] { Solid.Box(b.Min, b.Max, owner) });
         public IEnumerator<GeometryObject> GetEnumerator() => _objs.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _objs.GetEnumerator();
-        public GeometryElement GetTransformed(Transform t) => new GeometryElement(_objs.Select(o => o is Curve c ? c.CreateTransformed(t) : o is Solid s ? s.Transformed(t) : o));
+        public GeometryElement GetTransformed(Transform t) => new GeometryElement(_objs.Select(o =>
+        {
+            GeometryObject r = o is Curve c ? c.CreateTransformed(t) : o is Solid s ? s.Transformed(t) : o is PolyLine p ? PolyLine.Create(p.GetCoordinates().Select(t.OfPoint).ToList()) : o;
+            if (!ReferenceEquals(r, o)) r.GraphicsStyleId = o.GraphicsStyleId;
+            return r;
+        }));
         public BoundingBoxXYZ GetBoundingBox()
         {
             var pts = _objs.SelectMany(Points).ToList();

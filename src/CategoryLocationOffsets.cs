@@ -1,0 +1,5 @@
+// The namespace LeaderToolsPalette.3.cs imports. The palette uses nothing from it, so it is
+// declared empty.
+namespace CategoryLocationOffsets
+{
+}
