@@ -490,7 +490,7 @@ namespace DRABEBEX
             /// Sets the status text and its colour. When isError is true, both the text and the dot
             /// turn DkRed; otherwise the text goes back to DkSubtext and the dot to StatusOk.
             /// </summary>
-            public void SetStatus(string msg, bool isError)
+            public void SetStatus(string msg, bool isError = false)
             {
                 // _statusText is used without a null check, so this must not be called before the
                 // constructor has created it. _statusDot alone is guarded.

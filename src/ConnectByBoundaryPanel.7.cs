@@ -13,6 +13,30 @@ namespace DRABEBEX
 {
     public partial class ConnectByBoundaryPanel : UserControl
     {
+        internal static readonly SolidColorBrush DkBg      = new SolidColorBrush(Color.FromRgb(24, 24, 24));
+        internal static readonly SolidColorBrush DkSurface = new SolidColorBrush(Color.FromRgb(42, 42, 42));
+        internal static readonly SolidColorBrush DkBorder  = new SolidColorBrush(Color.FromRgb(56, 56, 56));
+        internal static readonly SolidColorBrush DkText    = new SolidColorBrush(Color.FromRgb(220, 220, 220));
+        internal static readonly SolidColorBrush DkSubtext = new SolidColorBrush(Color.FromRgb(140, 140, 140));
+        internal static readonly SolidColorBrush DkAccent  = new SolidColorBrush(Color.FromRgb(0, 122, 204));
+        internal static readonly SolidColorBrush DkRed     = new SolidColorBrush(Color.FromRgb(232, 80, 80));
+        internal static readonly SolidColorBrush DkCard    = new SolidColorBrush(Color.FromRgb(32, 32, 32));
+        internal static readonly SolidColorBrush DkHeader  = new SolidColorBrush(Color.FromRgb(86, 156, 214));
+        internal static readonly SolidColorBrush DkLabel   = new SolidColorBrush(Color.FromRgb(170, 170, 170));
+        // Proportional UI scale so the tall window fits small screens,
+        // derived from the work-area height and clamped to 78%–92%.
+        internal static readonly double WiringProUiScale =
+            Math.Max(0.78, Math.Min(0.92, SystemParameters.WorkArea.Height * 0.6 / 770.0));
+        /// <summary>
+        /// The segment hover colour equals the button hover colour of 58,58,58.
+        /// </summary>
+        internal static readonly SolidColorBrush SegTrack  = new SolidColorBrush(Color.FromRgb(18, 18, 18));
+        internal static readonly SolidColorBrush SegHover  = new SolidColorBrush(Color.FromRgb(58, 58, 58));
+        internal static readonly SolidColorBrush SegIdleText = new SolidColorBrush(Color.FromRgb(180, 180, 180));
+        internal static readonly SolidColorBrush StatusOk  = new SolidColorBrush(Color.FromRgb(63, 185, 80));
+        internal static readonly FontFamily IconFont =
+            new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
+
         internal partial class WiringProFloatingWindow : Window
         {
             private void OnExport(object sender, RoutedEventArgs e)
@@ -36,7 +60,7 @@ namespace DRABEBEX
                     // file was written.
                     SetStatus($"✔ Exported {CustomPointsStore.Count} type(s) to file.");
                 }
-                catch (Exception ex) { SetStatus("Export failed: " + ex.Message, error: true); }
+                catch (Exception ex) { SetStatus("Export failed: " + ex.Message, isError: true); }
             }
 
             private void OnImport(object sender, RoutedEventArgs e)
@@ -58,7 +82,7 @@ namespace DRABEBEX
                     // after merging it in.
                     SetStatus($"✔ Imported {imported} type(s). Total: {CustomPointsStore.Count}.");
                 }
-                catch (Exception ex) { SetStatus("Import failed: " + ex.Message, error: true); }
+                catch (Exception ex) { SetStatus("Import failed: " + ex.Message, isError: true); }
             }
 
             private void OnClearAll(object sender, RoutedEventArgs e)
@@ -476,29 +500,6 @@ namespace DRABEBEX
             private static int _savedSAutoPts = 1;
             private static int _savedShape = 0;   // 0 = Pipe, 1 = Duct
 
-            private static readonly SolidColorBrush DkBg      = new SolidColorBrush(Color.FromRgb(24, 24, 24));
-            private static readonly SolidColorBrush DkSurface = new SolidColorBrush(Color.FromRgb(42, 42, 42));
-            private static readonly SolidColorBrush DkBorder  = new SolidColorBrush(Color.FromRgb(56, 56, 56));
-            private static readonly SolidColorBrush DkText    = new SolidColorBrush(Color.FromRgb(220, 220, 220));
-            private static readonly SolidColorBrush DkSubtext = new SolidColorBrush(Color.FromRgb(140, 140, 140));
-            private static readonly SolidColorBrush DkAccent  = new SolidColorBrush(Color.FromRgb(0, 122, 204));
-            private static readonly SolidColorBrush DkRed     = new SolidColorBrush(Color.FromRgb(232, 80, 80));
-            private static readonly SolidColorBrush DkCard    = new SolidColorBrush(Color.FromRgb(32, 32, 32));
-            private static readonly SolidColorBrush DkHeader  = new SolidColorBrush(Color.FromRgb(86, 156, 214));
-            private static readonly SolidColorBrush DkLabel   = new SolidColorBrush(Color.FromRgb(170, 170, 170));
-            // Proportional UI scale so the tall window fits small screens,
-            // derived from the work-area height and clamped to 78%–92%.
-            private static readonly double WiringProUiScale =
-                Math.Max(0.78, Math.Min(0.92, SystemParameters.WorkArea.Height * 0.6 / 770.0));
-            /// <summary>
-            /// The segment hover colour equals the button hover colour of 58,58,58.
-            /// </summary>
-            private static readonly SolidColorBrush SegTrack  = new SolidColorBrush(Color.FromRgb(18, 18, 18));
-            private static readonly SolidColorBrush SegHover  = new SolidColorBrush(Color.FromRgb(58, 58, 58));
-            private static readonly SolidColorBrush SegIdleText = new SolidColorBrush(Color.FromRgb(180, 180, 180));
-            private static readonly SolidColorBrush StatusOk  = new SolidColorBrush(Color.FromRgb(63, 185, 80));
-            private static readonly FontFamily IconFont =
-                new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
 
             private void OnCustomModeChecked(object s, RoutedEventArgs e)
             {

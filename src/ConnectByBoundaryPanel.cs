@@ -23,6 +23,9 @@ namespace DRABEBEX
         private Autodesk.Revit.UI.ExternalEvent   _extEvent;
         private const double FeetToMm   = 304.8;
         private const double MmToFeet   = 1.0 / 304.8;
+        // A port counts as taken when an existing line ends within this distance of it.
+        private const double OccupiedTolMm = 5.0;
+        private const double OccupiedTolFt = OccupiedTolMm * MmToFeet;
 
 
 
