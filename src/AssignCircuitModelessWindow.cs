@@ -556,11 +556,11 @@ namespace DRABEBEX
             // Remembered before the request runs, so it is kept even if the assign later fails.
             _lastPanelName = panel.Name;   // remember for next panel cycle
 
-            int spareN; bool spareBlank; List<int> spareSlots;
+            bool spareSpace, spareAll; List<int> spareSlots;
             // Spare/space text such as "SPARE 15" or "SPACE 15-18" needs no selection. It is
             // checked first, and SpareText alone tells the handler which path to take.
             if (DrabebexCircuitCell.TryParseSpareRequest(_txtNumber.Text.Trim(),
-                                                     out spareN, out spareBlank, out spareSlots))
+                                                     out spareSpace, out spareSlots, out spareAll))
             {
                 _handler.ChosenPanel = panel;
                 _handler.SpareText   = _txtNumber.Text.Trim();

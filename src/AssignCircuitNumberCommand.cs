@@ -67,11 +67,11 @@ namespace DRABEBEX
                 // even if another document is active.
                 string? resolved = DrabebexParamSettings.ResolveParameterName(
                     doc,
-                    key:          "CircuitNumberParam",
-                    defaultValue: PARAM_NAME_DEFAULT,
-                    ensureParam:  () => { using var t = new Transaction(doc, "DRABEBEX Bind Circuit Number Param"); t.Start(); AssignCircuitExternalEventHandler.ParamName = PARAM_NAME_DEFAULT; EnsureSharedParameter(doc); t.Commit(); },
-                    categories:   GetTargetCategories(doc),
-                    commandTitle: "Assign Circuit Number");
+                    fieldName:          "CircuitNumberParam",
+                    defaultParamName:   PARAM_NAME_DEFAULT,
+                    createDefaultParam: () => { using var t = new Transaction(doc, "DRABEBEX Bind Circuit Number Param"); t.Start(); AssignCircuitExternalEventHandler.ParamName = PARAM_NAME_DEFAULT; EnsureSharedParameter(doc); t.Commit(); },
+                    candidateCategories: GetTargetCategories(doc),
+                    toolLabel:          "Assign Circuit Number");
                 // A null result with a "none" choice means the user opted to go without the
                 // parameter. The empty name that follows makes the window skip writing it.
                 if (resolved == null)
@@ -107,7 +107,7 @@ namespace DRABEBEX
             ICollection<ElementId> selIds = uidoc.Selection.GetElementIds();
             // Reading the current selection lets the window open with the panel and circuit that
             // are already assigned.
-            DrabebexMepCompat.ReadCurrentAssignment(doc, selIds, out initPanel, out initCkt);
+            DrabebexMepCompat.ReadCurrentAssignment(doc, selIds, out initCkt, out initPanel);
 
             // ── Show modeless window (pre-populated if selection existed) ───────
             AssignCircuitModelessWindow win = AssignCircuitModelessWindow.GetOrCreate(

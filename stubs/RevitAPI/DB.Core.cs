@@ -118,7 +118,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => _list.GetEnumerator();
     }
 
-    public class Element : IDisposable
+    public partial class Element : IDisposable
     {
         private static long _uid;
         internal List<Parameter> _params = new List<Parameter>();
@@ -207,7 +207,7 @@ namespace Autodesk.Revit.DB
             return p;
         }
         internal void RemoveDefinedParameter(Definition def) => _params.RemoveAll(p => p.Definition == def);
-        internal virtual void OnParameterChanged(Parameter p) { Document?.NoteModified(Id); }
+        internal virtual void OnParameterChanged(Parameter p) { Document?.NoteModified(Id); Document?.ParamChanges.Add((Id, p.Id)); }
 
         public BoundingBoxXYZ get_BoundingBox(View view) => Bounds()?.Copy();
         /// <summary>A box given to the element when it is built (model building); else its geometry's.</summary>
@@ -303,6 +303,20 @@ namespace Autodesk.Revit.DB
         internal int OpenTransactions;
         internal Transaction Active;
         internal readonly List<ElementId> Added = new List<ElementId>(), Modified = new List<ElementId>(), Deleted = new List<ElementId>();
+        internal readonly List<(ElementId, ElementId)> ParamChanges = new List<(ElementId, ElementId)>();
+        private int _updAdded, _updModified, _updDeleted, _updParams;
+        /// <summary>Runs the updaters on what changed since they last ran, until nothing new changes.</summary>
+        internal void RunUpdaters()
+        {
+            for (int pass = 0; pass < 10; pass++)
+            {
+                var a = Added.Skip(_updAdded).ToList(); var m = Modified.Skip(_updModified).ToList(); var d = Deleted.Skip(_updDeleted).ToList(); var p = ParamChanges.Skip(_updParams).ToList();
+                _updAdded = Added.Count; _updModified = Modified.Count; _updDeleted = Deleted.Count; _updParams = ParamChanges.Count;
+                if (a.Count + m.Count + d.Count + p.Count == 0) return;
+                UpdaterRegistry.Run(this, a, m, d, p);
+            }
+        }
+        internal void ResetUpdaterMarks() { _updAdded = _updModified = _updDeleted = _updParams = 0; }
 
         public Document() : this("Project1") { }
         public Document(string title, bool isFamily = false)
@@ -490,6 +504,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit()
         {
             if (_status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
+            if (_doc.OpenTransactions == 1) _doc.RunUpdaters();
             _status = TransactionStatus.Committed;
             End();
             return _status;

@@ -62,6 +62,8 @@ namespace Autodesk.Revit.DB
         public bool Contains(string name) => _l.Any(c => c.Name == name);
         public Category get_Item(string name) => _l.FirstOrDefault(c => c.Name == name);
         public Category get_Item(BuiltInCategory bic) => _l.FirstOrDefault(c => c.BuiltInCategory == bic);
+        [System.Runtime.CompilerServices.IndexerName("ByCategory")] public Category this[BuiltInCategory bic] => get_Item(bic);
+        [System.Runtime.CompilerServices.IndexerName("ByCategory")] public Category this[string name] => get_Item(name);
         public IEnumerator GetEnumerator() => _l.GetEnumerator();
     }
 

@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _l.Count == 0;
         public IEnumerator GetEnumerator() => _l.GetEnumerator();
     }
-    public class AddInId { public AddInId(Guid g) { Guid = g; } public Guid Guid { get; } }
     public class Rectangle { public Rectangle(int l, int t, int r, int b) { Left = l; Top = t; Right = r; Bottom = b; } public int Left { get; } public int Top { get; } public int Right { get; } public int Bottom { get; } }
 }
 

@@ -17,7 +17,7 @@ namespace Autodesk.Revit.DB
         internal static void AfterCommit(Document d, bool committed)
         {
             var a = d.Added.ToList(); var m = d.Modified.ToList(); var x = d.Deleted.ToList();
-            d.Added.Clear(); d.Modified.Clear(); d.Deleted.Clear();
+            d.Added.Clear(); d.Modified.Clear(); d.Deleted.Clear(); d.ParamChanges.Clear(); d.ResetUpdaterMarks();
             if (!committed || a.Count + m.Count + x.Count == 0) return;
             var e = new Events.DocumentChangedEventArgs(d, a.Where(i => d.GetElement(i) != null), m.Where(i => d.GetElement(i) != null), x);
             d.Application?.RaiseChanged(e);

@@ -52,10 +52,10 @@ namespace DRABEBEX.Tests
             });
 
         /// <summary>A family instance at a point with one connector of the given domain facing +X.</summary>
-        public FamilyInstance Instance(BuiltInCategory cat, string family, XYZ at, Domain? connector = null)
+        public FamilyInstance Instance(BuiltInCategory cat, string family, XYZ at, Domain? connector = null, string type = "Type 1")
             => Tx(() =>
             {
-                var sym = FamilySymbol.Create(Doc, cat, family, "Type 1");
+                var sym = FamilySymbol.Create(Doc, cat, family, type);
                 var fi = Doc.Create.NewFamilyInstance(at, sym, Level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
                 if (connector != null) fi.MEPModel.ConnectorManager.Add(at, XYZ.BasisX, connector.Value);
                 return fi;
@@ -68,12 +68,14 @@ namespace DRABEBEX.Tests
             catch (System.Reflection.TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         }
 
-        /// <summary>Runs a job whose final message box cannot open here (no STA thread on this
-        /// platform); the model work before it is what the tests look at.</summary>
+        /// <summary>Runs a job up to the point where it reports to the user: its message box needs
+        /// an STA thread and its windows need WPF, neither of which exists here. The model work
+        /// done before that is what the tests look at.</summary>
         public static void Quietly(Action a)
         {
             try { a(); }
             catch (PlatformNotSupportedException ex) when (ex.StackTrace?.Contains("DrabebexMsg") == true) { }
+            catch (System.IO.FileNotFoundException ex) when (ex.FileName?.StartsWith("PresentationFramework") == true) { }
         }
     }
 }

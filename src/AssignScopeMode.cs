@@ -1,0 +1,9 @@
+namespace DRABEBEX
+{
+    /// <summary>Where FamilyWorksetDialog's workset assignment applies.</summary>
+    internal enum AssignScopeMode
+    {
+        EntireProject,
+        ChosenViews
+    }
+}
