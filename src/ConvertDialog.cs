@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Grid = System.Windows.Controls.Grid;
 using System.Windows.Media;
 
 namespace DRABEBEX

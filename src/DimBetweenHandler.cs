@@ -8,6 +8,7 @@ using Autodesk.Revit.Exceptions;
 using System.Collections.Generic;
 using System.Linq;
 using System;
+    using Grid    = Autodesk.Revit.DB.Grid;
     using Level   = Autodesk.Revit.DB.Level;
     using Element = Autodesk.Revit.DB.Element;
     using View    = Autodesk.Revit.DB.View;
@@ -242,8 +243,8 @@ using System;
                 // HOST (non-linked) path — NO scaffold RPs for H/V dims.
                 // CenterLeftRight and CenterFrontBack are valid direct refs on any host element.
                 // ----------------------------------------------------------------
-                Reference ehDirect = DimProActions.GetCenterReferencePublic(first, view, isH: true);
-                Reference evDirect = DimProActions.GetCenterReferencePublic(first, view, isH: false);
+                Reference ehDirect = DimProActions.GetCenterReferencePublic(first, view, isHorizontal: true);
+                Reference evDirect = DimProActions.GetCenterReferencePublic(first, view, isHorizontal: false);
 
                 // Fallback: Grid / Level / unsupported — use scaffold RPs only when center ref is null
                 if (ehDirect == null || evDirect == null)

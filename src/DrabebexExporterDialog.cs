@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Grid = System.Windows.Controls.Grid;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Autodesk.Revit.DB;

@@ -198,6 +198,19 @@ namespace Autodesk.Revit.DB
         public Reference GetReference() => new Reference(this);
     }
 
+    public class Grid : Element
+    {
+        public Grid(Document d) : base(d) { _category = d.Cat(BuiltInCategory.OST_Grids); }
+        public Curve Curve { get; internal set; }
+    }
+
+    /// <summary>Insulation or lining on a host duct or pipe.</summary>
+    public abstract class InsulationLiningBase : Element
+    {
+        protected InsulationLiningBase(Document d) : base(d) { }
+        public ElementId HostElementId { get; internal set; } = ElementId.InvalidElementId;
+    }
+
     /// <summary>An imported or linked CAD file: its geometry as a symbol placed by a transform.</summary>
     public class ImportInstance : Element
     {
