@@ -125,15 +125,15 @@ namespace DRABEBEX
 
                 if (srcView is ViewPlan plan)
                 {
-                    PlanViewRange range = plan.GetViewRange();
+                    PlanViewRange viewRange = plan.GetViewRange();
                     foreach (PlanViewPlane plane in new[] { PlanViewPlane.CutPlane, PlanViewPlane.TopClipPlane, PlanViewPlane.BottomClipPlane, PlanViewPlane.ViewDepthPlane })
                     {
                         // The view range is logged plane by plane with its resolved elevation, to
                         // help explain the vertical extent chosen later.
-                        double? elevation = AlignedSectionCommand.ClipElevation(doc, plan, range, plane,
+                        double? elevation = AlignedSectionCommand.ClipElevation(doc, plan, viewRange, plane,
                             plane == PlanViewPlane.CutPlane || plane == PlanViewPlane.TopClipPlane);
-                        Log("  view range " + plane + ": levelId=" + range.GetLevelId(plane)
-                            + " offset=" + F(range.GetOffset(plane))
+                        Log("  view range " + plane + ": levelId=" + viewRange.GetLevelId(plane)
+                            + " offset=" + F(viewRange.GetOffset(plane))
                             + " -> elevation " + (elevation.HasValue ? F(elevation.Value) : "n/a"));
                     }
                     Log("  gen level: " + (plan.GenLevel != null ? plan.GenLevel.Name + " @ " + F(plan.GenLevel.Elevation) : "none"));

@@ -68,5 +68,30 @@ namespace Autodesk.Revit.DB
     public class InSessionViewSheetSet : IViewSheetSet { public ViewSet Views { get; set; } = new ViewSet(); }
 
     public enum UnitSystem { Metric, Imperial }
-    public class Units { public Units(UnitSystem s) { } }
+    /// <summary>The document's units: lengths are shown in millimetres.</summary>
+    public class Units
+    {
+        public Units(UnitSystem s) { }
+        public FormatOptions GetFormatOptions(ForgeTypeId spec) => new FormatOptions(spec == SpecTypeId.Length ? UnitTypeId.Millimeters : new ForgeTypeId("autodesk.unit.unit:general-1.0.1"));
+    }
+    public class FormatOptions
+    {
+        public FormatOptions() { }
+        public FormatOptions(ForgeTypeId unit) { _unit = unit; }
+        private ForgeTypeId _unit;
+        public ForgeTypeId GetUnitTypeId() => _unit;
+        public void SetUnitTypeId(ForgeTypeId u) => _unit = u;
+    }
+    public static class UnitTypeId
+    {
+        public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
+        public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
+        public static ForgeTypeId Feet => new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
+    }
+    public static class UnitUtils
+    {
+        private static double PerFoot(ForgeTypeId u) => u == UnitTypeId.Millimeters ? 304.8 : u == UnitTypeId.Meters ? 0.3048 : 1.0;
+        public static double ConvertToInternalUnits(double v, ForgeTypeId unit) => v / PerFoot(unit);
+        public static double ConvertFromInternalUnits(double v, ForgeTypeId unit) => v * PerFoot(unit);
+    }
 }

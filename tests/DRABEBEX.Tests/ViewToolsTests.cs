@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+using Xunit;
+
+namespace DRABEBEX.Tests
+{
+    public class ViewToolsTests
+    {
+        [Fact]
+        public void SectionAndBoxTakeTheirHeightFromThePlansViewRange()
+        {
+            var m = new Model();
+            var upper = m.Tx(() => Level.Create(m.Doc, 12));
+            m.Tx(() =>
+            {
+                var r = m.Plan.GetViewRange();
+                r.SetLevelId(PlanViewPlane.CutPlane, PlanViewRange.LevelAbove); r.SetOffset(PlanViewPlane.CutPlane, -1);
+                r.SetOffset(PlanViewPlane.BottomClipPlane, 0.5);
+                r.SetOffset(PlanViewPlane.ViewDepthPlane, -2);
+                m.Plan.SetViewRange(r);
+            });
+            Assert.True(AlignedSectionCommand.GetSourceZRange(m.Doc, m.Plan, new List<XYZ[]>(), out double bot, out double top));
+            Assert.Equal(11, top, 9);     // one level up, less the offset
+            Assert.Equal(-2, bot, 9);     // the view depth lies below the bottom clip
+            var r2 = m.Plan.GetViewRange();
+            r2.SetLevelId(PlanViewPlane.CutPlane, PlanViewRange.Unlimited);
+            Assert.Null(AlignedSectionCommand.ClipElevation(m.Doc, m.Plan, r2, PlanViewPlane.CutPlane, true));
+        }
+    }
+}
