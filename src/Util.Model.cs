@@ -238,6 +238,20 @@ namespace DRABEBEX
             return segs.Count;
         }
 
+        // ── workbooks ────────────────────────────────────────────────────
+
+        /// <summary>Writes the rows to one sheet of a new .xlsx file; the first row is the header.</summary>
+        public static void WriteXlsx(string path, string sheetName, List<string[]> rows)
+        {
+            using var wb = new ClosedXML.Excel.XLWorkbook();
+            var ws = wb.Worksheets.Add(sheetName);
+            for (int r = 0; r < rows.Count; r++)
+                for (int c = 0; c < rows[r].Length; c++)
+                    ws.Cell(r + 1, c + 1).Value = rows[r][c] ?? "";
+            if (rows.Count > 0) ws.Row(1).Style.Font.Bold = true;
+            wb.SaveAs(path);
+        }
+
         // ── settings files ───────────────────────────────────────────────
 
         /// <summary>A flat name → value settings file; empty when missing or unreadable.</summary>
