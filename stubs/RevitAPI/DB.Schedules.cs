@@ -108,6 +108,7 @@ namespace Autodesk.Revit.DB
             v.InitName(name);
             return v;
         }
+        internal override bool Shows(Element e) => Definition != null && Rows().Contains(e);
         internal IEnumerable<Element> Rows() =>
             Document.AllElements.Where(e => !(e is ElementType) && !(e is View) && e.Category != null && (Definition.CategoryId == ElementId.InvalidElementId || e.Category.Id == Definition.CategoryId));
         private static string Cell(Document doc, Element e, ScheduleField f)
