@@ -462,7 +462,9 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessage> GetWarnings() => new List<FailureMessage>();
         public bool Export(string folder, IList<ElementId> views, PDFExportOptions options)
         {
-            if (options.Combine) return StandIn.Export(folder, options.FileName, "pdf", this, views, true);
+            // Combined, or a single view with a file name set: one file of that name; else one file per view.
+            if (options.Combine || (views.Count == 1 && !string.IsNullOrEmpty(options.FileName)))
+                return StandIn.Export(folder, options.FileName, "pdf", this, views, true);
             foreach (var v in views) StandIn.Export(folder, (GetElement(v) as View)?.Name ?? v.ToString(), "pdf", this, new[] { v }, false);
             return true;
         }
