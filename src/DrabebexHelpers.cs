@@ -23,7 +23,7 @@ namespace DRABEBEX
     /// Failure preprocessor that drops every warning so copying sheets does not stop on warning
     /// dialogs.
     /// </summary>
-    class SgWarnSwallower : IFailuresPreprocessor
+    class SuppressAllWarningsPreprocessor : IFailuresPreprocessor
     {
         public FailureProcessingResult PreprocessFailures(FailuresAccessor fa)
         {

@@ -30,7 +30,7 @@ namespace DRABEBEX
         /// them. Power and Count are left out, so feeders that differ only in those produce the
         /// same string.
         /// </summary>
-        static string bsq(SldFeeder f) { return f.At + "|" + f.Af + "|" + f.Sc + "|" + f.Cable + "|" + f.Len + "|" + f.Conduit + "|" + f.Name + "|" + f.Note + "|" + f.Poles + "|" + f.IsPanel + "|" + f.IsSpace + "|" + f.Elcb + "|" + f.ElcbMa + "|" + f.Cont + "|" + f.ContText + "|" + f.Pb + "|" + f.PbText + "|" + f.Timer + "|" + f.TimerText; }
+        static string FeederKey(SldFeeder f) { return f.At + "|" + f.Af + "|" + f.Sc + "|" + f.Cable + "|" + f.Len + "|" + f.Conduit + "|" + f.Name + "|" + f.Note + "|" + f.Poles + "|" + f.IsPanel + "|" + f.IsSpace + "|" + f.Elcb + "|" + f.ElcbMa + "|" + f.Cont + "|" + f.ContText + "|" + f.Pb + "|" + f.PbText + "|" + f.Timer + "|" + f.TimerText; }
 
         class SldFeeder { public string At = "", Af = "", Sc = "", Cable = "", Conduit = "", Name = "", Power = "", Note = "", Len = "";
             public bool IsPanel, Elcb, Cont, Pb, Timer; public string ElcbMa = "", ContText = "", PbText = "", TimerText = "";

@@ -44,6 +44,34 @@ namespace DRABEBEX
             return t;
         }
 
+        /// <summary>A flat button whose colours come from the button itself, so a toggle can set its Background.</summary>
+        public static ControlTemplate MakeToggleButtonTemplate()
+        {
+            var border = new FrameworkElementFactory(typeof(Border), "bd");
+            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(3));
+            border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
+            var cp = new FrameworkElementFactory(typeof(ContentPresenter), "cp");
+            cp.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            cp.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
+            border.AppendChild(cp);
+            var t = new ControlTemplate(typeof(Button)) { VisualTree = border };
+            var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
+            hover.Setters.Add(new Setter(UIElement.OpacityProperty, 0.85, "bd"));
+            t.Triggers.Add(hover);
+            return t;
+        }
+
+        /// <summary>Makes every Button under these resources a dark flat button.</summary>
+        public static void AddDarkButtonStyle(ResourceDictionary resources)
+        {
+            var s = new Style(typeof(Button));
+            s.Setters.Add(new Setter(Control.TemplateProperty, MakeDarkButtonTemplate(Rgb(62, 62, 62), Rgb(220, 220, 220), Rgb(45, 45, 45), Rgb(120, 120, 120))));
+            s.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(12, 4, 12, 4)));
+            s.Setters.Add(new Setter(FrameworkElement.CursorProperty, System.Windows.Input.Cursors.Hand));
+            resources[typeof(Button)] = s;
+        }
+
         /// <summary>Dark brushes for the parts of a ComboBox popup that ignore the box's own colours.</summary>
         public static ResourceDictionary DarkComboResourceDict()
         {

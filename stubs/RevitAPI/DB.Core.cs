@@ -246,6 +246,7 @@ namespace Autodesk.Revit.DB
             }
             if (LookupParameter("Comments") == null) AddParameter("Comments", StorageType.String, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
             if (LookupParameter("Mark") == null) AddParameter("Mark", StorageType.String, BuiltInParameter.ALL_MODEL_MARK);
+            if (Category?.BuiltInCategory == BuiltInCategory.OST_ElectricalEquipment && LookupParameter("Panel Name") == null) AddParameter("Panel Name", StorageType.String, BuiltInParameter.RBS_ELEC_PANEL_NAME);
             Live("Workset", StorageType.Integer, BuiltInParameter.ELEM_PARTITION_PARAM, () => WorksetId.IntegerValue,
                 v => { if (Document == null || !Document.IsWorkshared || Document.GetWorksetTable().GetWorkset(new WorksetId((int)v)) == null) throw new Exceptions.ArgumentException("No such workset."); WorksetId = new WorksetId((int)v); });
         }

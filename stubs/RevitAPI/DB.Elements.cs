@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
             string n = bic.ToString();
             if (n.StartsWith("OST_")) n = n.Substring(4);
             n = System.Text.RegularExpressions.Regex.Replace(n.Replace("_", " "), "(?<=[a-z])(?=[A-Z])", " ");
+            if (bic == BuiltInCategory.OST_ElectricalCircuit) n = "Power Circuits";   // how circuits of the power system type are named
             bool annotation = n.EndsWith("Tags") || n == "Text Notes" || n == "Lines" || n == "Title Blocks" || n == "Viewers" || n == "Sections" || n == "Grids";
             return new Category { Id = new ElementId(bic), Name = n, BuiltInCategory = bic, CategoryType = annotation ? CategoryType.Annotation : CategoryType.Model };
         }

@@ -87,10 +87,11 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
         public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
         public static ForgeTypeId Feet => new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
+        public static ForgeTypeId VoltAmperes => new ForgeTypeId("autodesk.unit.unit:voltAmperes-1.0.1");
     }
     public static class UnitUtils
     {
-        private static double PerFoot(ForgeTypeId u) => u == UnitTypeId.Millimeters ? 304.8 : u == UnitTypeId.Meters ? 0.3048 : 1.0;
+        private static double PerFoot(ForgeTypeId u) => u == UnitTypeId.Millimeters ? 304.8 : u == UnitTypeId.Meters ? 0.3048 : u == UnitTypeId.VoltAmperes ? 0.09290304 : 1.0;
         public static double ConvertToInternalUnits(double v, ForgeTypeId unit) => v / PerFoot(unit);
         public static double ConvertFromInternalUnits(double v, ForgeTypeId unit) => v * PerFoot(unit);
     }
