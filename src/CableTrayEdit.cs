@@ -112,7 +112,7 @@ internal static class CableTrayEdit {
         var wTxt = tns.FirstOrDefault(t => {
             var f = Flat(t);
             return Regex.IsMatch(f, @"^CABLE\s+(TRAY|LADDER)\s+WIDTH\s*\(", RegexOptions.IgnoreCase); });
-        var noT = Find("NO."), fromT = Find("FROM"), toT = Find("TO"),
+        TextNote noT = Find("NO."), fromT = Find("FROM"), toT = Find("TO"),
             feedT = Find("FEEDER"), odT = Find("O.D");
         if (noT == null || fromT == null || toT == null || feedT == null || odT == null) {
             DrabebexMsg.Task("DRABEBEX - Edit Cable Tray section", "The table of SECTION " + no + "-" + no + " could not be read (header not found). Nothing was changed.");

@@ -283,7 +283,7 @@ namespace DRABEBEX
                         }
 
                         // Секция СТРОИТ графический разрез (CableTraySection.Create).
-                        View drop = null;
+                        ViewDrafting drop = null;
                         if (win.TargetViewName != null)
                             drop = new FilteredElementCollector(uidoc.Document)
                                 .OfClass(typeof(ViewDrafting)).Cast<ViewDrafting>()

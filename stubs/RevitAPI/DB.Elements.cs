@@ -335,6 +335,12 @@ namespace Autodesk.Revit.DB
             dst.CheckModifiable();
             return ids.Select(id => src.GetElement(id)).Where(e => e != null).Select(e => e.CopyInto(dst, t).Id).ToList();
         }
+        public static ICollection<ElementId> CopyElements(Document doc, ICollection<ElementId> ids, XYZ v)
+        {
+            doc.CheckModifiable();
+            var t = Transform.CreateTranslation(v);
+            return ids.Select(id => doc.GetElement(id)).Where(e => e != null).Select(e => { var c = e.CopyInto(doc, t); if (e.ViewSpecific) c.OwnerViewId = e.OwnerViewId; return c.Id; }).ToList();
+        }
         public static ICollection<ElementId> CopyElements(View src, ICollection<ElementId> ids, View dst, Transform t, CopyPasteOptions o)
         {
             dst.Document.CheckModifiable();

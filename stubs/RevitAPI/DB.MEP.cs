@@ -34,8 +34,8 @@ namespace Autodesk.Revit.DB
         public Domain Domain { get; internal set; } = Domain.DomainCableTrayConduit;
         public ConnectorProfileType Shape { get; internal set; } = ConnectorProfileType.Round;
         public double Radius { get; internal set; } = 1.0 / 48;
-        public double Width { get; internal set; } = 1;
-        public double Height { get; internal set; } = 1.0 / 3;
+        public double Width { get; set; } = 1;
+        public double Height { get; set; } = 1.0 / 3;
         public string Description { get; internal set; } = "";
         public Transform CoordinateSystem
         {

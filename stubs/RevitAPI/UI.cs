@@ -107,6 +107,8 @@ namespace Autodesk.Revit.UI
         private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
         public UIControlledApplication(AddInId id) { ActiveAddInId = id; }
         public AddInId ActiveAddInId { get; }
+        /// <summary>The application's document events.</summary>
+        public ApplicationServices.Application ControlledApplication => ApplicationServices.Application.Current;
         public IReadOnlyDictionary<string, List<RibbonPanel>> Tabs => _tabs;
         public void CreateRibbonTab(string name)
         {
