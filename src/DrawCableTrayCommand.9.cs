@@ -225,6 +225,7 @@ namespace DRABEBEX
             Dictionary<long, List<int>> snapGrid = new Dictionary<long, List<int>>();
             Func<XYZ, int> nodeId = (XYZ p) =>
             {
+                p = new XYZ(p.X, p.Y, z);   // every node sits on the run's centreline elevation
                 // The cell size equals SnapFt, so any node within SnapFt of p lies in the 3x3
                 // block of cells around p's cell.
                 int cx = (int)Math.Floor(p.X / SnapFt), cy = (int)Math.Floor(p.Y / SnapFt);

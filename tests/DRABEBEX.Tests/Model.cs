@@ -3,6 +3,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 
+// The stand-in is one Revit session (its application, updaters and events are shared), so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DRABEBEX.Tests
 {
     /// <summary>Builds small stand-in models: a project with a level, a plan view and an open UI.</summary>
