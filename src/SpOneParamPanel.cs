@@ -517,7 +517,7 @@ namespace DRABEBEX
         {
             // Matching is by name through LookupParameter. An element counts as a target when any
             // parameter of that name exists, whatever its storage type or read-only state.
-            return (prm.IsType ? _types.Values : _instances).Where(e => e.LookupParameter(prm.Name) != null).ToList();
+            return (prm.IsType ? _types.Values : (IEnumerable<Element>)_instances).Where(e => e.LookupParameter(prm.Name) != null).ToList();
         }
 
         // Display value: the unit-formatted string ("3'-7""), which is what

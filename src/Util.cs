@@ -44,6 +44,13 @@ namespace DRABEBEX
             return t;
         }
 
+        /// <summary>Asks for one line of text; null when cancelled.</summary>
+        public static string? DrabebexInputBox(string prompt, string title, string defaultText)
+        {
+            var d = new TextInputDialog(title, prompt, defaultText);
+            return d.ShowDialog() == true ? d.ResultText : null;
+        }
+
         /// <summary>A flat button whose colours come from the button itself, so a toggle can set its Background.</summary>
         public static ControlTemplate MakeToggleButtonTemplate()
         {

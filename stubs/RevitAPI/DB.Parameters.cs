@@ -161,3 +161,9 @@ namespace Autodesk.Revit.DB
         public Binding Current => _l[_i].Value;
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Parameter group conversions; the code only looks this type up by reflection.</summary>
+    public static class ParameterUtils { }
+}
