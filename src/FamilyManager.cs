@@ -229,7 +229,7 @@ namespace DRABEBEX
     /* ---------------- Shared UI helpers ---------------- */
     internal static class FamUi
     {
-        public static Grid MakeSearch(out TextBox tb, double width)
+        public static Grid MakeSearch(out TextBox tb, double width = 0)
         {
             tb = SpTheme.MakeTextBox("Search");
             // The right padding of 24 is wider than the glyph (12pt plus a 7px margin), so typed
@@ -369,7 +369,7 @@ namespace DRABEBEX
         /// Returns a factory, not a Button, so that it can sit inside a cell template and one
         /// button is made for each row. Dock.Right expects a DockPanel parent.
         /// </summary>
-        public static FrameworkElementFactory BrowseButton(RoutedEventHandler onClick, string enabledBinding)
+        public static FrameworkElementFactory BrowseButton(RoutedEventHandler onClick, string enabledBinding = null)
         {
             var f = new FrameworkElementFactory(typeof(Button));
             f.SetValue(DockPanel.DockProperty, Dock.Right);

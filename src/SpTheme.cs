@@ -66,6 +66,8 @@ internal static class SpTheme
         return tb;
     }
 
+    public static ComboBox MakeCombo(params string[] items) => MakeCombo((System.Collections.Generic.IEnumerable<string>)items);
+
     public static ComboBox MakeCombo(System.Collections.Generic.IEnumerable<string> items)
     {
         var cb = new ComboBox

@@ -154,4 +154,5 @@ namespace Autodesk.Revit.Exceptions
     public class InvalidOperationException : ApplicationException { public InvalidOperationException(string m) : base(m) { } }
     public class ModificationOutsideTransactionException : InvalidOperationException { public ModificationOutsideTransactionException(string m) : base(m) { } }
     public class FileArgumentAlreadyExistsException : ArgumentException { public FileArgumentAlreadyExistsException(string m) : base(m) { } }
+    public class FileNotFoundException : ApplicationException { public FileNotFoundException(string m) : base(m) { } }
 }

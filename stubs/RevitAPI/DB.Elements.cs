@@ -389,6 +389,13 @@ namespace Autodesk.Revit.DB
         public WorksetId GetActiveWorksetId() => _active;
         public void SetActiveWorksetId(WorksetId id) => _active = id;
         public static bool IsWorksetNameUnique(Document doc, string name) => !doc.GetWorksetTable().All.Any(w => w.Name == name);
+        public static void RenameWorkset(Document doc, WorksetId id, string name)
+        {
+            doc.CheckModifiable();
+            var w = doc.GetWorksetTable().GetWorkset(id) ?? throw new Exceptions.ArgumentException("No such workset.");
+            if (string.IsNullOrWhiteSpace(name) || !IsWorksetNameUnique(doc, name)) throw new Exceptions.ArgumentException("The workset name is empty or already in use.");
+            w.Name = name;
+        }
     }
     public class FilteredWorksetCollector : IEnumerable<Workset>
     {

@@ -9,9 +9,42 @@ namespace Autodesk.Revit.DB
 {
     internal static class StandIn
     {
-        internal static string DescribeFamily(Document d) => "family " + d.Title;
-        internal static Family LoadFamily(Document target, Document fam, IFamilyLoadOptions o, string path) => null;
-        internal static Family LoadFamilyFile(Document target, string path, IFamilyLoadOptions o) => null;
+        /// <summary>A family file: its name, category and types, a line each.</summary>
+        internal static string DescribeFamily(Document d)
+        {
+            var lines = new List<string> { "family " + d.Title };
+            if (d.OwnerFamily?.FamilyCategory != null) lines.Add("category " + d.OwnerFamily.FamilyCategory.BuiltInCategory);
+            if (d.FamilyManager != null) foreach (FamilyType t in d.FamilyManager.Types) lines.Add("type " + t.Name);
+            return string.Join("\n", lines);
+        }
+        internal static Family LoadFamily(Document target, Document fam, IFamilyLoadOptions o, string path)
+            => Load(target, fam.OwnerFamily?.Name ?? fam.Title, fam.OwnerFamily?.FamilyCategory?.BuiltInCategory ?? BuiltInCategory.OST_GenericModel,
+                    fam.FamilyManager?.Types.Cast<FamilyType>().Select(t => t.Name).ToList() ?? new List<string>(), o);
+        internal static Family LoadFamilyFile(Document target, string path, IFamilyLoadOptions o)
+        {
+            if (!File.Exists(path)) throw new Exceptions.FileNotFoundException("The family file does not exist: " + path);
+            var lines = File.ReadAllLines(path);
+            var cat = BuiltInCategory.OST_GenericModel;
+            foreach (var l in lines.Where(l => l.StartsWith("category "))) Enum.TryParse(l.Substring(9), out cat);
+            return Load(target, Path.GetFileNameWithoutExtension(path), cat, lines.Where(l => l.StartsWith("type ")).Select(l => l.Substring(5)).ToList(), o);
+        }
+        /// <summary>Adds the family and its types; a family of that name already there is loaded
+        /// over only when the options agree (without options, Revit leaves it and reports no load).</summary>
+        private static Family Load(Document target, string name, BuiltInCategory cat, List<string> types, IFamilyLoadOptions o)
+        {
+            target.CheckModifiable();
+            var fam = target.AllElements.OfType<Family>().FirstOrDefault(f => f.Name == name);
+            if (fam != null)
+            {
+                bool inUse = target.AllElements.OfType<FamilyInstance>().Any(i => i.Symbol?.Family == fam);
+                if (o == null || !o.OnFamilyFound(inUse, out _)) return null;
+            }
+            else { fam = new Family(target) { FamilyCategory = target.Cat(cat) }; fam.InitName(name); }
+            if (types.Count == 0) types.Add(name);
+            var have = new HashSet<string>(target.AllElements.OfType<FamilySymbol>().Where(s => s.Family == fam).Select(s => s.Name));
+            foreach (var t in types.Where(t => !have.Contains(t))) new FamilySymbol(target) { Family = fam }.InitName(t);
+            return fam;
+        }
         /// <summary>Writes folder/name.fmt: a text that names the format, the document and the views.</summary>
         internal static bool Export(string folder, string name, string fmt, Document d, IEnumerable<ElementId> views, bool combined)
         {

@@ -1,0 +1,5 @@
+namespace DRABEBEX
+{
+    /// <summary>What to do when a family being imported is already in the project.</summary>
+    internal enum ImportConflictChoice { SkipIfExists, LoadUpdate }
+}
