@@ -69,6 +69,32 @@ namespace DRABEBEX
             return t;
         }
 
+        /// <summary>A radio button drawn as a ring with a dot in the accent colour when checked.</summary>
+        public static ControlTemplate MakeDarkRadioButtonTemplate(Brush fg, Brush accent)
+        {
+            var row = new FrameworkElementFactory(typeof(StackPanel));
+            row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            var grid = new FrameworkElementFactory(typeof(System.Windows.Controls.Grid));
+            grid.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            var ring = new FrameworkElementFactory(typeof(System.Windows.Shapes.Ellipse));
+            ring.SetValue(FrameworkElement.WidthProperty, 12.0); ring.SetValue(FrameworkElement.HeightProperty, 12.0);
+            ring.SetValue(System.Windows.Shapes.Shape.StrokeProperty, fg); ring.SetValue(System.Windows.Shapes.Shape.StrokeThicknessProperty, 1.0);
+            var dot = new FrameworkElementFactory(typeof(System.Windows.Shapes.Ellipse), "dot");
+            dot.SetValue(FrameworkElement.WidthProperty, 6.0); dot.SetValue(FrameworkElement.HeightProperty, 6.0);
+            dot.SetValue(System.Windows.Shapes.Shape.FillProperty, accent); dot.SetValue(UIElement.VisibilityProperty, Visibility.Hidden);
+            grid.AppendChild(ring); grid.AppendChild(dot);
+            var cp = new FrameworkElementFactory(typeof(ContentPresenter));
+            cp.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+            cp.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            cp.SetValue(System.Windows.Documents.TextElement.ForegroundProperty, fg);
+            row.AppendChild(grid); row.AppendChild(cp);
+            var t = new ControlTemplate(typeof(RadioButton)) { VisualTree = row };
+            var on = new Trigger { Property = System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, Value = true };
+            on.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible, "dot"));
+            t.Triggers.Add(on);
+            return t;
+        }
+
         /// <summary>Makes every Button under these resources a dark flat button.</summary>
         public static void AddDarkButtonStyle(ResourceDictionary resources)
         {

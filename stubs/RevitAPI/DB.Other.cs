@@ -12,6 +12,8 @@ namespace Autodesk.Revit.DB.Mechanical
 {
     public class Space : SpatialElement { public Space(Document d) : base(d) { _category = d.Cat(BuiltInCategory.OST_MEPSpaces); } public bool IsPointInSpace(XYZ p) => Inside(p); }
     public class Duct : MEPCurve { public Duct(Document d) : base(d) { } }
+    /// <summary>An HVAC zone: a group of spaces.</summary>
+    public class Zone : Element { public Zone(Document d) : base(d) { _category = d.Cat(BuiltInCategory.OST_HVAC_Zones); } public List<Space> Spaces { get; } = new List<Space>(); }
 }
 namespace Autodesk.Revit.DB.Structure
 {
