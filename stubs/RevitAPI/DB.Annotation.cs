@@ -315,6 +315,7 @@ namespace Autodesk.Revit.DB
         public Color ForegroundPatternColor { get; set; } = new Color(0, 0, 0);
         public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
     }
+    public class ImageInstance : Element { public ImageInstance(Document d) : base(d) { } }
     public class FilledRegion : Element
     {
         public FilledRegion(Document d) : base(d) { }
@@ -381,9 +382,25 @@ namespace Autodesk.Revit.DB
     public class RevisionNumberingSequence : Element
     {
         public RevisionNumberingSequence(Document d) : base(d) { }
-        internal string Prefix = "";
+        internal string Prefix = "", Suffix = "";
         internal bool Alphabetic;
-        internal string Format(int n) => Prefix + (Alphabetic ? ((char)('A' + (n - 1) % 26)).ToString() : n.ToString());
+        internal int Start = 1, Digits = 1;
+        internal List<string> Symbols = new List<string>();
+        internal string Format(int n) => Prefix + (Alphabetic
+            ? (Symbols.Count > 0 ? Symbols[(n - 1) % Symbols.Count] : ((char)('A' + (n - 1) % 26)).ToString())
+            : (Start + n - 1).ToString("D" + Math.Max(1, Digits))) + Suffix;
+        public static RevisionNumberingSequence CreateNumericSequence(Document document, string name, string prefix, string suffix, int startNumber, int minimumDigits)
+            => Make(document, name, () => new RevisionNumberingSequence(document) { Prefix = prefix ?? "", Suffix = suffix ?? "", Start = startNumber, Digits = minimumDigits });
+        public static RevisionNumberingSequence CreateAlphanumericSequence(Document document, string name, string prefix, string suffix, IList<string> sequence)
+            => Make(document, name, () => new RevisionNumberingSequence(document) { Prefix = prefix ?? "", Suffix = suffix ?? "", Alphabetic = true, Symbols = sequence?.ToList() ?? new List<string>() });
+        private static RevisionNumberingSequence Make(Document doc, string name, Func<RevisionNumberingSequence> make)
+        {
+            doc.CheckModifiable();
+            if (string.IsNullOrWhiteSpace(name) || doc.AllElements.OfType<RevisionNumberingSequence>().Any(x => x.Name == name)) throw new Exceptions.ArgumentException("The sequence name is empty or already in use.");
+            var s = make();
+            s.InitName(name);
+            return s;
+        }
         public static IList<ElementId> GetAllRevisionNumberingSequences(Document doc) => doc.AllElements.OfType<RevisionNumberingSequence>().Select(s => s.Id).ToList();
     }
 }

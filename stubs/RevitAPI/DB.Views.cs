@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, PanelSchedule }
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, PanelSchedule, ProjectBrowser, SystemBrowser }
     public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Section, Elevation, Drafting, Detail, Sheet, Schedule, Legend, StructuralPlan, AreaPlan }
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
     public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
@@ -390,7 +390,7 @@ namespace Autodesk.Revit.DB
     public class ViewSheetSet : Element, IViewSheetSet
     {
         public ViewSheetSet(Document d) : base(d) { }
-        public ViewSet Views { get; internal set; } = new ViewSet();
+        public ViewSet Views { get; set; } = new ViewSet();
         ViewSet IViewSheetSet.Views { get => Views; set => Views = value; }
     }
 
