@@ -26,5 +26,19 @@ namespace DRABEBEX.Tests
             r2.SetLevelId(PlanViewPlane.CutPlane, PlanViewRange.Unlimited);
             Assert.Null(AlignedSectionCommand.ClipElevation(m.Doc, m.Plan, r2, PlanViewPlane.CutPlane, true));
         }
+            [Fact]
+        public void ViewManagerRows_StageStateWithDeletePrecedence()
+        {
+            var row = new VmViewRow { Id = new ElementId(5L), OrigName = "Level 1", ViewName = "Level 1", Vals = new List<string> { "1 : 100", "" }, Orig = new List<string> { "1 : 100", "" } };
+            Assert.Equal("Unmodified", row.State);
+            row.Vals[1] = "A101";
+            Assert.Equal("Modified", row.State);
+            row.Vals[1] = ""; row.ViewName = "Level 1 - Power";
+            Assert.Equal("Modified", row.State);
+            row.IsDeleted = true;
+            Assert.Equal("ToDelete", row.State);
+            Assert.False(new VmViewRow { IsNew = true, OrigName = "a", ViewName = "b" }.IsModified);
+
+        }
     }
 }
