@@ -60,7 +60,7 @@ namespace DRABEBEX
             return s;
         }
 
-        private static bool IsDarkDrabebexWindow(DependencyObject d)
+        internal static bool IsDarkDrabebexWindow(DependencyObject d)
         {
             try
             {

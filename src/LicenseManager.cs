@@ -11,8 +11,8 @@ namespace DRABEBEX;
 
 public static class LicenseManager
 {
-    private const string SupabaseUrl     = "https://license-api.example";
-    private const string SupabaseAnonKey = "YOUR_SUPABASE_ANON_KEY_HERE";
+    internal const string SupabaseUrl     = "https://license-api.example";
+    internal const string SupabaseAnonKey = "YOUR_SUPABASE_ANON_KEY_HERE";
 
     // ── Cache paths ───────────────────────────────────────────────────────
     private static readonly string CacheFolder = Path.Combine(
@@ -23,7 +23,7 @@ public static class LicenseManager
     private const  int    HeartbeatMinutes  = 5;
     private const  int    OfflineGraceDays  = 3;
     private const  int    TrialDays         = 30;
-    private const  string PluginVersion     = "1.4.6";
+    internal const string PluginVersion     = "1.4.6";
 
     // RSA public key (2048-bit, PKCS1) corresponding to the server's private key
     private const string RsaPublicKeyXml =
