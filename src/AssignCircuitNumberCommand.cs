@@ -107,7 +107,7 @@ namespace DRABEBEX
             ICollection<ElementId> selIds = uidoc.Selection.GetElementIds();
             // Reading the current selection lets the window open with the panel and circuit that
             // are already assigned.
-            DrabebexMepCompat.ReadCurrentAssignment(doc, selIds, out initCkt, out initPanel);
+            DrabebexMepCompat.ReadCurrentAssignment(doc, selIds, out initPanel, out initCkt);
 
             // ── Show modeless window (pre-populated if selection existed) ───────
             AssignCircuitModelessWindow win = AssignCircuitModelessWindow.GetOrCreate(

@@ -19,8 +19,9 @@ namespace DRABEBEX
     [Regeneration(RegenerationOption.Manual)]
     public class CableConduitCommand : IExternalCommand
     {
-        /// <summary>Null until chosen or loaded; callers then fall back to SLD_CABLE / SLD_CONDUIT.</summary>
-        public static string CableParam, ConduitParam;
+        /// <summary>SLD_CABLE / SLD_CONDUIT until others are chosen or loaded, so what is written and
+        /// what the Panel SLD reads agree from the first run.</summary>
+        public static string CableParam = "SLD_CABLE", ConduitParam = "SLD_CONDUIT";
         public static string FromParam = "SLD_FROM", ToParam = "SLD_TO", AtParam = "SLD_AT";
         /// <summary>The AF name is kept with the Panel SLD names.</summary>
         public static string AfParam { get { return PanelSLDCommand.AfParamName(); } }
@@ -42,7 +43,7 @@ namespace DRABEBEX
                 if (_live != null && _live.IsLoaded) { _live.Activate(); return Result.Succeeded; }
                 LoadConfig();
                 // The first run asks which parameters to use; they are kept from then on.
-                if (CableParam == null)
+                if (!File.Exists(ConfigFile))
                 {
                     if (!AskParams()) return Result.Cancelled;
                     Document doc = commandData.Application.ActiveUIDocument.Document;

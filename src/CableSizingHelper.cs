@@ -41,7 +41,7 @@ namespace DRABEBEX
         }
 
         /// <summary>The cable text for a circuit: live conductors and neutral of the size for its
-        /// breaker, e.g. a 3-pole 100 A circuit gives "(4X25)mm² CU/XLPE"; "" when nothing fits.</summary>
+        /// breaker, e.g. a 3-pole 100 A circuit gives "(4X16)mm² CU/XLPE"; "" when nothing fits.</summary>
         public static string CableFor(ElectricalSystem es)
         {
             double size = SizeFor(es.Rating);

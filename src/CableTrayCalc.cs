@@ -243,7 +243,7 @@ namespace DRABEBEX
         // leading count token of the earth text ("2x(4mm²…)" → "2x")
         static readonly Regex _earthCountTokRx = new Regex(@"^\s*\d+\s*(?:[xX×*]|//)\s*(?=[\d(])", RegexOptions.Compiled);
         // global qty style, stored in the user settings
-        public static string QtyStyle { get => _qtyStyle ?? QtyStyleSlash; set { string v = NormStyle(value) ?? QtyStyleSlash; _qtyStyle = v; try { DrabebexUserSettings.SetRaw("Qty_Style", v); } catch { } } }
+        public static string QtyStyle { get => _qtyStyle ??= NormStyle(DrabebexUserSettings.GetRaw("Qty_Style")) ?? QtyStyleSlash; set { string v = NormStyle(value) ?? QtyStyleSlash; _qtyStyle = v; try { DrabebexUserSettings.SetRaw("Qty_Style", v); } catch { } } }
         public static bool QtyStyleIsX => QtyStyle == QtyStyleX; // rest = // or NO.
         // the drop-down item for a style
         public static string StyleItem(string? style)

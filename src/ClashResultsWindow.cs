@@ -9,8 +9,8 @@ namespace DRABEBEX
 {
     /// <summary>
     /// The clash list of a run: one row per clashing pair. Picking a row isolates that pair in the
-    /// result view, Show All isolates every clashing element, and Re-run checks the same categories
-    /// again and refreshes the list.
+    /// result view, Show All clears the isolation and selects every clashing element, and Re-run
+    /// checks the same categories again and refreshes the list.
     /// </summary>
     public class ClashResultsWindow : Window
     {
@@ -94,7 +94,7 @@ namespace DRABEBEX
             _isolate.ShowAll = ci == null;
             _isolate.PendingRefA = ci?.RefA;
             _isolate.PendingRefB = ci?.RefB;
-            _isolate.PendingRefs = ci == null ? _infos.SelectMany(i => new[] { i.RefA, i.RefB }).Distinct().ToList() : new List<ClashElementRef>();
+            _isolate.PendingRefs = ci == null ? _infos.SelectMany(i => new[] { i.RefA, i.RefB }).Distinct().ToList() : new List<ClashElementRef> { ci.RefA, ci.RefB };
             _isolateEvent.Raise();
         }
 

@@ -421,10 +421,11 @@ namespace DRABEBEX
                 if (kv.Value.Enabled) config[kv.Key] = kv.Value;
             if (!config.Any()) { DrabebexMsg.Box("No enabled styles in last config."); return; }
 
-            // Quick Convert returns through Result and closes without raising the external event,
-            // unlike Convert; the caller must act on Result itself. It never deletes original
-            // lines.
+            // Quick Convert hands its result to the external event handler, as Convert does. It
+            // never deletes original lines.
             Result = new ConvertDialogResult { Views = selected, StyleConfig = config, DeleteAfter = false };
+            _convertHandler.SetPending(Result);
+            _convertEvent.Raise();
             Close();
         }
 

@@ -107,12 +107,16 @@ namespace DRABEBEX
             return new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>()
                 .Where(f => f.IsEditable && !f.IsInPlace)
                 .Select(f => new FamExportRow { Fam = f, Key = Util.EidVal(f.Id).ToString(), FamilyName = f.Name, Category = f.FamilyCategory?.Name ?? "" })
-                .OrderBy(r => r.Category).ThenBy(r => r.FamilyName).ToList();
+                .OrderBy(r => r.Category).ThenBy(r => r.FamilyName)
+                // a row's Repository cell moves its location to that repository
+                .Select(r => { r.PropertyChanged += (s, e) => { if (e.PropertyName == "RepoName") SetRepo(r, r.RepoName); }; return r; })
+                .ToList();
         }
 
-        /// <summary>Saves each family as Location\[Category\]Family.rfa. A file already there is
-        /// kept as a numbered backup (at most MaxBackups), and Revit's own backup copies are
-        /// removed when DeleteBackup is set.</summary>
+        /// <summary>Saves each family as Location\[Category\[Family\]]Family.rfa (grouped by category,
+        /// as deep as SubfolderDepth: 1 = Category folder, 2 = Category\Family folder). A file
+        /// already there is kept as a numbered backup (at most MaxBackups), and Revit's own backup
+        /// copies are removed when DeleteBackup is set.</summary>
         internal static List<ExportResultRow> Export(Document doc, List<FamExportRow> rows)
         {
             var results = new List<ExportResultRow>();
@@ -121,7 +125,8 @@ namespace DRABEBEX
                 try
                 {
                     if (string.IsNullOrWhiteSpace(r.Location)) { results.Add(new ExportResultRow { Family = r.FamilyName, Status = "Failed", Reason = "No location" }); continue; }
-                    string dir = FtmSettings.GroupByCategory && r.Category.Length > 0 ? Path.Combine(r.Location, Safe(r.Category)) : r.Location;
+                    string dir = FtmSettings.GroupByCategory && FtmSettings.SubfolderDepth >= 1 && r.Category.Length > 0 ? Path.Combine(r.Location, Safe(r.Category)) : r.Location;
+                    if (FtmSettings.GroupByCategory && FtmSettings.SubfolderDepth >= 2) dir = Path.Combine(dir, Safe(r.FamilyName));
                     Directory.CreateDirectory(dir);
                     string path = Path.Combine(dir, Safe(r.FamilyName) + ".rfa");
                     if (File.Exists(path) && FtmSettings.MaxBackups > 0) Backup(path, FtmSettings.MaxBackups);

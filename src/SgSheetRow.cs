@@ -31,6 +31,8 @@ namespace DRABEBEX
         public string OrigViewKey { get; set; } = "";
         public string TitleBlock { get; set; } = "";
         public int ViewCount { get; set; }
+        /// <summary>The text a list shows for the sheet (the template choice of the new-sheet options).</summary>
+        public override string ToString() => Number + " - " + Name;
 
         public string Number { get => _number; set { _number = value ?? ""; N(nameof(Number)); N(nameof(State)); } }
         public string Name { get => _name; set { _name = value ?? ""; N(nameof(Name)); N(nameof(State)); } }

@@ -20,6 +20,7 @@ namespace DRABEBEX
         public static void Register(AddInId addIn)
         {
             if (_instance != null) return;
+            CableConduitCommand.LoadConfig();   // the chosen cable / conduit names, from the start
             _instance = new SldPanelCircuitSyncUpdater(addIn);
             UpdaterRegistry.RegisterUpdater(_instance, true);
             UpdaterRegistry.AddTrigger(_instance._id, new ElementClassFilter(typeof(ElectricalSystem)), Element.GetChangeTypeAny());

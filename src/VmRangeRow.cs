@@ -54,6 +54,10 @@ namespace DRABEBEX
             _topLevel != OrigTopLevel || _topOffset != OrigTopOffset || _cutLevel != OrigCutLevel || _cutOffset != OrigCutOffset ||
             _botLevel != OrigBotLevel || _botOffset != OrigBotOffset || _depthLevel != OrigDepthLevel || _depthOffset != OrigDepthOffset;
         public string StatusGlyph => IsModified ? "✎" : "✓";
+        /// <summary>The ℹ column's tooltip: what controls this row's range.</summary>
+        public string Info => Locked
+            ? $"View range controlled by the template \"{TemplateName}\"."
+            : $"Top: {_topLevel} {_topOffset} mm\nCut: {_cutLevel} {_cutOffset} mm\nBottom: {_botLevel} {_botOffset} mm\nDepth: {_depthLevel} {_depthOffset} mm";
 
         /// <summary>A millimetre value as the grid shows it: up to one decimal, invariant culture.</summary>
         public static string MmText(double mm) => System.Math.Round(mm, 1).ToString("0.#", CultureInfo.InvariantCulture);
@@ -62,7 +66,7 @@ namespace DRABEBEX
         {
             if (field == value) return;
             field = value ?? "";
-            OnPc(name); OnPc(nameof(StatusGlyph));
+            OnPc(name); OnPc(nameof(StatusGlyph)); OnPc(nameof(Info));
             Changed?.Invoke();
         }
 

@@ -12,7 +12,8 @@ namespace DRABEBEX.Tests
         public void StartWithoutLicence_DoesNotSucceedAndBuildsNoPanel()
         {
             string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "drabebex-" + Guid.NewGuid().ToString("N")));
+            string home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "drabebex-" + Guid.NewGuid().ToString("N"))).FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
             try
             {
                 var app = new UIControlledApplication(new AddInId(Guid.NewGuid()));
@@ -27,7 +28,7 @@ namespace DRABEBEX.Tests
                 Assert.Equal(LicenseStatus.Invalid, LicenseManager.StartTrial().Status);
                 Assert.Null(LicenseManager.CurrentLicense);
             }
-            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old); }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old); Directory.Delete(home, true); }
         }
 
         [Fact]
@@ -38,7 +39,7 @@ namespace DRABEBEX.Tests
             var names = Regex.Matches(File.ReadAllText(Path.Combine(dir, "src", "DRABEBEXApp.cs")), "\"(DRABEBEX\\.\\w+)\"").Select(m => m.Groups[1].Value).Distinct().ToList();
             Assert.True(names.Count > 40);
             Assembly asm = typeof(DRABEBEXApp).Assembly;
-            Assert.Empty(names.Where(n => asm.GetType(n) is not Type t || !typeof(IExternalCommand).IsAssignableFrom(t)));
+            Assert.DoesNotContain(names, n => asm.GetType(n) is not Type t || !typeof(IExternalCommand).IsAssignableFrom(t));
         }
 
         [Fact]

@@ -138,9 +138,16 @@ namespace DRABEBEX.Tests
         {
             var (m, view) = Section();
             var sec = CtSecStore.FindAll(m.Doc).Single();
+            var label = m.Tx(() =>
+            {
+                var tn = TextNote.Create(m.Doc, m.Plan.Id, XYZ.Zero, "", new TextNoteOptions(new FilteredElementCollector(m.Doc).OfClass(typeof(TextNoteType)).FirstElementId()));
+                CtLabelSync.Mark(tn, sec.Value.No, "I", ElementId.InvalidElementId);
+                return tn;
+            });
             var rows = sec.Value.Rows;
             rows.Reverse();
             EditSectionCommand.Apply(m.Doc, sec.Key, rows, false);
+            Assert.True(label.Text.IndexOf("DB-3") >= 0 && label.Text.IndexOf("DB-3") < label.Text.IndexOf("DB-1"), label.Text);
             var after = CtSecStore.FindAll(m.Doc).Single().Value.Rows.Select(r => r.To).ToList();
             Assert.Equal(new[] { "DB-3", "DB-2", "DB-1" }, after);
             var texts = new FilteredElementCollector(m.Doc, view.Id).OfClass(typeof(TextNote)).Cast<TextNote>().Select(t => t.Text).ToList();

@@ -69,6 +69,41 @@ namespace DRABEBEX.Tests
         }
 
         [Fact]
+        public void EditConduit_ARunRebuiltAtANewBottomIsJoined_AndARouteTooShortIsRefused()
+        {
+            var m = new Model();
+            var ct = m.ConduitType();
+            var pts = new List<XYZ> { new XYZ(0, 0, 10), new XYZ(20, 0, 10), new XYZ(20, 15, 10) };
+            var run = m.Tx(() =>
+            {
+                var a = Conduit.Create(m.Doc, ct.Id, pts[0], pts[1], m.Level.Id);
+                var b = Conduit.Create(m.Doc, ct.Id, pts[1], pts[2], m.Level.Id);
+                Assert.True(DrawCableTrayCommand.Join(m.Doc, DrawCableTrayCommand.NearestFree(a, pts[1]), DrawCableTrayCommand.NearestFree(b, pts[1])));
+                return new List<Element> { a, b };
+            });
+            var elbow = ((Conduit)run[0]).ConnectorManager.Connectors.Cast<Connector>().SelectMany(c => c.AllRefs.Cast<Connector>()).Single().Owner;
+            run.Add(elbow);
+
+            // a route too short: refused before anything is deleted
+            var created = new List<ElementId>();
+            object[] args = { m.Doc, run, new List<XYZ> { pts[0], pts[0] + new XYZ(0.01, 0, 0) }, run[0], 0.0, null!, null!, null!, null!, created, 0, null! };
+            Assert.False((bool)m.Tx(() => Model.Call(typeof(EditConduitEngine), "EditRebuild", args)));
+            Assert.Equal("The new route is too short.", args[11]);
+            Assert.All(run, e => Assert.NotNull(m.Doc.GetElement(e.Id)));
+
+            // a new bottom at 8 ft: the run is drawn again there and joined at its corner
+            var low = pts.Select(p => new XYZ(p.X, p.Y, 8)).ToList();
+            args = new object[] { m.Doc, run, low, run[0], 0.0, null!, null!, null!, null!, created, 0, null! };
+            Assert.True((bool)m.Tx(() => Model.Call(typeof(EditConduitEngine), "EditRebuild", args)), (string)args[11]);
+            Assert.Equal(0, (int)args[10]);
+            var conduits = new FilteredElementCollector(m.Doc).OfClass(typeof(Conduit)).Cast<Conduit>().ToList();
+            Assert.Equal(2, conduits.Count);
+            Assert.All(conduits, c => Assert.All(c.ConnectorManager.Connectors.Cast<Connector>(), k => Assert.Equal(8, k.Origin.Z, 6)));
+            Assert.All(conduits, c => Assert.Single(c.ConnectorManager.Connectors.Cast<Connector>(), k => k.IsConnected));
+            Assert.Null(m.Doc.GetElement(elbow.Id));
+        }
+
+        [Fact]
         public void OverkillDeletesTheLineThatLiesOnAnother()
         {
             var m = new Model();

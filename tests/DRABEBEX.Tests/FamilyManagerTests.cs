@@ -17,13 +17,19 @@ namespace DRABEBEX.Tests
             var m = new Model();
             m.Instance(BuiltInCategory.OST_LightingFixtures, "Downlight", XYZ.Zero);
             m.Instance(BuiltInCategory.OST_ElectricalEquipment, "Panel", new XYZ(5, 0, 0));
-            string dir = TempDir();
-            bool group = FtmSettings.GroupByCategory;
+            string dir = TempDir(), other = TempDir();
+            bool group = FtmSettings.GroupByCategory; int depth = FtmSettings.SubfolderDepth;
+            var repos = FtmSettings.Repositories.ToList();
             try
             {
-                FtmSettings.GroupByCategory = true;
+                FtmSettings.GroupByCategory = true; FtmSettings.SubfolderDepth = 1;
+                FtmSettings.Repositories.Clear();
+                FtmSettings.Repositories.Add(new RepoEntry { Name = "A", Path = other });
+                FtmSettings.Repositories.Add(new RepoEntry { Name = "B", Path = dir });
                 var rows = FamExportPanel.ReadFamilies(m.Doc);
-                foreach (var r in rows) r.SetLocation(dir);
+                // the Repository cell moves the row's location to the repository chosen
+                foreach (var r in rows) { r.RepoName = "A"; r.RepoName = "B"; }
+                Assert.All(rows, r => Assert.Equal(dir, r.Location));
                 // the panel posts its export to the family handler, as the Export button does
                 var h = new FamActionHandler();
                 h.Event = Autodesk.Revit.UI.ExternalEvent.Create(h);
@@ -36,8 +42,19 @@ namespace DRABEBEX.Tests
                 // a second export keeps the file it replaces as a backup
                 FamExportPanel.Export(m.Doc, rows);
                 Assert.True(File.Exists(Path.Combine(dir, "Lighting Fixtures", "Downlight_backup1.rfa")));
+
+                // depth 2: Category\Family folder
+                FtmSettings.SubfolderDepth = 2;
+                FamExportPanel.Export(m.Doc, rows);
+                Assert.True(File.Exists(Path.Combine(dir, "Electrical Equipment", "Panel", "Panel.rfa")));
+                Assert.Empty(Directory.GetFileSystemEntries(other));
             }
-            finally { FtmSettings.GroupByCategory = group; Directory.Delete(dir, true); }
+            finally
+            {
+                FtmSettings.GroupByCategory = group; FtmSettings.SubfolderDepth = depth;
+                FtmSettings.Repositories.Clear(); foreach (var r in repos) FtmSettings.Repositories.Add(r);
+                Directory.Delete(dir, true); Directory.Delete(other, true);
+            }
         }
 
         [Fact]

@@ -31,13 +31,17 @@ namespace DRABEBEX.Tests
         [Fact]
         public void PanelSld_DrawsOneFeederPerCircuitInADraftingView()
         {
-            var (m, panel, _) = PanelWithCircuits();
+            var (m, panel, circuits) = PanelWithCircuits();
+            // a conduit written by Cable & CB is the one the diagram draws
+            Assert.Empty(CableConduitCommand.EnsureParams(m.Doc, true));
+            CableConduitCommand.Write(m.Doc, new[] { circuits[0].Elements.Cast<Element>().Single() }, null, "25 mm GI", null, null, null, null, 0, null);
             var elec = new ElementId(BuiltInCategory.OST_ElectricalEquipment);
             object[] args = { m.Doc, panel, elec, null! };
             object data = Model.Call(typeof(PanelSLDCommand), "ReadPanelData", args);
             Assert.NotNull(data);
             var outgoing = (System.Collections.IList)data.GetType().GetField("Outgoing")!.GetValue(data)!;
             Assert.Equal(3, outgoing.Count);
+            Assert.Contains(outgoing.Cast<object>(), f => (string)f.GetType().GetField("Conduit")!.GetValue(f) == "25 mm GI");
 
             var view = m.Tx(() =>
             {

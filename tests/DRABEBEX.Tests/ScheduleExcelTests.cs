@@ -41,6 +41,20 @@ namespace DRABEBEX.Tests
         }
 
         [Fact]
+        public void ExportConvertsNumbersWrittenInTheChosenLocale()
+        {
+            var (m, vs, fx) = Scheduled();
+            m.Tx(() => fx[0].LookupParameter("Comments").Set("1.234,5"));
+            var path = Tmp("num.xlsx");
+            var set = new ScheduleExportSettings { SeparateSheets = false, MergeSpreadsheets = true, ConvertNumberFormat = true, NumberFormatLocale = "German (Germany) [de-DE]" };
+            using var wb = new XLWorkbook(Assert.Single(ScheduleExportCommand.Export(new List<ViewSchedule> { vs }, set, path)));
+            var rows = wb.Worksheets.Single().RowsUsed().ToList();
+            Assert.Equal(1234.5, rows[2].Cell(3).GetDouble());
+            Assert.Equal("cT2", rows[3].Cell(3).GetString());
+            Assert.Equal(XLDataType.Text, rows[3].Cell(3).DataType);
+        }
+
+        [Fact]
         public void ImportBackWritesOnlyTheEditedCell()
         {
             var (m, vs, fx) = Scheduled();
