@@ -177,14 +177,40 @@ namespace DRABEBEX
         }
 
         /// <summary>Makes sure the element can take a conduit at a connector. An element that has
-        /// a conduit connector is left as it is; for one that has none, the note says so and the
-        /// conduit is routed to its surface (the family is not edited here).</summary>
+        /// a conduit connector is left as it is. For one that has none, with real connect on, its
+        /// family is opened, a conduit connector of the conduit's diameter is added on the top
+        /// face of its body (facing up: a conduit drops into equipment from above, and a U path
+        /// leaves through an upward connector), the family is loaded back over the old one, and
+        /// el is the instance as it is after the reload. With real connect off (or a family that
+        /// cannot be edited) the note says so and the conduit is routed to its surface.</summary>
         public static void EnsureConduitConnector(Document doc, ref Element el, double diamFt, out string famNote)
         {
             famNote = "";
             if (el == null || GetConnectors(el).Any(c => c.Domain == Domain.DomainCableTrayConduit)) return;
             string fam = (el as FamilyInstance)?.Symbol?.FamilyName ?? el.Name;
             famNote = "\"" + fam + "\" has no conduit connector: the conduit ends at its surface.";
+            if (!ConnectToElementCommand.RealConnect || !(el is FamilyInstance fi) || !(fi.Symbol?.Family is Family family) || !family.IsEditable || family.IsInPlace) return;
+            Document fd = doc.EditFamily(family);
+            try
+            {
+                PlanarFace? top = new FilteredElementCollector(fd).WhereElementIsNotElementType()
+                    .Select(e => e.get_Geometry(new Options { ComputeReferences = true })).Where(g => g != null)
+                    .SelectMany(g => g.OfType<Solid>()).SelectMany(s => s.Faces.Cast<Face>().OfType<PlanarFace>())
+                    .Where(f => f.Reference != null && f.FaceNormal.Z > 0.99)
+                    .OrderByDescending(f => f.Origin.Z).FirstOrDefault();
+                if (top == null) { famNote = "\"" + fam + "\" has no conduit connector and no top face to put one on: the conduit ends at its surface."; return; }
+                using (var t = new Transaction(fd, "DRABEBEX - Conduit connector"))
+                {
+                    t.Start();
+                    ConnectorElement ce = ConnectorElement.CreateConduitConnector(fd, top.Reference);
+                    if (diamFt > 0) ce.Radius = diamFt / 2;
+                    t.Commit();
+                }
+                fd.LoadFamily(doc, new FamilyLoadOptions());
+            }
+            finally { fd.Close(false); }
+            el = doc.GetElement(el.Id);
+            famNote = "\"" + fam + "\": a conduit connector was added on the top of its family, and the family was reloaded.";
         }
 
         // ── CAD linework ─────────────────────────────────────────────────

@@ -47,6 +47,8 @@ namespace Autodesk.Revit.DB
         public ElementReferenceType ElementReferenceType { get; internal set; } = ElementReferenceType.REFERENCE_TYPE_NONE;
         internal int EndIndex = -1;
         internal FamilyInstanceReferenceType? Kind;
+        /// <summary>For a planar face: its outward normal.</summary>
+        internal XYZ Normal;
         public Reference CreateLinkReference(RevitLinkInstance link) => new Reference(link.Id) { LinkedElementId = ElementId, GlobalPoint = GlobalPoint, ElementReferenceType = ElementReferenceType.REFERENCE_TYPE_FOREIGN };
         public Reference CreateReferenceInLink() => new Reference(LinkedElementId) { GlobalPoint = GlobalPoint };
     }

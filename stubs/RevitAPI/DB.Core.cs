@@ -454,7 +454,8 @@ namespace Autodesk.Revit.DB
             if (IsModifiable) throw new Exceptions.InvalidOperationException("EditFamily cannot be called during a transaction.");
             return family.EditDocument();
         }
-        public Family LoadFamily(Document familyDoc, IFamilyLoadOptions options) => StandIn.LoadFamily(this, familyDoc, options, null);
+        /// <summary>Loads this family document into the target document.</summary>
+        public Family LoadFamily(Document targetDocument, IFamilyLoadOptions options) => StandIn.LoadFamily(targetDocument, this, options);
         public bool LoadFamily(string path, out Family family) { family = StandIn.LoadFamilyFile(this, path, null); return family != null; }
         public bool LoadFamily(string path, IFamilyLoadOptions options, out Family family) { family = StandIn.LoadFamilyFile(this, path, options); return family != null; }
         public bool LoadFamily(string path) => LoadFamily(path, out _);

@@ -435,7 +435,7 @@ namespace Autodesk.Revit.DB
                 if (Volume <= 0) return f;
                 var c = ComputeCentroid();
                 double dx = Max.X - Min.X, dy = Max.Y - Min.Y, dz = Max.Z - Min.Z;
-                void Add(XYZ n, XYZ o, double area) => f.L.Add(new PlanarFace { FaceNormal = n, Origin = o, Area = area, Reference = new Reference(Owner) { GlobalPoint = o, ElementReferenceType = ElementReferenceType.REFERENCE_TYPE_SURFACE } });
+                void Add(XYZ n, XYZ o, double area) => f.L.Add(new PlanarFace { FaceNormal = n, Origin = o, Area = area, Reference = new Reference(Owner) { GlobalPoint = o, Normal = n, ElementReferenceType = ElementReferenceType.REFERENCE_TYPE_SURFACE } });
                 Add(XYZ.BasisX.Negate(), new XYZ(Min.X, c.Y, c.Z), dy * dz); Add(XYZ.BasisX, new XYZ(Max.X, c.Y, c.Z), dy * dz);
                 Add(XYZ.BasisY.Negate(), new XYZ(c.X, Min.Y, c.Z), dx * dz); Add(XYZ.BasisY, new XYZ(c.X, Max.Y, c.Z), dx * dz);
                 Add(XYZ.BasisZ.Negate(), new XYZ(c.X, c.Y, Min.Z), dx * dy); Add(XYZ.BasisZ, new XYZ(c.X, c.Y, Max.Z), dx * dy);

@@ -98,6 +98,25 @@ namespace Autodesk.Revit.DB
         internal void DropAll() { foreach (var c in List) foreach (var o in c.Refs.ToList()) { o.Refs.Remove(c); } }
     }
 
+    /// <summary>A connector placed in a family document on a face of the family's body: its point
+    /// and outward direction in the family's coordinates.</summary>
+    public class ConnectorElement : Element
+    {
+        private ConnectorElement(Document d) : base(d) { }
+        public Domain Domain { get; private set; }
+        public XYZ Origin { get; private set; }
+        internal XYZ Direction;
+        private double _radius = 1.0 / 48;
+        public double Radius { get => _radius; set { Document.CheckModifiable(); _radius = value; } }
+        public static ConnectorElement CreateConduitConnector(Document familyDocument, Reference planarFace)
+        {
+            if (!familyDocument.IsFamilyDocument) throw new Exceptions.ArgumentException("Connectors are added in a family document.");
+            familyDocument.CheckModifiable();
+            if (planarFace?.Normal == null) throw new Exceptions.ArgumentException("The reference is not a planar face.");
+            return new ConnectorElement(familyDocument) { Domain = Domain.DomainCableTrayConduit, Origin = planarFace.GlobalPoint, Direction = planarFace.Normal };
+        }
+    }
+
     /// <summary>A straight MEP run: a location line, two end connectors, and its size.</summary>
     public class MEPCurve : Element
     {

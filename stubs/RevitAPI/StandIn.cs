@@ -17,9 +17,34 @@ namespace Autodesk.Revit.DB
             if (d.FamilyManager != null) foreach (FamilyType t in d.FamilyManager.Types) lines.Add("type " + t.Name);
             return string.Join("\n", lines);
         }
-        internal static Family LoadFamily(Document target, Document fam, IFamilyLoadOptions o, string path)
-            => Load(target, fam.OwnerFamily?.Name ?? fam.Title, fam.OwnerFamily?.FamilyCategory?.BuiltInCategory ?? BuiltInCategory.OST_GenericModel,
-                    fam.FamilyManager?.Types.Cast<FamilyType>().Select(t => t.Name).ToList() ?? new List<string>(), o);
+        /// <summary>Loads a family document into the target (in a transaction of its own when none
+        /// is open there); the family's connectors and parameters reach its instances and types.</summary>
+        internal static Family LoadFamily(Document target, Document fam, IFamilyLoadOptions o)
+        {
+            if (!fam.IsFamilyDocument) throw new Exceptions.InvalidOperationException("Only a family document can be loaded into another document.");
+            Transaction own = target.IsModifiable ? null : new Transaction(target, "Load Family");
+            own?.Start();
+            var f = Load(target, fam.OwnerFamily?.Name ?? fam.Title, fam.OwnerFamily?.FamilyCategory?.BuiltInCategory ?? BuiltInCategory.OST_GenericModel,
+                    fam.FamilyManager.Types.Cast<FamilyType>().Select(t => t.Name).ToList(), o);
+            if (f != null)
+            {
+                var insts = target.AllElements.OfType<FamilyInstance>().Where(i => i.Symbol?.Family == f).ToList();
+                foreach (var ce in fam.AllElements.OfType<ConnectorElement>())
+                    foreach (var i in insts)
+                    {
+                        var cm = (i.MEPModel ??= new MEPModel(i)).ConnectorManager;
+                        var t = i.GetTransform();
+                        XYZ at = t.OfPoint(ce.Origin);
+                        if (cm.List.Any(c => c.Domain == ce.Domain && c.Origin.IsAlmostEqualTo(at, 1e-6))) continue;
+                        cm.Add(at, t.OfVector(ce.Direction), ce.Domain).Radius = ce.Radius;
+                    }
+                foreach (FamilyParameter p in fam.FamilyManager.Parameters)
+                    foreach (Element e in p.IsInstance ? insts.Cast<Element>() : target.AllElements.OfType<FamilySymbol>().Where(s => s.Family == f))
+                        if (e.LookupParameter(p.Definition.Name) == null) e.AddDefinedParameter(p.Definition, p.StorageType);
+            }
+            own?.Commit();
+            return f;
+        }
         internal static Family LoadFamilyFile(Document target, string path, IFamilyLoadOptions o)
         {
             if (!File.Exists(path)) throw new Exceptions.FileNotFoundException("The family file does not exist: " + path);

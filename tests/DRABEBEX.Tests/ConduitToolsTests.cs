@@ -69,6 +69,24 @@ namespace DRABEBEX.Tests
         }
 
         [Fact]
+        public void Connect_RealConnectGivesAPanelWithoutAConduitConnectorOne_AndJoinsTheConduitToIt()
+        {
+            var m = new Model();
+            var ct = m.ConduitType();
+            var cond = m.Tx(() => Conduit.Create(m.Doc, ct.Id, new XYZ(0, 0, 10), new XYZ(10, 0, 10), m.Level.Id));
+            Element panel = m.Instance(BuiltInCategory.OST_ElectricalEquipment, "Panel", new XYZ(20, 0, 10));
+            ConnectToElementCommand.RealConnect = true;
+            // as the command does: the family gets its connector before the route's transaction
+            Util.EnsureConduitConnector(m.Doc, ref panel, 25 / 304.8, out string note);
+            var conn = Assert.Single(Util.GetConnectors(panel));
+            Assert.Equal(Domain.DomainCableTrayConduit, conn.Domain);
+            Assert.Equal(12.5 / 304.8, conn.Radius, 9);
+            var (ok, msg) = m.Tx(() => ((bool, string))Model.Call(typeof(ConnectToElementCommand), "ConnectConduitToElement", m.Doc, cond, panel, "straight", null, null));
+            Assert.True(ok, note + " " + msg);
+            Assert.True(conn.IsConnected);
+        }
+
+        [Fact]
         public void EditConduit_ARunRebuiltAtANewBottomIsJoined_AndARouteTooShortIsRefused()
         {
             var m = new Model();

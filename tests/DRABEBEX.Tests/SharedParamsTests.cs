@@ -60,6 +60,18 @@ namespace DRABEBEX.Tests
         }
 
         [Fact]
+        public void Families_AParameterAddedToAFamilyIsOnTheProjectsFamilyAfterTheReload()
+        {
+            var m = new Model();
+            var fx = m.Instance(BuiltInCategory.OST_LightingFixtures, "Downlight", XYZ.Zero);
+            var row = new SpFamRow { Name = "Downlight", FamilyId = fx.Symbol.Family.Id };
+            var p = new SpFamParam { Name = "Lamp Note", IsInstance = true };
+            var log = new List<string>();
+            Assert.Equal(new[] { 1, 0, 0 }, SpFamiliesPanel.ApplyToFamily(m.UiApp, m.Doc, row, new List<SpFamParam> { p }, log, new HashSet<SpFamParam>()));
+            Assert.NotNull(fx.LookupParameter("Lamp Note"));
+        }
+
+        [Fact]
         public void FamilyTypes_ANewTypeTakesItsOwnValue()
         {
             var doc = new Document("Luminaire", true);
