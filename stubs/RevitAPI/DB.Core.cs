@@ -491,6 +491,8 @@ namespace Autodesk.Revit.DB
         private readonly Document _doc;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         private FailureHandlingOptions _fho = new FailureHandlingOptions();
+        /// <summary>The document as it was at Start, for a roll-back.</summary>
+        private Snapshot _start;
         public Transaction(Document doc) : this(doc, "Transaction") { }
         public Transaction(Document doc, string name) { _doc = doc; Name = name; }
         public string Name { get; private set; }
@@ -499,6 +501,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Start()
         {
             if (_status == TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has already been started.");
+            _start = new Snapshot(_doc);
             _doc.OpenTransactions++;
             _doc.Active = this;
             _status = TransactionStatus.Started;
@@ -510,6 +513,7 @@ namespace Autodesk.Revit.DB
             if (_status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
             if (_doc.OpenTransactions == 1) _doc.RunUpdaters();
             _status = TransactionStatus.Committed;
+            _start = null;
             End();
             return _status;
         }
@@ -517,6 +521,8 @@ namespace Autodesk.Revit.DB
         public TransactionStatus RollBack()
         {
             if (_status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
+            _start.Restore();
+            _start = null;
             _status = TransactionStatus.RolledBack;
             End();
             return _status;
@@ -545,10 +551,12 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Start()
         {
             if (_doc.OpenTransactions <= 0) throw new Exceptions.InvalidOperationException("A sub-transaction needs an open transaction.");
+            _start = new Snapshot(_doc);
             _doc.OpenTransactions++; _status = TransactionStatus.Started; return _status;
         }
-        public TransactionStatus Commit() { if (_status == TransactionStatus.Started) { _doc.OpenTransactions--; _status = TransactionStatus.Committed; } return _status; }
-        public TransactionStatus RollBack() { if (_status == TransactionStatus.Started) { _doc.OpenTransactions--; _status = TransactionStatus.RolledBack; } return _status; }
+        private Snapshot _start;
+        public TransactionStatus Commit() { if (_status == TransactionStatus.Started) { _doc.OpenTransactions--; _status = TransactionStatus.Committed; _start = null; } return _status; }
+        public TransactionStatus RollBack() { if (_status == TransactionStatus.Started) { _start.Restore(); _start = null; _doc.OpenTransactions--; _status = TransactionStatus.RolledBack; } return _status; }
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
@@ -563,11 +571,12 @@ namespace Autodesk.Revit.DB
         public TransactionGroup(Document doc, string name) { _doc = doc; Name = name; }
         public string Name { get; }
         public bool IsFailureHandlingForcedModal { get; set; }
-        public TransactionStatus Start() { _status = TransactionStatus.Started; return _status; }
+        private Snapshot _start;
+        public TransactionStatus Start() { _start = new Snapshot(_doc); _status = TransactionStatus.Started; return _status; }
         public TransactionStatus Start(string name) => Start();
-        public TransactionStatus Assimilate() { _status = TransactionStatus.Committed; return _status; }
-        public TransactionStatus Commit() { _status = TransactionStatus.Committed; return _status; }
-        public TransactionStatus RollBack() { _status = TransactionStatus.RolledBack; return _status; }
+        public TransactionStatus Assimilate() { _start = null; _status = TransactionStatus.Committed; return _status; }
+        public TransactionStatus Commit() { _start = null; _status = TransactionStatus.Committed; return _status; }
+        public TransactionStatus RollBack() { if (_status == TransactionStatus.Started) _start.Restore(); _start = null; _status = TransactionStatus.RolledBack; return _status; }
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;

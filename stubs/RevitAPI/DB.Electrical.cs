@@ -92,7 +92,25 @@ namespace Autodesk.Revit.DB.Electrical
         public int PolesNumber { get; internal set; } = 1;
         public double Rating { get; set; } = 20;
         public string LoadName { get; set; } = "";
-        public double Length => 0;
+        /// <summary>The circuit's path: from its panel to the nearest element, from there to the
+        /// nearest one left, and so on; 0 without a panel.</summary>
+        public double Length
+        {
+            get
+            {
+                XYZ At(Element e) => (e?.Location as LocationPoint)?.Point ?? (e?.get_BoundingBox(null) is BoundingBoxXYZ b ? (b.Min + b.Max) / 2 : null);
+                XYZ here = At(BaseEquipment);
+                if (here == null) return 0;
+                var left = Members.Select(Document.GetElement).Select(At).Where(p => p != null).ToList();
+                double len = 0;
+                while (left.Count > 0)
+                {
+                    XYZ next = left.OrderBy(p => p.DistanceTo(here)).First();
+                    len += next.DistanceTo(here); left.Remove(next); here = next;
+                }
+                return len;
+            }
+        }
         public FamilyInstance BaseEquipment => Document.GetElement(PanelId) as FamilyInstance;
         public string PanelName => BaseEquipment?.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME)?.AsString() ?? BaseEquipment?.Name ?? "";
         public string CircuitNumber => StartSlot > 0 ? StartSlot.ToString() : "<unnamed>";
@@ -137,13 +155,15 @@ namespace Autodesk.Revit.DB.Electrical
         }
     }
 
-    /// <summary>A panel's schedule: one body row per slot; the circuit column holds the circuit in that slot.</summary>
+    /// <summary>A panel's schedule: two slots to a body row from its first row on, the odd slot in
+    /// the left column and the even one in the right (slots 1-2 on the first row, 3-4 on the
+    /// next); a cell holds the circuit in its slot.</summary>
     public class PanelScheduleView : TableView
     {
         public PanelScheduleView(Document d) : base(d) { }
         internal ElementId PanelId = ElementId.InvalidElementId;
         private readonly HashSet<int> _locked = new HashSet<int>(), _spare = new HashSet<int>(), _space = new HashSet<int>();
-        private const int FirstRow = 1, CircuitCol = 1;
+        private const int FirstRow = 0;
         public ElementId GetPanel() => PanelId;
         internal static int SlotCount(Element panel)
         {
@@ -160,13 +180,17 @@ namespace Autodesk.Revit.DB.Electrical
             return v;
         }
         private IEnumerable<ElectricalSystem> Circuits => Document.AllElements.OfType<ElectricalSystem>().Where(s => s.PanelId == PanelId);
-        private int Slot(int row, int col) => col == CircuitCol ? row - FirstRow + 1 : -1;
+        private int Slot(int row, int col)
+        {
+            int s = (row - FirstRow) * 2 + col + 1;
+            return row >= FirstRow && (col == 0 || col == 1) && s <= SlotCount(Document.GetElement(PanelId)) ? s : -1;
+        }
         public int GetSlotNumberByCell(int row, int col) => Slot(row, col);
         public void GetCellsBySlotNumber(int slot, ref IList<int> rows, ref IList<int> cols)
         {
             rows = new List<int>(); cols = new List<int>();
             if (slot < 1 || slot > SlotCount(Document.GetElement(PanelId))) return;
-            rows.Add(slot - 1 + FirstRow); cols.Add(CircuitCol);
+            rows.Add(FirstRow + (slot - 1) / 2); cols.Add((slot - 1) % 2);
         }
         public ElementId GetCircuitIdByCell(int row, int col)
         {
@@ -196,13 +220,9 @@ namespace Autodesk.Revit.DB.Electrical
             var d = new TableSectionData();
             if (t != SectionType.Body) return d;
             int n = SlotCount(Document.GetElement(PanelId));
-            d.Resize(FirstRow + n, 2);
+            d.Resize(FirstRow + (n + 1) / 2, 2);
             for (int s = 1; s <= n; s++)
-            {
-                var c = Circuits.FirstOrDefault(x => x.StartSlot == s);
-                d.SetCellText(FirstRow + s - 1, 0, s.ToString());
-                d.SetCellText(FirstRow + s - 1, CircuitCol, c?.LoadName ?? "");
-            }
+                d.SetCellText(FirstRow + (s - 1) / 2, (s - 1) % 2, Circuits.FirstOrDefault(x => x.StartSlot == s)?.LoadName ?? "");
             return d;
         }
     }

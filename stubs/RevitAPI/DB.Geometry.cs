@@ -129,9 +129,12 @@ namespace Autodesk.Revit.DB
         public abstract Curve CreateTransformed(Transform t);
         public abstract Curve CreateReversed();
         public Curve Clone() => (Curve)MemberwiseClone();
-        public double GetEndParameter(int i) => i == 0 ? 0 : Length;
-        public double ComputeNormalizedParameter(double raw) => Length < 1e-12 ? 0 : raw / Length;
-        public double ComputeRawParameter(double norm) => norm * Length;
+        /// <summary>The raw parameters of the ends: the length along a line, the angle on an arc.</summary>
+        internal virtual double RawStart => 0;
+        internal virtual double RawEnd => Length;
+        public double GetEndParameter(int i) => i == 0 ? RawStart : RawEnd;
+        public double ComputeNormalizedParameter(double raw) => Math.Abs(RawEnd - RawStart) < 1e-12 ? 0 : (raw - RawStart) / (RawEnd - RawStart);
+        public double ComputeRawParameter(double norm) => RawStart + norm * (RawEnd - RawStart);
         public virtual void MakeBound(double a, double b) { }
         public virtual void MakeUnbound() { IsBound = false; }
         public virtual Transform ComputeDerivatives(double parameter, bool normalized)
@@ -236,10 +239,14 @@ namespace Autodesk.Revit.DB
         private XYZ At(double ang) => Center.Add(XDirection.Multiply(Radius * Math.Cos(ang))).Add(YDirection.Multiply(Radius * Math.Sin(ang)));
         public override XYZ GetEndPoint(int i) => At(i == 0 ? _a0 : _a1);
         public override double Length => Radius * (_a1 - _a0);
-        public override XYZ Evaluate(double p, bool normalized)
+        internal override double RawStart => _a0;
+        internal override double RawEnd => _a1;
+        public override XYZ Evaluate(double p, bool normalized) => At(normalized ? _a0 + (_a1 - _a0) * p : p);
+        /// <summary>Keeps the part of the arc between the two angles.</summary>
+        public override void MakeBound(double a, double b)
         {
-            double t = normalized ? p : (Length < 1e-12 ? 0 : p / Length);
-            return At(_a0 + (_a1 - _a0) * t);
+            if (b <= a) throw new Exceptions.ArgumentException("The end parameter must be greater than the start parameter.");
+            _a0 = a; _a1 = b; IsBound = true;
         }
         public override Curve CreateTransformed(Transform t)
             => new Arc { Center = t.OfPoint(Center), Radius = Radius, XDirection = t.OfVector(XDirection), YDirection = t.OfVector(YDirection), _a0 = _a0, _a1 = _a1 };
@@ -251,7 +258,7 @@ namespace Autodesk.Revit.DB
             for (int i = 0; i <= 256; i++)
             {
                 var x = Evaluate(i / 256.0, true); double d = x.DistanceTo(p);
-                if (d < best) { best = d; q = x; bp = i / 256.0 * Length; }
+                if (d < best) { best = d; q = x; bp = ComputeRawParameter(i / 256.0); }
             }
             return new IntersectionResult { XYZPoint = q, Parameter = bp, Distance = best };
         }

@@ -47,7 +47,7 @@ namespace Autodesk.Revit.DB
             if (Isolated != null && !Isolated.Contains(e.Id)) return false;
             return true;
         }
-        public bool CanViewBeDuplicated(ViewDuplicateOption o) => !IsTemplate && (ViewType != ViewType.DrawingSheet || o == ViewDuplicateOption.Duplicate);
+        public bool CanViewBeDuplicated(ViewDuplicateOption o) => o == ViewDuplicateOption.Duplicate || (!IsTemplate && ViewType != ViewType.DrawingSheet);
         public ElementId Duplicate(ViewDuplicateOption o)
         {
             Document.CheckModifiable();

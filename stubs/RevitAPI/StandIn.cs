@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 
 namespace Autodesk.Revit.DB
 {
@@ -89,6 +90,75 @@ namespace Autodesk.Revit.DB
             if (!committed || a.Count + m.Count + x.Count == 0) return;
             var e = new Events.DocumentChangedEventArgs(d, a.Where(i => d.GetElement(i) != null), m.Where(i => d.GetElement(i) != null), x);
             d.Application?.RaiseChanged(e);
+        }
+    }
+
+    /// <summary>What a document holds when a transaction starts: every object reachable from it
+    /// (elements, parameters, connectors, views, lists and dictionaries), field by field, so that
+    /// a roll-back puts back the elements deleted, drops those created and returns changed values
+    /// and positions to what they were.</summary>
+    internal sealed class Snapshot
+    {
+        private static readonly Dictionary<Type, FieldInfo[]> _fields = new Dictionary<Type, FieldInfo[]>();
+        // the transaction bookkeeping stays as it is, and ids keep counting up
+        private static readonly string[] _kept = { "OpenTransactions", "Active", "_nextId" };
+        private readonly Document _doc;
+        private readonly Dictionary<object, object> _state = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+
+        internal Snapshot(Document d)
+        {
+            _doc = d;
+            var todo = new Stack<object>();
+            todo.Push(d);
+            while (todo.Count > 0)
+            {
+                object o = todo.Pop();
+                Type t = o.GetType();
+                if (_state.ContainsKey(o) || (o is Document x && x != d) || o is ApplicationServices.Application) continue;
+                if (!(t.IsArray || t.Assembly == typeof(Document).Assembly || t.Namespace == "System.Collections.Generic" || t.Namespace == "System.Collections.ObjectModel")) continue;
+                if (o is Array a)
+                {
+                    _state[o] = a.Clone();
+                    if (!t.GetElementType().IsPrimitive) foreach (object v in a) Push(v, todo);
+                    continue;
+                }
+                var vals = Fields(t).Select(f => f.GetValue(o)).ToArray();
+                _state[o] = vals;
+                foreach (object v in vals) Push(v, todo);
+            }
+        }
+
+        private static void Push(object v, Stack<object> todo)
+        {
+            if (v == null || v is string || v is Delegate || v is Type) return;
+            Type t = v.GetType();
+            if (t.IsPrimitive || t.IsEnum) return;
+            if (t.IsValueType) { foreach (var f in Fields(t)) Push(f.GetValue(v), todo); return; }
+            todo.Push(v);
+        }
+
+        private static FieldInfo[] Fields(Type t)
+        {
+            lock (_fields)
+            {
+                if (_fields.TryGetValue(t, out var fs)) return fs;
+                var l = new List<FieldInfo>();
+                for (Type b = t; b != null; b = b.BaseType)
+                    l.AddRange(b.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                        .Where(f => !(b == typeof(Document) && _kept.Contains(f.Name))));
+                return _fields[t] = l.ToArray();
+            }
+        }
+
+        internal void Restore()
+        {
+            foreach (var kv in _state)
+            {
+                if (kv.Key is Array a) { Array.Copy((Array)kv.Value, a, a.Length); continue; }
+                var fs = Fields(kv.Key.GetType());
+                var vals = (object[])kv.Value;
+                for (int i = 0; i < fs.Length; i++) fs[i].SetValue(kv.Key, vals[i]);
+            }
         }
     }
 }

@@ -62,7 +62,7 @@ namespace DRABEBEX.Tests
             var b = m.Instance(BuiltInCategory.OST_ElectricalEquipment, "Panel", new XYZ(30, 20, 0), Domain.DomainCableTrayConduit);
             var win = Window(m, type, "connect");
             win.ConnectOp = "el"; win.ConnectRoute = "hv"; win.ConnectElevMm = 3000; win.ConnectTrayElev = false; win.ConnectPreview = false;
-            win.ConnectReal = false; win.ConnectPickPt = false; win.ConnectChain = "off"; win.AutoClearMm = 50; win.AutoSlopeDeg = 30;
+            win.ConnectReal = false; win.ConnectPickPt = false; win.ConnectChain = "off"; win.AutoClearMm = 50; win.AutoSlopeDeg = 30; win.EquipAvoid = "skip";
             var app = new Autodesk.Revit.UI.UIControlledApplication(new AddInId(Guid.NewGuid()));
             CtEquipLock.Init(app);
             try
@@ -78,6 +78,13 @@ namespace DRABEBEX.Tests
                 Assert.Equal(30, Far(), 1);
                 Assert.Single(CtEquipLock.Read(b, out _));
                 Assert.False(CtEquipLock.Moved(b));
+
+                // a redraw that fails (equipment in the way, skipped) is rolled back alone: the run stays
+                int trays = new FilteredElementCollector(m.Doc).OfClass(typeof(CableTray)).GetElementCount();
+                m.Instance(BuiltInCategory.OST_ElectricalEquipment, "Panel", new XYZ(30, 35, 3000 / 304.8));
+                Model.Quietly(() => m.Tx(() => ElementTransformUtils.MoveElement(m.Doc, b.Id, new XYZ(0, 10, 0))));
+                Assert.Equal(trays, new FilteredElementCollector(m.Doc).OfClass(typeof(CableTray)).GetElementCount());
+                Assert.Equal(30, Far(), 1);
             }
             finally { CtEquipLock.Shutdown(app); }
         }

@@ -52,6 +52,7 @@ namespace DRABEBEX.Tests
             // The circuit number parameter is bound to boards, so the loads here are two sub-boards.
             var fx = new[] { new XYZ(0, 0, 4), new XYZ(5, 0, 4) }.Select(p => m.Instance(BuiltInCategory.OST_ElectricalEquipment, "Sub Board", p, Domain.DomainElectrical)).ToList();
             m.Tx(() => AssignCircuitNumberCommand.EnsureSharedParameter(m.Doc));
+            m.Tx(() => PanelScheduleView.CreateInstanceView(m.Doc, panel.Id));
             return (m, panel, fx);
         }
 
@@ -59,12 +60,13 @@ namespace DRABEBEX.Tests
         public void CircuitNumberMakesOneCircuitOnThePanelAndWritesTheNumber()
         {
             var (m, panel, fx) = CircuitModel();
-            var h = new AssignCircuitExternalEventHandler { ChosenPanel = panel, CircuitNumber = "3", SelectedIds = fx.Select(f => f.Id).ToList() };
+            var h = new AssignCircuitExternalEventHandler { ChosenPanel = panel, CircuitNumber = "3", AddPhaseLabel = true, SelectedIds = fx.Select(f => f.Id).ToList() };
             Model.Quietly(() => h.Execute(m.UiApp));
             var es = Assert.Single(new FilteredElementCollector(m.Doc).OfClass(typeof(ElectricalSystem)).Cast<ElectricalSystem>());
             Assert.Equal(panel.Id, es.BaseEquipment.Id);
             Assert.Equal(fx.Select(f => f.Id).OrderBy(i => i.Value), es.Elements.Cast<Element>().Select(e => e.Id).OrderBy(i => i.Value));
-            Assert.All(fx, f => Assert.False(string.IsNullOrEmpty(f.LookupParameter(AssignCircuitExternalEventHandler.ParamName).AsString())));
+            // slot 3 is on the schedule's second row: phase Y, by the formula and by the schedule
+            Assert.All(fx, f => Assert.Equal("3Y", f.LookupParameter(AssignCircuitExternalEventHandler.ParamName).AsString()));
         }
     
         [Fact]

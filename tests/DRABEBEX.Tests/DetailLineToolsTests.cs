@@ -57,6 +57,16 @@ namespace DRABEBEX.Tests
         }
 
         [Fact]
+        public void HomeRunSplitsAnArcRunWhereABranchMeetsIt()
+        {
+            var arc = Arc.Create(new XYZ(10, 0, 0), new XYZ(0, 10, 0), new XYZ(10 * System.Math.Sqrt(0.5), 10 * System.Math.Sqrt(0.5), 0));
+            var mid = arc.Evaluate(0.5, true);
+            var tee = HRUtil.BuildTee(new List<Curve> { arc, Line.CreateBound(mid, mid * 2) });
+            Assert.NotNull(tee);
+            Assert.True(tee.Junction.IsAlmostEqualTo(mid, 1e-3));
+        }
+
+        [Fact]
         public void HomeRunDrawsParallelBranchesAtTheOffset()
         {
             var m = new Model();

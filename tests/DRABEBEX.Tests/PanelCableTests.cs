@@ -92,6 +92,16 @@ namespace DRABEBEX.Tests
         }
 
         [Fact]
+        public void CircuitTable_ShowsEachCircuitsLengthFromItsPanel()
+        {
+            var (m, _, circuits) = PanelWithCircuits(2);
+            var rows = CtData.Load(m.Doc);
+            // the fixtures stand 10 ft and 15 ft from the panel: 3.048 m and 4.572 m
+            Assert.Equal("3", rows.Single(r => r.Id == circuits[0].Id).RevitLen);
+            Assert.Equal("4.6", rows.Single(r => r.Id == circuits[1].Id).RevitLen);
+        }
+
+        [Fact]
         public void CableAndCb_SetTextSaysWhyAParameterWasNotWritten()
         {
             var (m, _, circuits) = PanelWithCircuits(1);
