@@ -176,10 +176,9 @@ namespace DRABEBEX
                     
                             if (circuit != null)
                             {
-                                // A failed panel assignment is swallowed; the circuit still
-                                // exists, and the later slot lookup simply fails to find it on
-                                // this panel's schedule.
-                                try { circuit.SelectPanel(ChosenPanel); } catch { }
+                                // A failed panel assignment rolls back like a failed create
+                                // and reports the error.
+                                circuit.SelectPanel(ChosenPanel);
                             }
                         }
                         catch (Exception exCreate)
