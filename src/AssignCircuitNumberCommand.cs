@@ -84,6 +84,13 @@ namespace DRABEBEX
                 _resolvedParam = resolved;
                 AssignCircuitExternalEventHandler.ParamName = resolved;
             }
+            else if (!string.IsNullOrEmpty(_resolvedParam))
+            {
+                using var t = new Transaction(doc, "DRABEBEX Bind Circuit Number Param");
+                t.Start();
+                EnsureSharedParameter(doc);
+                t.Commit();
+            }
 
             // ── Collect candidate elements (no transaction) ───────────────────
             // Electrical equipment (panel/board) instances only; type elements excluded.
@@ -171,14 +178,14 @@ namespace DRABEBEX
 
                 // Check if all needed categories are already bound
                 var existingIds = new System.Collections.Generic.HashSet<long>();
-                foreach (Category c in existingIB.Categories) existingIds.Add(EidVal(c.Id));
+                foreach (Category c in existingIB.Categories) { existingIds.Add(EidVal(c.Id)); newCatSet.Insert(c); }
                 // If every target category is already covered, nothing is changed.
                 if (neededBicIds.All(id => existingIds.Contains(id))) return;
 
                 // Replace with a new binding that covers all needed categories
                 InstanceBinding newIB = app.Create.NewInstanceBinding(newCatSet);
-                // ReInsert replaces the existing binding with one covering exactly the target
-                // categories. A failure here is ignored and the binding stays as it was.
+                // ReInsert replaces the existing binding with one covering the target categories
+                // plus those already bound. A failure here is ignored and the binding stays as it was.
                 try { doc.ParameterBindings.ReInsert(it.Key, newIB, GroupTypeId.ElectricalLoads); }
                 catch { }
                 return;
