@@ -527,7 +527,7 @@ namespace DRABEBEX
             // Only the first bracket with a count-x-size form decides the kind; no match at all is
             // treated as four-core, so unparseable text sizes as a multi-core cable rather than a
             // trefoil unit.
-            var m = System.Text.RegularExpressions.Regex.Match(desc ?? "", @"\(\s*(\d+)\s*[xX*]\s*[\d.]+\s*(\+\s*[\d.]+)*\s*\)");   // forgiving: "(3x16 + 2.5)"
+            var m = System.Text.RegularExpressions.Regex.Match(desc ?? "", @"\(\s*(\d+)\s*[xX×*]\s*[\d.]+\s*(\+\s*[\d.]+)*\s*\)");   // forgiving: "(3x16 + 2.5)"
             if (!m.Success) return CoreKind.Core4;
             int u = int.Parse(m.Groups[1].Value); bool tail = m.Groups[2].Success;
             if (u == 1) return CoreKind.Core1;

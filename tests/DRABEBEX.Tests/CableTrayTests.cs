@@ -116,6 +116,7 @@ namespace DRABEBEX.Tests
             Assert.Equal(0, CableTrayCalc.SplitQty("(4X95)mm² CU", out _));
             Assert.Equal(2, CableTrayCalc.Parallel("2X(4X95)mm² CU"));
             Assert.Equal(CableTrayCalc.CoreKind.Core1, CableTrayCalc.Kind("(1X240)mm² CU"));
+            Assert.Equal(CableTrayCalc.CoreKind.Core1, CableTrayCalc.Kind("(1×240)mm² CU"));
             Assert.Equal(CableTrayCalc.CoreKind.Core4Reduced, CableTrayCalc.Kind("(3X95+50)mm² CU"));
         }
 
