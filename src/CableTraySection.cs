@@ -1075,9 +1075,9 @@ namespace DRABEBEX
                     var c = dias[r];
                     double ry = (rowY[r] + rowY[r+1]) / 2;
                     string feeder = c.Earth > 0 ? "(" + Fmt1(c.Dia) + "+" + Fmt1(c.Earth) + ")" : Fmt1(c.Dia);
-                    // The table shows c.Desc without the appended earth name. Row heights and
-                    // column widths were measured with desc0, which may be one line taller.
-                    string[] cells = new string[] { (r + 1).ToString(), c.From, c.To, c.Desc, feeder };
+                    // The table shows desc0, with any appended earth name. Row heights and
+                    // column widths were measured with the same text.
+                    string[] cells = new string[] { (r + 1).ToString(), c.From, c.To, zf_rowsData[r][3], feeder };
                     for (int q = 0; q < cells.Length; q++)
                         Cell(cells[q], tblX + (colX[q] + colX[q+1])/2, ry, colX[q+1] - colX[q] - 14*k, bodyType);
                 }

@@ -93,7 +93,7 @@ namespace DRABEBEX.Tests
         {
             new CableTrayRow { Desc = "(4X95)mm² CU/XLPE", From = "MDB", To = "DB-1", Dia = 40 },
             new CableTrayRow { Desc = "2//(4X50)mm² CU/XLPE", From = "MDB", To = "DB-2", Dia = 30 },
-            new CableTrayRow { Desc = "(4X16)mm² CU/XLPE", From = "MDB", To = "DB-3", Dia = 20 },
+            new CableTrayRow { Desc = "(4X16)mm² CU/XLPE", From = "MDB", To = "DB-3", Dia = 20, EarthName = "EB-3" },
         };
 
         [Fact]
@@ -139,6 +139,7 @@ namespace DRABEBEX.Tests
             Assert.Contains(texts, t => t.Contains("SECTION 1-1"));
             int i1 = texts.FindIndex(t => t.Contains("DB-1")), i2 = texts.FindIndex(t => t.Contains("DB-2")), i3 = texts.FindIndex(t => t.Contains("DB-3"));
             Assert.True(i1 >= 0 && i1 < i2 && i2 < i3);
+            Assert.Contains(texts, t => t.Contains("(4X16)mm² CU/XLPE") && t.Contains("+ EB-3"));   // the earth panel's name under its cable
         }
 
         [Fact]
