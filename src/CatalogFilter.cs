@@ -75,6 +75,10 @@ namespace DRABEBEX
                 if (busy) return;
                 fCores = sel(cCores); fSize = sel(cSize); fMat = sel(cMat); fIns = sel(cIns);
                 fTok   = Tokens(tb.Text);
+                // A row still being added or edited has to be committed before the view can refresh.
+                var ecv = view as System.ComponentModel.IEditableCollectionView;
+                if (ecv != null && ecv.IsAddingNew) ecv.CommitNew();
+                if (ecv != null && ecv.IsEditingItem) ecv.CommitEdit();
                 view.Refresh();
                 int shown = 0;
                 // The placeholder row of an editable grid is counted by the view but is not a
