@@ -352,7 +352,6 @@ namespace DRABEBEX
                 case BuiltInCategory.OST_TextNotes:
                 case BuiltInCategory.OST_Viewers:
                 case BuiltInCategory.OST_Cameras:
-                case BuiltInCategory.OST_GenericModel:
                 case BuiltInCategory.OST_ElectricalCircuit:
                 case BuiltInCategory.OST_Grids:
                 case BuiltInCategory.OST_SWallRectOpening:     // subelement, not a standalone shape

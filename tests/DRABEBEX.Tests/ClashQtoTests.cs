@@ -18,6 +18,7 @@ namespace DRABEBEX.Tests
             var b = m.Tx(() => Conduit.Create(m.Doc, ct.Id, new XYZ(5, -5, 10), new XYZ(5, 5, 10), m.Level.Id));
             var apart = m.Tx(() => Conduit.Create(m.Doc, ct.Id, new XYZ(0, 20, 10), new XYZ(10, 20, 10), m.Level.Id));
             Assert.True(ClashDetectionCommand.IsClashCandidate(a) && ClashDetectionCommand.IsClashCandidate(b));
+            Assert.True(ClashDetectionCommand.IsClashableCategory(m.Instance(BuiltInCategory.OST_GenericModel, "Box", XYZ.Zero)));
             object[] Args(Element x, Element y) => new object[] { SolidOf(x), SolidOf(y), null };
             var hit = Args(a, b);
             Assert.True((bool)Model.Call(typeof(ClashDetectionRunner), "TryIntersectSafely", hit));
