@@ -64,15 +64,14 @@ namespace DRABEBEX
         static bool TryIntersectSafely(Solid sA, Solid sB, out Solid result)
         {
             result = null;
-            // Returns false only when a solid is skipped as pathological. A boolean that throws
-            // still returns true with a null result, so the caller treats it as "no clash" rather
-            // than "skipped".
+            // Returns false when a solid is skipped as pathological or when the boolean throws,
+            // so the caller records the pair as "skipped" rather than "no clash".
             if (IsLikelyPathologicalSolid(sA) || IsLikelyPathologicalSolid(sB)) return false;
             try
             {
                 result = BooleanOperationsUtils.ExecuteBooleanOperation(sA, sB, BooleanOperationsType.Intersect);
             }
-            catch { result = null; }
+            catch { result = null; return false; }
             return true;
         }
 
