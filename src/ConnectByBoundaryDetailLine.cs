@@ -43,6 +43,10 @@ namespace DRABEBEX
                 runner.Run();
                 return Result.Succeeded;
             }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+                throw;
+            }
             catch (System.Exception ex)
             {
                 // Errors from the runner are turned into a Failed result here, so the outer
