@@ -76,12 +76,17 @@ namespace DRABEBEX
                 {
                     string line = rawLine.Trim().TrimEnd(',');
                     if (!line.StartsWith("\"")) continue;
-                    // Escaped quotes in keys are not unescaped here, so a key containing a quote
-                    // written by BuildJson ends at the first backslash-quote and is read back
-                    // truncated.
-                    int keyEnd = line.IndexOf("\"", 1);
-                    if (keyEnd < 0) continue;
-                    string key = line.Substring(1, keyEnd - 1);
+                    // Escaped backslashes and quotes in keys are unescaped here, so a key written
+                    // by BuildJson ends at the first unescaped quote and is read back whole.
+                    int keyEnd = 1;
+                    var keySb = new System.Text.StringBuilder();
+                    while (keyEnd < line.Length && line[keyEnd] != '"')
+                    {
+                        if (line[keyEnd] == '\\' && keyEnd + 1 < line.Length) keyEnd++;
+                        keySb.Append(line[keyEnd++]);
+                    }
+                    if (keyEnd >= line.Length) continue;
+                    string key = keySb.ToString();
                     int arrStart = line.IndexOf('[', keyEnd);
                     if (arrStart < 0) continue;
                     // LastIndexOf takes the outer closing bracket, so for "[[1,2],[3,4]]" arrStr
