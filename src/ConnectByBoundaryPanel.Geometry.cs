@@ -106,14 +106,15 @@ namespace DRABEBEX
             var tEnd   = pMid + uLeg2   * r;
 
             var uPerp = new XYZ(-uWinner.Y, uWinner.X, 0);
-            var cEnd1 = tStart + uPerp * r;
-            var cEnd2 = tStart - uPerp * r;
+            double rArc = r / Math.Tan(uWinner.AngleTo(uLeg2) / 2);
+            var cEnd1 = tStart + uPerp * rArc;
+            var cEnd2 = tStart - uPerp * rArc;
             // Of the two perpendicular centre candidates, the one nearer tEnd is taken so the arc
             // bends toward the next leg.
             XYZ cCenter = cEnd1.DistanceTo(tEnd) < cEnd2.DistanceTo(tEnd) ? cEnd1 : cEnd2;
             // midArc is the arc's middle point, which DrawArcW needs to pick the correct side of
             // the chord.
-            var midArc = cCenter + (pMid - cCenter).Normalize() * r;
+            var midArc = cCenter + (pMid - cCenter).Normalize() * rArc;
 
             if (p1.DistanceTo(tStart) > MinCurveFt)
                 ApplyStyle(DrawLineW(doc, view, p1, tStart), lineStyle);
@@ -425,8 +426,8 @@ namespace DRABEBEX
             if (Math.Abs(denom) < 1e-18)
                 return num <= 0;
 
-            double t = -num / denom;
-            if (denom < 0)
+            double t = num / denom;
+            if (denom > 0)
             {
                 if (t > tMax) return false;
                 if (t > tMin) tMin = t;
