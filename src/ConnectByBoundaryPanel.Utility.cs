@@ -9,6 +9,8 @@ namespace DRABEBEX
     {
         internal static partial class CustomPointsStore
         {
+            private static bool _storeReadFailed;
+
             private static void EnsureLoaded()
             {
                 // The flag is set before reading, so a failed or missing file is never read again
@@ -20,7 +22,7 @@ namespace DRABEBEX
                     if (File.Exists(StorePath))
                         _data = ParseJson(File.ReadAllText(StorePath));
                 }
-                catch { _data = new Dictionary<string, List<double[]>>(StringComparer.OrdinalIgnoreCase); }
+                catch { _data = new Dictionary<string, List<double[]>>(StringComparer.OrdinalIgnoreCase); _storeReadFailed = true; }
             }
 
             public static int Count { get { EnsureLoaded(); return _data.Count; } }
@@ -100,6 +102,7 @@ namespace DRABEBEX
 
             private static void Flush()
             {
+                if (_storeReadFailed) return;
                 try
                 {
                     string dir = System.IO.Path.GetDirectoryName(StorePath);
