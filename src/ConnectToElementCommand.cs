@@ -647,7 +647,7 @@ namespace DRABEBEX
                 else if (Math.Abs(tConPt.Z - cConPt.Z) * 304.8 >= minRunMm)
                 {
                     // Z needs to cover: a full 3-piece path that ENDS vertically at the target point
-                    XYZ elbowPt = (routeMode == "vh")
+                    XYZ elbowPt = (routeMode == "vh" || routeMode == "yx")
                         ? new XYZ(cConPt.X, tConPt.Y, cConPt.Z)
                         : new XYZ(tConPt.X, cConPt.Y, cConPt.Z);
                     XYZ elbow2 = new XYZ(tConPt.X, tConPt.Y, cConPt.Z);
@@ -896,7 +896,7 @@ namespace DRABEBEX
                 }
                 else if (Math.Abs(ptTo.Z - ptFrom.Z) * 304.8 >= minRunMm)
                 {
-                    XYZ elbowPt = (routeMode == "vh")
+                    XYZ elbowPt = (routeMode == "vh" || routeMode == "yx")
                         ? new XYZ(ptFrom.X, ptTo.Y, ptFrom.Z)
                         : new XYZ(ptTo.X, ptFrom.Y, ptFrom.Z);
                     XYZ elbow2 = new XYZ(ptTo.X, ptTo.Y, ptFrom.Z);
