@@ -131,9 +131,9 @@ namespace DRABEBEX
                     Foreground = lc == 0 ? Util.Rgb(160, 160, 168) : Util.Rgb(220, 220, 220),
                 };
                 _viewListPanel.Children.Add(cb);
-                // Keyed by view name, so views sharing a name would share one checkbox; the filter
-                // and select helpers rely on every view name being a key.
-                _viewChecks[v.Name] = cb;
+                // Keyed by the view's unique id, so views sharing a name each get their own
+                // checkbox; the filter and select helpers rely on every view's unique id being a key.
+                _viewChecks[v.UniqueId] = cb;
             }
 
             var btnRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
@@ -369,7 +369,7 @@ namespace DRABEBEX
             // Case-insensitive substring match; an empty filter matches every view.
             string f = _viewSearch.Text.ToLower().Trim();
             foreach (var v in _validViews)
-                _viewChecks[v.Name].Visibility =
+                _viewChecks[v.UniqueId].Visibility =
                     v.Name.ToLower().Contains(f) ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -382,7 +382,7 @@ namespace DRABEBEX
             string f = _viewSearch.Text.ToLower().Trim();
             foreach (var v in _validViews)
                 if (v.Name.ToLower().Contains(f))
-                    _viewChecks[v.Name].IsChecked = true;
+                    _viewChecks[v.UniqueId].IsChecked = true;
         }
 
         /// <summary>
@@ -401,7 +401,7 @@ namespace DRABEBEX
         private void SelectViewsWithLines()
         {
             foreach (var v in _validViews)
-                _viewChecks[v.Name].IsChecked =
+                _viewChecks[v.UniqueId].IsChecked =
                     _viewLineCounts.TryGetValue(v.Name, out int c) && c > 0;
         }
 
@@ -431,7 +431,7 @@ namespace DRABEBEX
 
         private void OnConvert(object s, RoutedEventArgs e)
         {
-            var selected = _validViews.Where(v => _viewChecks[v.Name].IsChecked == true).ToList();
+            var selected = _validViews.Where(v => _viewChecks[v.UniqueId].IsChecked == true).ToList();
             if (!selected.Any()) { DrabebexMsg.Box("Select at least one View!"); return; }
 
             var newConfig = new Dictionary<string, StyleConfig>();
