@@ -391,6 +391,9 @@ public class ConvertToConduitCommand : IExternalCommand
                     // Indices of lines used as elbow legs, so they are not converted again as
                     // plain straight runs.
                     var usedLineIdx = new HashSet<int>();
+                    // Conduit already built for a line index, so a line shared by two arcs is
+                    // built once and only re-snapped for the second arc.
+                    var cadCondMap = new Dictionary<int, Conduit>();
 
                     // Each CAD arc with a nearby line at both ends becomes an elbow at the lines' intersection
                     foreach (var arcSeg in cadArcs)
@@ -415,7 +418,7 @@ public class ConvertToConduitCommand : IExternalCommand
                         for (int li = 0; li < cadLines.Count; li++)
                         {
                             // The second leg must be a different line, but it may already be a leg
-                            // of another arc. Such a line then gets a conduit from each arc.
+                            // of another arc. Such a line then shares one conduit between both arcs.
                             if (li == idx1) continue;
                             var ln = cadLines[li];
                             if (ln.Start == null || ln.End == null) continue;
@@ -452,8 +455,12 @@ public class ConvertToConduitCommand : IExternalCommand
                             if (Util.Dist2D(l1Far, junc) * 304.8 < 5) continue;
                             if (Util.Dist2D(l2Far, junc) * 304.8 < 5) continue;
 
-                            Conduit cond1 = CreateConduit(doc, l1Far, junc, z, arcCfg, internalLevel.Id);
-                            Conduit cond2 = CreateConduit(doc, l2Far, junc, z, arcCfg, internalLevel.Id);
+                            bool n1 = !cadCondMap.TryGetValue(idx1, out var cond1);
+                            if (n1) cond1 = CreateConduit(doc, l1Far, junc, z, arcCfg, internalLevel.Id);
+                            bool n2 = !cadCondMap.TryGetValue(idx2, out var cond2);
+                            if (n2) cond2 = CreateConduit(doc, l2Far, junc, z, arcCfg, internalLevel.Id);
+                            cadCondMap[idx1] = cond1;
+                            cadCondMap[idx2] = cond2;
                             SnapConduitEnd(cond1, junc3);
                             SnapConduitEnd(cond2, junc3);
                             Connector k1 = Util.GetConnectors(cond1).OrderBy(c => Util.Dist(c.Origin, junc3)).FirstOrDefault();
@@ -472,9 +479,9 @@ public class ConvertToConduitCommand : IExternalCommand
                             if (arcCfg.ApplyColor) { var sc = GetStyleColor(arcSeg.LayerName); Util.ApplyColorOverride(cond1, view, sc); Util.ApplyColorOverride(cond2, view, sc); }
                             // CAD conduits are never added to the delete list. DeleteAfter only
                             // removes detail curves.
-                            createdByStyle[arcSeg.LayerName].Add(new CreatedInfo(cond1, new XYZ(l1Far.X, l1Far.Y, 0), junc, arcCfg.ElevationFt, genElev, internalLevel.Id));
-                            createdByStyle[arcSeg.LayerName].Add(new CreatedInfo(cond2, new XYZ(l2Far.X, l2Far.Y, 0), junc, arcCfg.ElevationFt, genElev, internalLevel.Id));
-                            conduitCount += 2;
+                            if (n1) createdByStyle[arcSeg.LayerName].Add(new CreatedInfo(cond1, new XYZ(l1Far.X, l1Far.Y, 0), junc, arcCfg.ElevationFt, genElev, internalLevel.Id));
+                            if (n2) createdByStyle[arcSeg.LayerName].Add(new CreatedInfo(cond2, new XYZ(l2Far.X, l2Far.Y, 0), junc, arcCfg.ElevationFt, genElev, internalLevel.Id));
+                            conduitCount += (n1 ? 1 : 0) + (n2 ? 1 : 0);
                         }
                         catch { }
                     }
