@@ -109,8 +109,7 @@ public class DetailToChamferedWireCommand : IExternalCommand
             if (!detailCurves.Any()) continue;
 
             // Every matching curve in the view is gathered for optional deletion, including
-            // unbound ones and those too short to become segments.
-            allSourceCurves.AddRange(detailCurves);
+            // unbound ones and those too short to become segments, once the view has a wire.
 
             List<(XYZ S, XYZ E)> lineSegs = new();
             List<(XYZ S, XYZ E)> arcBridges = new();
@@ -314,7 +313,7 @@ public class DetailToChamferedWireCommand : IExternalCommand
             int vCreated = 0, vSkipped = 0;
 
             // Each view gets its own transaction, so a failure rolls back only that view's wires.
-            // The counts of wires already created in that view are still added to the totals.
+            // Wires of a rolled-back view are counted as skipped rather than created.
             using var t = new Transaction(doc, $"DRABEBEX - Detail Lines to Chamfered Wire [{view.Name}]");
             t.Start();
             try
@@ -338,16 +337,18 @@ public class DetailToChamferedWireCommand : IExternalCommand
                     }
                 }
 
-                t.Commit();
+                if (t.Commit() != TransactionStatus.Committed) { vSkipped += vCreated; vCreated = 0; }
             }
             catch (Exception ex)
             {
+                vSkipped += vCreated; vCreated = 0;
                 t.RollBack();
                 DrabebexMsg.Task("DRABEBEX - Error", $"View: {view.Name}\n{ex.Message}");
             }
 
             totalCreated += vCreated;
             totalSkipped += vSkipped;
+            if (vCreated > 0) allSourceCurves.AddRange(detailCurves);
         }
 
         static XYZ? LineIntersect2D(XYZ a, XYZ da, XYZ b, XYZ db)
@@ -379,8 +380,8 @@ public class DetailToChamferedWireCommand : IExternalCommand
             $"Wires created:   {totalCreated}\n" +
             $"Skipped:         {totalSkipped}");
 
-        // Deletion runs only if at least one wire was made. It still removes the source curves of
-        // every processed view, including views where no wire was created.
+        // Deletion runs only if at least one wire was made. It removes the source curves only of
+        // views where at least one wire was created.
         if (dlg.DeleteDetailLines && totalCreated > 0)
         {
             using var t2 = new Transaction(doc, "DRABEBEX - Delete Source Detail Lines");
