@@ -47,6 +47,7 @@ using System;
 
         // Element queue (loop-based workflow)
         private List<ElementId> _elementQueue;
+        private ElementId _linkedElemId = ElementId.InvalidElementId;
         private int _elemIdx  = 0;
         private int _dimCount = 0;
 
@@ -151,6 +152,7 @@ using System;
             if (firstRef == null) { Finish(uidoc, true); return; }
 
             _elementQueue = new List<ElementId> { firstRef.ElementId };
+            _linkedElemId = firstRef.LinkedElementId;
             _elemIdx      = 0;
             _savedViewId  = view.Id;
 
@@ -194,7 +196,7 @@ using System;
             XYZ c;
             if (first is RevitLinkInstance lnk)
             {
-                Element linked = lnk.GetLinkDocument()?.GetElement(eid);
+                Element linked = lnk.GetLinkDocument()?.GetElement(_linkedElemId);
                 XYZ lc = linked != null ? DimProActions.GetCenterPublic(linked, null) : null;
                 if (lc == null) { DimProActions.Log("ElementToPoint: linked center null."); return; }
                 c = lnk.GetTotalTransform().OfPoint(lc);
