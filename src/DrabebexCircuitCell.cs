@@ -528,7 +528,7 @@ namespace DRABEBEX
                 Match tk = TokenRx.Match(typed ?? "");
                 if (tk.Success)
                 {
-                    List<Match> nums = SlotMatches(tk.Value);
+                    List<Match> nums = Regex.Matches(tk.Value, @"\d+").Cast<Match>().ToList();
                     if (nums.Count > 0 && HasLetter(tk.Value))
                     { prefix = tk.Value.Substring(0, nums[0].Index);
                       suffix = tk.Value.Substring(nums[0].Index + nums[0].Length); }
