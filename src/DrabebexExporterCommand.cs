@@ -345,11 +345,10 @@ namespace DRABEBEX
                                               string sep,
                                               Document doc)
         {
-            // Literal tokens are dropped, and tokens that resolve to empty are skipped. Missing
+            // Literal tokens are used as text, and tokens that resolve to empty are skipped. Missing
             // parameters therefore leave no double separators, and all tokens empty gives "".
             var parts = tokens
-                .Where(t => !t.IsLiteral)
-                .Select(t => GetParamValue(sheet, t.Value, doc) ?? "")
+                .Select(t => t.IsLiteral ? (t.Value ?? "") : (GetParamValue(sheet, t.Value, doc) ?? ""))
                 .Where(v => !string.IsNullOrEmpty(v))
                 .ToList();
 
@@ -383,8 +382,7 @@ namespace DRABEBEX
                         // and the token is skipped in the file name.
                         if (revId != null && revId != ElementId.InvalidElementId)
                         {
-                            var revEl = doc.GetElement(revId);
-                            return revEl?.get_Parameter(BuiltInParameter.SHEET_CURRENT_REVISION)?.AsString() ?? "";
+                            return sheet.get_Parameter(BuiltInParameter.SHEET_CURRENT_REVISION)?.AsString() ?? "";
                         }
                     }
                     catch { }

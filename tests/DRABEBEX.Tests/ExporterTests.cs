@@ -34,7 +34,7 @@ namespace DRABEBEX.Tests
             }
             Assert.Equal((4, 0), (log.OkCount, log.FailCount));
             var files = Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f).ToList();
-            Assert.Equal(new[] { "P-7_E-101_Lighting Layout.dwg", "P-7_E-101_Lighting Layout.pdf", "P-7_E-102_Power_ Ground_First.dwg", "P-7_E-102_Power_ Ground_First.pdf" }, files);
+            Assert.Equal(new[] { "P-7_x_E-101_Lighting Layout.dwg", "P-7_x_E-101_Lighting Layout.pdf", "P-7_x_E-102_Power_ Ground_First.dwg", "P-7_x_E-102_Power_ Ground_First.pdf" }, files);
             Assert.Contains("view: E-102 - Power: Ground/First", File.ReadAllLines(Path.Combine(folder, files[3])));
         }
     }
