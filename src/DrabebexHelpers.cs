@@ -33,10 +33,10 @@ namespace DRABEBEX
             {
                 fa.DeleteAllWarnings();
                 // DeleteAllWarnings clears only warnings, so anything left at Error severity is
-                // real; ProceedWithCommit hands it back to Revit to resolve or roll back instead
-                // of letting Continue end the transaction here.
+                // real; Continue hands it back to Revit's standard failure handling to resolve
+                // or roll back.
                 if (fa.GetSeverity() == FailureSeverity.Error)
-                    return FailureProcessingResult.ProceedWithCommit;
+                    return FailureProcessingResult.Continue;
             }
             catch { }
             return FailureProcessingResult.Continue;
