@@ -168,10 +168,10 @@ namespace DRABEBEX
         /// <summary>Apply staged edits for placeholder sheets only.</summary>
         private void PhApply()
         {
-            var newRows = _phRows.Where(r => r.IsNew).ToList();
+            var newRows = _phRows.Where(r => r.IsNew && !r.PendingDelete).ToList();
             var deleted = _phRows.Where(r => !r.IsNew && r.PendingDelete).ToList();
             var existing = _phRows.Where(r => !r.IsNew && !r.PendingDelete && r.IsDirty).ToList();
-            // Rows marked new and also pending delete fall into newRows, because deletion is only
+            // Rows marked new and also pending delete are simply discarded, because deletion is only
             // taken for existing sheets.
             if (newRows.Count == 0 && existing.Count == 0 && deleted.Count == 0) { ShowErr("Nothing to apply."); return; }
 
