@@ -129,7 +129,7 @@ namespace DRABEBEX
                     double denom = adx * bdy - ady * bdx;
                     // Parallel test scaled by both lengths, so it does not depend on segment size.
                     // Parallel and overlapping segments create no crossing.
-                    if (Math.Abs(denom) < 1e-06 * aLen * bLen)
+                    if (Math.Abs(denom) <= 1e-06 * aLen * bLen)
                         continue;
 
                     double ox = b0.X - a0.X;
