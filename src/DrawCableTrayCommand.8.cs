@@ -203,9 +203,9 @@ namespace DRABEBEX
                         try
                         {
                             XYZ np = cc.Origin; XYZ qp = Util.NearestSurfacePt(el, np);
-                            // Cut-back is tried only for non-straight curves whose target sits at
+                            // Cut-back is tried only for straight runs whose target sits at
                             // least hostW above or below the connector.
-                            if (qp != null && fcu != null && !(fcu.Curve is Line) && Math.Abs(qp.Z - np.Z) / MMF >= hostW)
+                            if (qp != null && fcu != null && fcu.Curve is Line && Math.Abs(qp.Z - np.Z) / MMF >= hostW)
                             {
                             double horiz = Math.Sqrt((qp.X - np.X) * (qp.X - np.X) + (qp.Y - np.Y) * (qp.Y - np.Y));
                             // A horizontal gap under 10 mm is left as is. A gap of hostW or more
