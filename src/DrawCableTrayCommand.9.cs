@@ -90,8 +90,21 @@ namespace DRABEBEX
                 string tmpErr = null;
                 Action cleanupRed = () =>
                 {
-                    try { if (tmpGrp != null) { tmpGrp.UngroupMembers(); doc.Delete(tmpGrp.Id); } } catch { }
+                    try
+                    {
+                        if (tmpGrp != null || tmpIds.Count > 0)
+                            using (Transaction hlT = new Transaction(doc, "DRABEBEX pick highlight"))
+                            {
+                                hlT.Start();
+                                try { if (tmpGrp != null) { tmpGrp.UngroupMembers(); doc.Delete(tmpGrp.Id); } } catch { }
+                                var left = tmpIds.Where(id => doc.GetElement(id) != null).ToList();
+                                if (left.Count > 0) doc.Delete(left);
+                                hlT.Commit();
+                            }
+                    }
+                    catch { }
                     tmpGrp = null;
+                    tmpIds = new HashSet<ElementId>();
                 };
                 System.Func<OverrideGraphicSettings> redOgs = () =>
                 {
@@ -148,6 +161,9 @@ namespace DRABEBEX
                     try
                     {
                         if (!tmpOk) return;
+                        using (Transaction hlT = new Transaction(doc, "DRABEBEX pick highlight"))
+                        {
+                        hlT.Start();
                         var ids = new List<ElementId>();
                         for (int i2 = startIdx; i2 < raw.Count; i2++)
                         {
@@ -161,8 +177,15 @@ namespace DRABEBEX
                             if (!lineStyled) tmpView.SetElementOverrides(dl.Id, redOgs());
                             ids.Add(dl.Id);
                         }
-                        if (ids.Count > 0) tmpGrp = doc.Create.NewGroup(ids);
-                        tmpIds = new HashSet<ElementId>(ids);
+                        if (ids.Count > 0)
+                        {
+                            tmpIds.UnionWith(ids);
+                            if (tmpGrp != null) tmpGrp.UngroupMembers();
+                            tmpGrp = null;
+                            tmpGrp = doc.Create.NewGroup(tmpIds);
+                        }
+                        hlT.Commit();
+                        }
                     }
                     catch { cleanupRed(); }
                 };
