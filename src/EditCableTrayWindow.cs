@@ -88,20 +88,19 @@ namespace DRABEBEX {
                            bool mixedW = false, bool mixedH = false, bool mixedB = false) {
             _lblSel.Text = info ?? "";
             // A mixed value is stored as NaN, so any typed value later counts as a change. The box
-            // keeps its text only when the value passed in is not NaN, so a NaN value leaves the
-            // old text in place.
+            // is emptied when the stored value is NaN, so an untouched box requests nothing.
             _initW = mixedW ? double.NaN : w;
             _initH = mixedH ? double.NaN : h;
             _initB = mixedB ? double.NaN : b;
             // One decimal place is shown, so the number in the box can differ from the real size
             // by up to 0.05. The change tolerance in the Apply handler matches this.
-            if (!double.IsNaN(w)) _tbW.Text = w.ToString("0.#", CultureInfo.InvariantCulture);
-            if (!double.IsNaN(h)) _tbH.Text = h.ToString("0.#", CultureInfo.InvariantCulture);
+            _tbW.Text = double.IsNaN(_initW) ? "" : w.ToString("0.#", CultureInfo.InvariantCulture);
+            _tbH.Text = double.IsNaN(_initH) ? "" : h.ToString("0.#", CultureInfo.InvariantCulture);
+            _tbB.Text = double.IsNaN(_initB) ? "" : b.ToString("0.#", CultureInfo.InvariantCulture);
             if (!double.IsNaN(b)) {
-                _tbB.Text = b.ToString("0.#", CultureInfo.InvariantCulture);
                 // The level-move box is filled only while it is empty, so a bottom the user typed
                 // there survives later selections.
-                if (string.IsNullOrEmpty(_tbSpotB.Text)) _tbSpotB.Text = _tbB.Text;   // spot bottom defaults to here
+                if (string.IsNullOrEmpty(_tbSpotB.Text)) _tbSpotB.Text = b.ToString("0.#", CultureInfo.InvariantCulture);   // spot bottom defaults to here
             }
             SetErr("");
         }
