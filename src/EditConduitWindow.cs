@@ -50,11 +50,12 @@ namespace DRABEBEX
             // counts as a change, even one equal to some parts' current value.
             _initD = mixedD ? double.NaN : d;
             _initB = mixedB ? double.NaN : b;
-            // When d is NaN the box keeps its earlier text instead of being cleared.
-            if (!double.IsNaN(d)) _tbD.Text = d.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+            // When the stored value is NaN the box is cleared, so an untouched box requests nothing.
+            _tbD.Text = double.IsNaN(_initD) ? "" : d.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+            _tbB.Text = double.IsNaN(_initB) ? "" : b.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
             // The level-move box is filled from Bottom only while it is empty, so a height the
             // user typed there survives later selections.
-            if (!double.IsNaN(b)) { _tbB.Text = b.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture); if (string.IsNullOrEmpty(_tbSpotB.Text)) _tbSpotB.Text = _tbB.Text; }
+            if (!double.IsNaN(b) && string.IsNullOrEmpty(_tbSpotB.Text)) _tbSpotB.Text = b.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
             SetErr("");
         }
         /// <summary>
