@@ -102,8 +102,8 @@ namespace DRABEBEX
         {
             RadioButton rb = new RadioButton { Content = text, GroupName = group, IsChecked = on, Foreground = SpTheme.TEXT, FontSize = 11, Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
             // Each radio button raises Checked when it turns on. A single scope change therefore
-            // reloads once, for the newly checked button.
-            rb.Checked += (s, e) => { if (!_building) Reload(); };
+            // requests one reload, for the newly checked button, with the same confirmation as Reload.
+            rb.Checked += (s, e) => { if (!_building) OnReloadClick(); };
             return rb;
         }
 
