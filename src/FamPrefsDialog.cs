@@ -76,7 +76,7 @@ namespace DRABEBEX
             searchRow.Margin = new Thickness(10, 0, 10, 6);
             // Refiltering on every keystroke; _view is assigned further down in the constructor,
             // which is fine because the handler only runs after the window is shown.
-            _search.TextChanged += (s, e) => _view.Refresh();
+            _search.TextChanged += (s, e) => { _grid.CommitEdit(DataGridEditingUnit.Row, true); _view.Refresh(); };
             Grid.SetRow(searchRow, 1);
             root.Children.Add(searchRow);
 
