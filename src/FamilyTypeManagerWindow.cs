@@ -901,9 +901,9 @@ namespace DRABEBEX
                     });
             }
 
-            // The type grid is given the shared list instance. It is cleared and refilled on each
-            // family selection, then reassigned.
-            _typeGrid.ItemsSource = _allTypeRows;
+            // The type grid is given a new copy of the shared list, which is cleared and refilled
+            // on each family selection.
+            _typeGrid.ItemsSource = _allTypeRows.ToList();
         }
 
         private void OnTypeSelected(object sender, SelectionChangedEventArgs e)
