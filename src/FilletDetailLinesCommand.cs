@@ -148,9 +148,9 @@ namespace DRABEBEX
                         .ToList();
 
                     // ── Pass 1: edit existing arcs ────────────────────────────────
-                    // Track which original lines (by ElementId) have been consumed by an arc edit,
-                    // so the new-fillet pass doesn't try to fillet the same corners again.
+                    // Track which original lines (by ElementId) have been consumed by an arc edit.
                     HashSet<ElementId> consumedLineIds = new HashSet<ElementId>();
+                    List<DetailLine> newStubs = new List<DetailLine>();
                     // Runs on a copy because elements get deleted while it loops. The validity
                     // checks drop arcs that an earlier edit removed.
                     foreach (DetailArc arcEl in filteredArcs.ToList())
@@ -166,8 +166,7 @@ namespace DRABEBEX
                         // Skip arcs that already have the correct radius
                         if (Math.Abs(existingR - rFt) < (0.5 / 304.8))
                         {
-                            // Already correct — but still need to consume the stub lines it attaches to,
-                            // otherwise Pass 2 will try to fillet those corners too.
+                            // Already correct — still record the stub lines it attaches to as consumed.
                             var ptA = arcCurve.GetEndPoint(0);
                             var ptB = arcCurve.GetEndPoint(1);
                             DetailLine? stubA = FindStubLine(viewLines, ptA);
@@ -182,14 +181,16 @@ namespace DRABEBEX
                             viewLines, rFt, consumedLineIds,
                             out DetailLine? nlA, out DetailLine? nlB,
                             debugLines: dbgErrors);
-                        if (ok) edited++; else skipped++;
+                        if (ok) { edited++; if (nlA != null) newStubs.Add(nlA); if (nlB != null) newStubs.Add(nlB); }
+                        else skipped++;
                     }
 
                     // ── Pass 2: add new fillets at corners not yet consumed ───────
-                    // Use the selected lines that are still valid and were not
-                    // used as stubs by pass 1, so we don't double-fillet their corners.
+                    // Use the selected lines that are still valid plus the stubs rebuilt by
+                    // pass 1; endpoints meeting an arc are skipped, so we don't double-fillet.
                     List<DetailLine> allLines = filteredLines
-                        .Where(l => l.IsValidObject && !consumedLineIds.Contains(l.Id))
+                        .Concat(newStubs)
+                        .Where(l => l.IsValidObject)
                         .ToList();
 
                     var (f, s, tl) = AddNewFillets(doc, view, allLines, rFt);
@@ -227,14 +228,25 @@ namespace DRABEBEX
             // A corner needs two different lines, so fewer than two lines can produce nothing.
             if (lines.Count < 2) return (0, 0, 0);
 
+            // Endpoints that meet a detail arc are fillet tangent points, not corners.
+            List<XYZ> arcEnds = new FilteredElementCollector(doc, view.Id)
+                .OfClass(typeof(CurveElement))
+                .OfType<DetailArc>()
+                .Select(a => a.GeometryCurve)
+                .Where(ac => ac != null && ac.IsBound)
+                .SelectMany(ac => new[] { ac.GetEndPoint(0), ac.GetEndPoint(1) })
+                .ToList();
+
             var endpoints = new List<(int lineIdx, int end, XYZ pt)>();
             for (int i = 0; i < lines.Count; i++)
             {
                 if (!lines[i].IsValidObject) continue;
                 Curve? c = lines[i].GeometryCurve;
                 if (c == null) continue;
-                endpoints.Add((i, 0, c.GetEndPoint(0)));
-                endpoints.Add((i, 1, c.GetEndPoint(1)));
+                XYZ e0 = c.GetEndPoint(0);
+                XYZ e1 = c.GetEndPoint(1);
+                if (!arcEnds.Any(p => p.DistanceTo(e0) <= CORNER_TOL_FT)) endpoints.Add((i, 0, e0));
+                if (!arcEnds.Any(p => p.DistanceTo(e1) <= CORNER_TOL_FT)) endpoints.Add((i, 1, e1));
             }
 
             var corners = new List<(int lineA, int endA, int lineB, int endB, XYZ corner)>();
@@ -381,6 +393,8 @@ namespace DRABEBEX
 
                 DetailLine? fullLineA = FindFullLine(pool, new XYZ(freeA.X, freeA.Y, Z), stubA.Id);
                 DetailLine? fullLineB = FindFullLine(pool, new XYZ(freeB.X, freeB.Y, Z), stubB.Id);
+                if (fullLineA != null && !ContinuesStub(fullLineA, freeA, unitAtoFree)) fullLineA = null;
+                if (fullLineB != null && !ContinuesStub(fullLineB, freeB, unitBtoFree)) fullLineB = null;
                 double fullLenA = fullLineA != null ? fullLineA.GeometryCurve.Length : 0.0;
                 double fullLenB = fullLineB != null ? fullLineB.GeometryCurve.Length : 0.0;
                 // Available length runs past the stub onto the adjoining full line. A bigger
@@ -585,6 +599,14 @@ namespace DRABEBEX
                 if (d <= CORNER_TOL_FT && d < minDist) { minDist = d; best = l; }
             }
             return best;
+        }
+
+        // True when the line carries on straight past the stub's free end, in the stub's direction.
+        private static bool ContinuesStub(DetailLine line, XYZ stubFreeEnd, XYZ dir)
+        {
+            XYZ far = GetFreeEnd(line, stubFreeEnd);
+            double dx = far.X - stubFreeEnd.X, dy = far.Y - stubFreeEnd.Y;
+            return Math.Abs(dx * dir.Y - dy * dir.X) <= CORNER_TOL_FT && dx * dir.X + dy * dir.Y > 0;
         }
 
         // Returns the line's endpoint farther from the given touch point.
