@@ -312,9 +312,9 @@ namespace DRABEBEX
             tb.TextChanged += (s, e) =>
             {
                 double v;
-                // The parse uses the invariant culture, so "2,5" is not read as 2.5. Negative
+                // A decimal comma is read as a decimal point, so "2,5" is read as 2.5. Negative
                 // numbers, and 0 where zero is not allowed, fall through to onChange(0).
-                if (double.TryParse(tb.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out v) && (allowZero ? v >= 0 : v > 0))
+                if (double.TryParse(tb.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v) && (allowZero ? v >= 0 : v > 0))
                     onChange(v);
                 else
                     onChange(0); // signals "not valid yet" to the handler but keep box as typed
