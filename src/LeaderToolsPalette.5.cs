@@ -389,8 +389,11 @@ namespace DRABEBEX
             { DrabebexMsg.Task("Export Comments", "Failed to export: " + ex.Message); }
         }
 
+        private bool _commentStoreUnreadable;
+
         private void SaveStoredComments()
         {
+            if (_commentStoreUnreadable) return;
             try
             {
                 var dir = System.IO.Path.GetDirectoryName(_commentStorePath);
@@ -413,26 +416,28 @@ namespace DRABEBEX
         private void LoadStoredComments()
         {
             _storedComments.Clear();
+            _commentStoreUnreadable = false;
             try
             {
                 // The list was already cleared above. If the file is missing or reading it throws,
-                // the page starts with an empty list instead of stale entries.
+                // the page starts with an empty list instead of stale entries. After a failed read,
+                // saving is held back so the existing file is not overwritten.
                 if (!System.IO.File.Exists(_commentStorePath)) return;
                 foreach (var sc in ParseCommentJson(System.IO.File.ReadAllText(_commentStorePath)))
                     if (sc != null && !string.IsNullOrWhiteSpace(sc.Comment)) _storedComments.Add(sc);
             }
-            catch { }
+            catch { _commentStoreUnreadable = true; }
         }
 
         private static List<StoredComment> ParseCommentJson(string json)
         {
             var result = new List<StoredComment>();
             if (string.IsNullOrWhiteSpace(json)) return result;
-            // Each match runs from an opening brace to the first closing brace, so the objects
-            // must be flat. A '}' inside a comment's text cuts that object short, and any nested
-            // object is split apart. The outer array brackets are never checked, so any text that
+            // Each match runs from an opening brace to the first closing brace outside quoted
+            // strings, so the objects must be flat. A '}' inside a comment's text is kept, but any
+            // nested object is split apart. The outer array brackets are never checked, so any text that
             // contains brace-delimited fragments can yield entries.
-            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(json, @"\{[^}]*\}"))
+            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(json, @"\{(?:[^{}""]|""(?:[^""\\]|\\.)*"")*\}"))
             {
                 var sc = StoredComment.FromJson(m.Value);
                 if (sc != null) result.Add(sc);
