@@ -44,8 +44,8 @@ namespace DRABEBEX
         {
             // ── Panel name
             PanelName =
-                Bip(Autodesk.Revit.DB.BuiltInParameter.ELECTRICAL_EQUIPMENT_NAME)
-                ?? Bip(Autodesk.Revit.DB.BuiltInParameter.RBS_ELEC_PANEL_NAME)
+                BipNonEmpty(Autodesk.Revit.DB.BuiltInParameter.ELECTRICAL_EQUIPMENT_NAME)
+                ?? BipNonEmpty(Autodesk.Revit.DB.BuiltInParameter.RBS_ELEC_PANEL_NAME)
                 ?? Instance.Name;
 
             // ── Level
