@@ -544,11 +544,21 @@ public partial class PanelSLDCommand : IExternalCommand
 
     private static double? LeadingNumber(string t)
     {
-        // Takes the first number in the text, with a comma treated as the decimal mark. Example:
-        // "12,5 kVA" → 12.5.
-        var m = System.Text.RegularExpressions.Regex.Match(t ?? "", @"-?\d+(?:[.,]\d+)?");
-        if (m.Success && double.TryParse(m.Value.Replace(',', '.'), System.Globalization.NumberStyles.Float,
-                                         System.Globalization.CultureInfo.InvariantCulture, out double v))
+        // Takes the first number in the text; with both marks the later one is the decimal mark,
+        // a single comma with at most two digits after it is the decimal mark, other commas are
+        // thousands separators. Example: "12,5 kVA" → 12.5, "1.234,5 kVA" → 1234.5.
+        var m = System.Text.RegularExpressions.Regex.Match(t ?? "", @"-?\d[\d.,]*\d|-?\d");
+        if (!m.Success) return null;
+        string num = m.Value;
+        if (num.Contains(".") && num.Contains(","))
+            num = num.LastIndexOf(',') > num.LastIndexOf('.') ? num.Replace(".", "").Replace(',', '.') : num.Replace(",", "");
+        else if (num.Contains(","))
+        {
+            int last = num.LastIndexOf(',');
+            num = (num.Length - last - 1) <= 2 && num.IndexOf(',') == last ? num.Replace(',', '.') : num.Replace(",", "");
+        }
+        if (double.TryParse(num, System.Globalization.NumberStyles.Float,
+                            System.Globalization.CultureInfo.InvariantCulture, out double v))
             return v;
         return null;
     }
