@@ -307,7 +307,7 @@ namespace DRABEBEX
         public static string Reorder(Document doc, List<ElementId> ordered)
         {
             // The first static method with this name is taken, whatever its overload.
-            var m = typeof(Revision).GetMethods(ST).FirstOrDefault(delegate(MethodInfo x) { return x.Name == "ReorderRevisions"; });
+            var m = typeof(Revision).GetMethods(ST).FirstOrDefault(delegate(MethodInfo x) { return x.Name == "ReorderRevisionSequence"; });
             if (m == null) return "Changing the revision order is not supported by this Revit version.";
             try
             {
@@ -327,17 +327,17 @@ namespace DRABEBEX
 
         public static string Merge(Revision rv, bool up)
         {
-            // Names are tried in order and the first parameterless instance method found is used.
+            // Names are tried in order and the first static method taking a document and a revision id is used.
             var names = up ? new[] { "CombineWithPrevious", "MergeWithPrevious", "MergeUp" }
                            : new[] { "CombineWithNext", "MergeWithNext", "MergeDown" };
             MethodInfo m = null;
             foreach (var n in names)
             {
-                m = typeof(Revision).GetMethod(n, IN, null, Type.EmptyTypes, null);
+                m = typeof(Revision).GetMethod(n, ST, null, new Type[] { typeof(Document), typeof(ElementId) }, null);
                 if (m != null) break;
             }
             if (m == null) return "Merging revisions is not supported by this Revit version.";
-            try { m.Invoke(rv, null); return null; }
+            try { m.Invoke(null, new object[] { rv.Document, rv.Id }); return null; }
             catch (TargetInvocationException tie) { return (tie.InnerException ?? tie).Message; }
             catch (Exception ex) { return ex.Message; }
         }
@@ -377,6 +377,11 @@ namespace DRABEBEX
                     }
                     else if (pt == typeof(int)) args[i] = (pn.Contains("digit") || pn.Contains("width") || pn.Contains("length")) ? digits : start;
                     else if (pt == typeof(bool)) args[i] = false;
+                    else if (pt.IsClass && pt.Name.EndsWith("RevisionSettings") && pt.GetConstructor(Type.EmptyTypes) != null)
+                    {
+                        try { args[i] = SeqSettings(pt, prefix, suffix, start, digits, alphabet); }
+                        catch (Exception ex) { last = ((ex as TargetInvocationException)?.InnerException ?? ex).Message; ok = false; }
+                    }
                     else if (pt.IsGenericType && pt.GetGenericArguments().Length == 1 &&
                              pt.GetGenericArguments()[0] == typeof(string) && pt.IsAssignableFrom(typeof(List<string>)))
                         args[i] = (alphabet ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
@@ -388,6 +393,28 @@ namespace DRABEBEX
                 catch (Exception ex) { last = ex.Message; }
             }
             return last;
+        }
+
+        // Fills a numbering settings object by property name, the same way parameters are matched.
+        private static object SeqSettings(Type pt, string prefix, string suffix, int start, int digits, string alphabet)
+        {
+            var o = Activator.CreateInstance(pt);
+            foreach (var pi in pt.GetProperties(IN))
+            {
+                if (!pi.CanWrite) continue;
+                string pn = pi.Name.ToLowerInvariant();
+                if (pi.PropertyType == typeof(string))
+                {
+                    if (pn.Contains("prefix")) pi.SetValue(o, prefix ?? "", null);
+                    else if (pn.Contains("suffix")) pi.SetValue(o, suffix ?? "", null);
+                }
+                else if (pi.PropertyType == typeof(int))
+                    pi.SetValue(o, (pn.Contains("digit") || pn.Contains("width") || pn.Contains("length")) ? digits : start, null);
+            }
+            var sm = pt.GetMethod("SetSequence", IN);
+            if (sm != null)
+                sm.Invoke(o, new object[] { (alphabet ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList() });
+            return o;
         }
     }
 }

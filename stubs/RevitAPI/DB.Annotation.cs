@@ -363,7 +363,25 @@ namespace Autodesk.Revit.DB
         public string RevisionDate { get; set; } = "";
         public RevisionVisibility Visibility { get; set; } = RevisionVisibility.CloudAndTagVisible;
         public ElementId RevisionNumberingSequenceId { get; set; } = ElementId.InvalidElementId;
-        public int SequenceNumber => Document.AllElements.OfType<Revision>().OrderBy(r => r.Id.Value).ToList().IndexOf(this) + 1;
+        internal int Order;
+        public int SequenceNumber => Ordered(Document).IndexOf(this) + 1;
+        static List<Revision> Ordered(Document doc) => doc.AllElements.OfType<Revision>().OrderBy(r => r.Order).ThenBy(r => r.Id.Value).ToList();
+        public static void ReorderRevisionSequence(Document document, IList<ElementId> newSequence)
+        { document.CheckModifiable(); int i = 0; foreach (var id in newSequence) ((Revision)document.GetElement(id)).Order = ++i; }
+        public static ElementId CombineWithNext(Document document, ElementId revisionId) => Combine(document, revisionId, 1);
+        public static ElementId CombineWithPrevious(Document document, ElementId revisionId) => Combine(document, revisionId, -1);
+        // The revision is deleted and the sheets that showed it show its neighbour instead.
+        static ElementId Combine(Document doc, ElementId id, int step)
+        {
+            doc.CheckModifiable();
+            var all = Ordered(doc);
+            int at = all.FindIndex(r => r.Id == id), i = at + step;
+            if (at < 0 || i < 0 || i >= all.Count) throw new Autodesk.Revit.Exceptions.ArgumentException("There is no revision to combine with.");
+            foreach (var sh in doc.AllElements.OfType<ViewSheet>().Where(v => v.AdditionalRevisions.Contains(id)))
+                sh.AdditionalRevisions = sh.AdditionalRevisions.Select(x => x == id ? all[i].Id : x).Distinct().ToList();
+            doc.Delete(id);
+            return all[i].Id;
+        }
         public string RevisionNumber
         {
             get

@@ -23,6 +23,13 @@ namespace DRABEBEX.Tests
             Assert.Null(m.Tx(() => SgRevApi.CreateSequence(m.Doc, false, "Letters", "", "", 0, 0, "A, B")));
             Assert.NotNull(m.Tx(() => SgRevApi.CreateSequence(m.Doc, true, "Client", "", "", 1, 1, "")));
             Assert.Equal(2, SgRevApi.GetSequences(m.Doc).Count);
+
+            // Move Up / Down and Merge reach the revisions.
+            var rev2 = m.Tx(() => Revision.Create(m.Doc));
+            Assert.Null(m.Tx(() => SgRevApi.Reorder(m.Doc, new List<ElementId> { rev2.Id, rev.Id })));
+            Assert.Equal((1, 2), (rev2.SequenceNumber, rev.SequenceNumber));
+            Assert.Null(m.Tx(() => SgRevApi.Merge(rev2, false)));
+            Assert.Equal(rev.Id, new FilteredElementCollector(m.Doc).OfClass(typeof(Revision)).Single().Id);
         }
 
         [Fact]
