@@ -24,6 +24,7 @@ namespace DRABEBEX
         private TextBox _tbSearch;
         private StackPanel _listPanel;
         private readonly List<CheckBox> _checks = new List<CheckBox>();
+        private readonly HashSet<string> _checkedNames = new HashSet<string>();
         private Button _btnAdd;
 
         public List<string> SelectedNames { get; private set; } = new List<string>();
@@ -72,9 +73,8 @@ namespace DRABEBEX
             btnSkip.Click += (s, e) => { DialogResult = false; };
             _btnAdd.Click += (s, e) =>
             {
-                // Tag holds the plain name, so the result lists exactly the ticked rows that are
-                // visible right now.
-                SelectedNames = _checks.Where(c => c.IsChecked == true).Select(c => (string)c.Tag).ToList();
+                // The result lists every ticked name, including rows hidden by the current search.
+                SelectedNames = _allNames.Where(n => _checkedNames.Contains(n)).ToList();
                 DialogResult = true;
             };
             btnBar.Children.Add(btnSkip);
@@ -105,8 +105,8 @@ namespace DRABEBEX
                 var cb = new CheckBox { Content = n, Tag = n, Foreground = TEXT, FontSize = 12, Margin = new Thickness(2, 5, 2, 5) };
                 // Each box updates the button label itself, so the count stays right after a
                 // rebuild as well.
-                cb.Checked += (s, e) => UpdateAddLabel();
-                cb.Unchecked += (s, e) => UpdateAddLabel();
+                cb.Checked += (s, e) => { _checkedNames.Add(n); UpdateAddLabel(); };
+                cb.Unchecked += (s, e) => { _checkedNames.Remove(n); UpdateAddLabel(); };
                 _checks.Add(cb);
                 _listPanel.Children.Add(cb);
             }
@@ -123,17 +123,16 @@ namespace DRABEBEX
                 ? _allNames
                 : _allNames.Where(n => n.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
 
-            // Ticked names must be captured before BuildList discards the old checkboxes.
-            var checkedNames = new HashSet<string>(_checks.Where(c => c.IsChecked == true).Select(c => (string)c.Tag));
+            // Ticked names are kept in _checkedNames, so they survive BuildList discarding the old checkboxes.
             BuildList(filtered);
             // Re-ticking raises Checked, which refreshes the count on the Add button.
             foreach (var cb in _checks)
-                if (checkedNames.Contains((string)cb.Tag)) cb.IsChecked = true;
+                if (_checkedNames.Contains((string)cb.Tag)) cb.IsChecked = true;
         }
 
         private void UpdateAddLabel()
         {
-            int count = _checks.Count(c => c.IsChecked == true);
+            int count = _checkedNames.Count;
             // With nothing ticked the label has no count, e.g. "Add Selected" rather than "Add
             // Selected (0)".
             _btnAdd.Content = count > 0 ? $"Add Selected ({count})" : "Add Selected";
