@@ -433,6 +433,8 @@ namespace DRABEBEX
 
                         // New revisions get every field written; existing ones only fields that
                         // differ from the snapshot taken in LoadRows.
+                        // An issued revision is read-only, so un-issuing happens before the field writes.
+                        if (!r.Issued && r.oIssued) { rev.Issued = false; Changed = true; }
                         if (isNew || r.Date != r.oDate) { rev.RevisionDate = r.Date ?? ""; Changed = true; }
                         if (isNew || r.Desc != r.oDesc) { rev.Description = r.Desc ?? ""; Changed = true; }
                         if (isNew || r.IssuedTo != r.oTo) { rev.IssuedTo = r.IssuedTo ?? ""; Changed = true; }
