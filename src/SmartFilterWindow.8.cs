@@ -478,12 +478,16 @@ namespace DRABEBEX
             return s;
         }
 
+        // Set when the profiles file exists but could not be read or parsed.
+        private bool _profilesUnreadable;
+
         private List<SfProfile> LoadProfiles()
         {
+            _profilesUnreadable = false;
             try
             {
-                // A missing, unreadable or unparsable store reads as no profiles, so the next
-                // write replaces that file.
+                // A missing, unreadable or unparsable store reads as no profiles. An existing
+                // file that cannot be read is flagged so the next write leaves it in place.
                 if (!File.Exists(ProfilesPath)) return new List<SfProfile>();
                 using (var ms = new MemoryStream(File.ReadAllBytes(ProfilesPath)))
                 {
@@ -491,10 +495,15 @@ namespace DRABEBEX
                     return list ?? new List<SfProfile>();
                 }
             }
-            catch { return new List<SfProfile>(); }
+            catch { _profilesUnreadable = true; return new List<SfProfile>(); }
         }
         private void WriteProfiles(List<SfProfile> profiles)
         {
+            if (_profilesUnreadable)
+            {
+                ShowMsg("The saved profiles file could not be read, so it was not overwritten:\n" + ProfilesPath);
+                return;
+            }
             try
             {
                 // The folder is created first because a first-time save may have no profiles
