@@ -183,6 +183,10 @@ namespace DRABEBEX
             return _lbVisParams == null ? null : _lbVisParams.SelectedItem as string;
         }
 
+        // View in which the ids in _visColoredIds were painted.
+        private ElementId _visHostViewId;
+        private View VisHostView(View fallback) => (_visHostViewId != null ? _doc.GetElement(_visHostViewId) as View : null) ?? fallback;
+
         private void ApplyColorsCore(bool shuffle)
         {
             var view = _doc?.ActiveView;
@@ -205,17 +209,19 @@ namespace DRABEBEX
             {
                 tx.Start();
                 // Clear previous paint first (host view only)
+                View prevHost = VisHostView(view);
                 foreach (var id in _visColoredIds)
                 {
-                    // Old paint is cleared only in the current view; ids painted in other views
+                    // Old paint is cleared in the view it was painted in; ids painted in other views
                     // stay tracked per view.
-                    try { view.SetElementOverrides(id, new OverrideGraphicSettings()); }
+                    try { prevHost.SetElementOverrides(id, new OverrideGraphicSettings()); }
                     catch { }
                 }
                 // The list is replaced, not appended, so it holds exactly what the current view
                 // now shows.
                 _visColoredIds.Clear();
                 _visColoredIds.AddRange(ApplyGroupsToView(view, groups, keys, true));
+                _visHostViewId = view.Id;
                 tx.Commit();
             }
             // Rows are rebuilt from the basis so the grid keeps its match order, not the color
@@ -257,6 +263,13 @@ namespace DRABEBEX
             using (var tx = new Transaction(_doc, "DRABEBEX Smart Filter – Apply to Views"))
             {
                 tx.Start();
+                // The host view's earlier paint is reset, in the view it was painted in, before it is repainted.
+                if (hostId != null && dlg.SelectedViewIds.Contains(hostId))
+                {
+                    View hv = VisHostView(_doc.ActiveView);
+                    foreach (var id in _visColoredIds)
+                    { try { hv.SetElementOverrides(id, new OverrideGraphicSettings()); } catch { } }
+                }
                 foreach (ElementId vid in dlg.SelectedViewIds)
                 {
                     var v = _doc.GetElement(vid) as View;
@@ -279,6 +292,7 @@ namespace DRABEBEX
                     {
                         _visColoredIds.Clear();
                         _visColoredIds.AddRange(painted);
+                        _visHostViewId = vid;
                         _visColoredByView.Remove(vid);      // legend tracked separately
                     }
                     else
@@ -297,11 +311,11 @@ namespace DRABEBEX
             using (var tx = new Transaction(_doc, "DRABEBEX Smart Filter – Reset Overrides"))
             {
                 tx.Start();
-                // Host paint is cleared in whatever view is active now, which may not be where it
-                // was painted.
-                if (view != null)
+                // Host paint is cleared in the view it was painted in.
+                View hostView = VisHostView(view);
+                if (hostView != null)
                     foreach (var id in _visColoredIds)
-                    { try { view.SetElementOverrides(id, new OverrideGraphicSettings()); } catch { } }
+                    { try { hostView.SetElementOverrides(id, new OverrideGraphicSettings()); } catch { } }
 
                 // A copy is iterated because entries may be removed inside the loop.
                 foreach (var kv in _visColoredByView.ToList())
@@ -411,6 +425,7 @@ namespace DRABEBEX
                 // the model, no legend is created.
                 View legendView = new FilteredElementCollector(_doc).OfClass(typeof(View)).Cast<View>()
                     .FirstOrDefault(v => v.ViewType == ViewType.Legend && !v.IsTemplate);
+                if (legendView == null) { Status("No legend view in the model to duplicate; create one legend view first."); return; }
 
                 using (var tx1 = new Transaction(_doc, "DRABEBEX Smart Filter – Create Legend"))
                 {
