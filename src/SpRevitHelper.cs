@@ -260,6 +260,7 @@ namespace DRABEBEX
             "ANGLE"                      => SpecTypeId.Angle,
             "YESNO"                      => SpecTypeId.Boolean.YesNo,
             "MATERIAL"                   => SpecTypeId.Reference.Material,
+            "IMAGE"                      => SpecTypeId.Reference.Image,
             "URL"                        => SpecTypeId.String.Url,
             "CURRENCY"                   => SpecTypeId.Currency,
             "MASS_DENSITY"               => SpecTypeId.MassDensity,

@@ -39,7 +39,7 @@ namespace Autodesk.Revit.DB
         public static class String { public static ForgeTypeId Text => S(":spec.string.text"); public static ForgeTypeId MultilineText => S(":spec.string.multilineText"); public static ForgeTypeId Url => S(":spec.string.url"); }
         public static class Int { public static ForgeTypeId Integer => S(":spec.int64"); }
         public static class Boolean { public static ForgeTypeId YesNo => S(":spec.bool"); }
-        public static class Reference { public static ForgeTypeId Material => S(":spec.reference.material"); }
+        public static class Reference { public static ForgeTypeId Material => S(":spec.reference.material"); public static ForgeTypeId Image => S(":spec.reference.image"); }
     }
 
     public static class GroupTypeId
