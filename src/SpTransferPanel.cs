@@ -359,7 +359,7 @@ namespace DRABEBEX
             // if it does not resolve to a listed family, and in that case the panel falls back to
             // _srcFam. A source that no longer exists by name clears the left grid but still
             // rebuilds the targets.
-            if (keep != null && _famByName.ContainsKey(keep.Name)) { SetSource(_famByName[keep.Name]); }
+            if (keep != null && keep.IsValidObject && _famByName.ContainsKey(keep.Name)) { SetSource(_famByName[keep.Name]); }
             else { _srcFam = null; _src.Clear(); FillTargets(); }
             RefreshViews();
         }
