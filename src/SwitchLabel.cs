@@ -92,6 +92,8 @@ public class SwitchLabelHandler : IExternalEventHandler
     /// <summary>Last PARAM_NAME for which EnsureSharedParameter was run — lets Execute
     /// skip the entire one-time block when the param is already bound in this doc.</summary>
     private static string _ensuredForParam = null;
+    /// <summary>Document in which EnsureSharedParameter was last run for _ensuredForParam.</summary>
+    private static Document _ensuredForDoc = null;
 
     public string GetName() => "DRABEBEX Switch Label";
 
@@ -166,8 +168,8 @@ public class SwitchLabelHandler : IExternalEventHandler
                     {
                         // The binding check walks every parameter binding, so it runs only the
                         // first time per parameter name rather than on every click.
-                        bool ranEIF = _ensuredForParam != PARAM_NAME;
-                        if (ranEIF) { EnsureSharedParameter(doc); _ensuredForParam = PARAM_NAME; }
+                        bool ranEIF = _ensuredForParam != PARAM_NAME || !doc.Equals(_ensuredForDoc);
+                        if (ranEIF) { EnsureSharedParameter(doc); _ensuredForParam = PARAM_NAME; _ensuredForDoc = doc; }
                         Log($"Execute: EnsureSharedParameter (ran={ranEIF}) took {stepSw.ElapsedMilliseconds}ms");
                         stepSw.Restart();
 
