@@ -178,10 +178,19 @@ namespace DRABEBEX
 
                 // IsLoaded blocks key handling before the window is shown and after it has closed,
                 // since a global hook can fire while the window's controls are missing or gone.
-                if (IsLoaded && ProcessKey(key))
+                // Label keys are only taken while this window or, during picking, Revit's main
+                // window is in the foreground; Caps Lock is always tracked.
+                if (IsLoaded && (key == Key.CapsLock || HookTargetActive()) && ProcessKey(key))
                     return (IntPtr)1;             // swallow — window handled it
             }
             return CallNextHookEx(_hookId, nCode, wParam, lParam);
+        }
+
+        private bool HookTargetActive()
+        {
+            IntPtr fg = GetForegroundWindow();
+            return fg == new System.Windows.Interop.WindowInteropHelper(this).Handle
+                || (_handler.Active && fg == _uiApp.MainWindowHandle);
         }
 
         // ── Build UI ──────────────────────────────────────────────────
@@ -378,7 +387,11 @@ namespace DRABEBEX
                 if (_labelCount == 1) return Letter(_currentIndex);
                 var parts = new List<string>();
                 for (int k = 0; k < _labelCount; k++)
-                    parts.Add(Letter((_currentIndex + k) % 26));
+                {
+                    string s = Letter((_currentIndex + k) % 26);
+                    if (_currentIndex + k > 25) s += "'";
+                    parts.Add(s);
+                }
                 return string.Join(",", parts);
             }
         }
@@ -419,7 +432,8 @@ namespace DRABEBEX
         // ── Keyboard ──────────────────────────────────────────────────
         private void OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            if (ProcessKey(e.Key)) e.Handled = true;
+            // Caps Lock is already tracked by the hook.
+            if (e.Key != Key.CapsLock && ProcessKey(e.Key)) e.Handled = true;
         }
 
         // ── Win32 Hook P/Invoke ───────────────────────────────────────
@@ -451,6 +465,9 @@ namespace DRABEBEX
 
         [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
         private static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern IntPtr GetForegroundWindow();
 
         private const int    VK_CAPITAL   = 0x14;
         private const uint   WM_KEYUP_MSG = 0x0101;
@@ -490,8 +507,8 @@ namespace DRABEBEX
             if (key == Key.Space || key == Key.Enter)
             {
                 Dispatcher.Invoke(() => Advance(+1));
-                // Space and Enter are swallowed everywhere while the hook is installed, not only
-                // when this window has focus.
+                // Space and Enter are swallowed while this window is in front, or while picking
+                // in Revit's main window.
                 return true;  // consumed — does not reach Revit
             }
 
