@@ -279,10 +279,11 @@ namespace DRABEBEX
             where T : ElementType
         {
             string baseName = StripVmSuffix(source.Name);
-            // The target type name holds the new scale, so every view duplicated to the same scale
-            // reuses one type. StripVmSuffix removes an earlier suffix so names do not stack, e.g.
-            // "Arial 2.5 [VM 1:100]" at 1:50 becomes "Arial 2.5 [VM 1:50]".
-            string newName  = $"{baseName} [VM 1:{newScale}]";
+            // The target type name holds the new scale and the size ratio, so every view duplicated
+            // to the same scale from the same original scale reuses one type. StripVmSuffix removes
+            // an earlier suffix so names do not stack, e.g. "Arial 2.5 [VM 1:100 x2]" going from
+            // 1:100 to 1:50 becomes "Arial 2.5 [VM 1:50 x2]".
+            string newName  = $"{baseName} [VM 1:{newScale} x{ratio:0.###}]";
 
             T existing = new FilteredElementCollector(_doc).OfClass(typeof(T))
                 .Cast<T>().FirstOrDefault(t =>
