@@ -360,6 +360,7 @@ namespace DRABEBEX
                 // result found more segments.
                 {
                     string geoDebugPath = @"C:\ProgramData\DRABEBEX\debug.log";
+                    Directory.CreateDirectory(Path.GetDirectoryName(geoDebugPath));
                     System.IO.File.AppendAllText(geoDebugPath,
                         $"TraverseConduitRun(BFS) → {run?.Count ?? 0} seg(s) for Id={Util.EidVal(selected.Id)}\n");
                 }
