@@ -1,4 +1,4 @@
-// The namespace LeaderToolsPalette.3.cs imports. The palette uses nothing from it, so it is
+// The namespace LeaderToolsPalette.DefaultTags.cs imports. The palette uses nothing from it, so it is
 // declared empty.
 namespace CategoryLocationOffsets
 {
