@@ -148,8 +148,6 @@ namespace DRABEBEX
                         .ToList();
 
                     // ── Pass 1: edit existing arcs ────────────────────────────────
-                    // Track which original lines (by ElementId) have been consumed by an arc edit.
-                    HashSet<ElementId> consumedLineIds = new HashSet<ElementId>();
                     List<DetailLine> newStubs = new List<DetailLine>();
                     // Runs on a copy because elements get deleted while it loops. The validity
                     // checks drop arcs that an earlier edit removed.
@@ -164,21 +162,11 @@ namespace DRABEBEX
                         double existingR = arcCurve.Radius;
 
                         // Skip arcs that already have the correct radius
-                        if (Math.Abs(existingR - rFt) < (0.5 / 304.8))
-                        {
-                            // Already correct — still record the stub lines it attaches to as consumed.
-                            var ptA = arcCurve.GetEndPoint(0);
-                            var ptB = arcCurve.GetEndPoint(1);
-                            DetailLine? stubA = FindStubLine(viewLines, ptA);
-                            DetailLine? stubB = FindStubLine(viewLines, ptB);
-                            if (stubA != null) consumedLineIds.Add(stubA.Id);
-                            if (stubB != null) consumedLineIds.Add(stubB.Id);
-                            continue;
-                        }
+                        if (Math.Abs(existingR - rFt) < (0.5 / 304.8)) continue;
 
                         dbgErrors.AppendLine($"--- Arc (existing r={existingR * 304.8:F1}mm, target={dlg.RadiusMm:F1}mm) ---");
                         bool ok = EditOneFillet(doc, view, arcEl,
-                            viewLines, rFt, consumedLineIds,
+                            viewLines, rFt,
                             out DetailLine? nlA, out DetailLine? nlB,
                             debugLines: dbgErrors);
                         if (ok) { edited++; if (nlA != null) newStubs.Add(nlA); if (nlB != null) newStubs.Add(nlB); }
@@ -327,7 +315,6 @@ namespace DRABEBEX
         /// </summary>
         private bool EditOneFillet(Document doc, View view,
             DetailArc arcEl, List<DetailLine> pool, double newRadiusFt,
-            HashSet<ElementId> consumedIds,
             out DetailLine? outLA, out DetailLine? outLB,
             StringBuilder? debugLines = null)
         {
@@ -539,13 +526,6 @@ namespace DRABEBEX
                     catch (Exception de) { debugLines?.AppendLine("WARN: delete fullB failed: " + de.Message); }
                     pool.Remove(fullLineB);
                 }
-
-                // Track consumed original-line IDs and update pool so subsequent
-                // arcs process against the new shorter stubs.
-                consumedIds.Add(stubAId);
-                consumedIds.Add(stubBId);
-                if (fullAId != null) consumedIds.Add(fullAId);
-                if (fullBId != null) consumedIds.Add(fullBId);
 
                 // Keeps the pool current so a later arc sharing a line finds the new stub instead
                 // of the deleted one.
