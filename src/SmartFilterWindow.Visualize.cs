@@ -185,7 +185,15 @@ namespace DRABEBEX
 
         // View in which the ids in _visColoredIds were painted.
         private ElementId _visHostViewId;
-        private View VisHostView(View fallback) => (_visHostViewId != null ? _doc.GetElement(_visHostViewId) as View : null) ?? fallback;
+
+        // Resets the host paint in the view it was painted in (or the fallback when that view is gone).
+        private void ClearHostPaint(View fallback)
+        {
+            View host = (_visHostViewId != null ? _doc.GetElement(_visHostViewId) as View : null) ?? fallback;
+            if (host == null) return;
+            foreach (var id in _visColoredIds)
+            { try { host.SetElementOverrides(id, new OverrideGraphicSettings()); } catch { } }
+        }
 
         private void ApplyColorsCore(bool shuffle)
         {
@@ -208,15 +216,9 @@ namespace DRABEBEX
             using (var tx = new Transaction(_doc, "DRABEBEX Smart Filter – Visualize"))
             {
                 tx.Start();
-                // Clear previous paint first (host view only)
-                View prevHost = VisHostView(view);
-                foreach (var id in _visColoredIds)
-                {
-                    // Old paint is cleared in the view it was painted in; ids painted in other views
-                    // stay tracked per view.
-                    try { prevHost.SetElementOverrides(id, new OverrideGraphicSettings()); }
-                    catch { }
-                }
+                // Clear previous paint first (host view only); ids painted in other views stay
+                // tracked per view.
+                ClearHostPaint(view);
                 // The list is replaced, not appended, so it holds exactly what the current view
                 // now shows.
                 _visColoredIds.Clear();
@@ -264,12 +266,7 @@ namespace DRABEBEX
             {
                 tx.Start();
                 // The host view's earlier paint is reset, in the view it was painted in, before it is repainted.
-                if (hostId != null && dlg.SelectedViewIds.Contains(hostId))
-                {
-                    View hv = VisHostView(_doc.ActiveView);
-                    foreach (var id in _visColoredIds)
-                    { try { hv.SetElementOverrides(id, new OverrideGraphicSettings()); } catch { } }
-                }
+                if (hostId != null && dlg.SelectedViewIds.Contains(hostId)) ClearHostPaint(_doc.ActiveView);
                 foreach (ElementId vid in dlg.SelectedViewIds)
                 {
                     var v = _doc.GetElement(vid) as View;
@@ -311,11 +308,7 @@ namespace DRABEBEX
             using (var tx = new Transaction(_doc, "DRABEBEX Smart Filter – Reset Overrides"))
             {
                 tx.Start();
-                // Host paint is cleared in the view it was painted in.
-                View hostView = VisHostView(view);
-                if (hostView != null)
-                    foreach (var id in _visColoredIds)
-                    { try { hostView.SetElementOverrides(id, new OverrideGraphicSettings()); } catch { } }
+                ClearHostPaint(view);
 
                 // A copy is iterated because entries may be removed inside the loop.
                 foreach (var kv in _visColoredByView.ToList())
