@@ -375,7 +375,7 @@ namespace DRABEBEX
                                   pn.Contains("prefix") ? prefix :
                                   pn.Contains("suffix") ? suffix : "";
                     }
-                    else if (pt == typeof(int)) args[i] = (pn.Contains("digit") || pn.Contains("width") || pn.Contains("length")) ? digits : start;
+                    else if (pt == typeof(int)) args[i] = IntArg(pn, start, digits);
                     else if (pt == typeof(bool)) args[i] = false;
                     else if (pt.IsClass && pt.Name.EndsWith("RevisionSettings") && pt.GetConstructor(Type.EmptyTypes) != null)
                     {
@@ -384,7 +384,7 @@ namespace DRABEBEX
                     }
                     else if (pt.IsGenericType && pt.GetGenericArguments().Length == 1 &&
                              pt.GetGenericArguments()[0] == typeof(string) && pt.IsAssignableFrom(typeof(List<string>)))
-                        args[i] = (alphabet ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                        args[i] = Symbols(alphabet);
                     else ok = false;
                 }
                 if (!ok) continue;
@@ -394,6 +394,15 @@ namespace DRABEBEX
             }
             return last;
         }
+
+        // An int parameter or property whose name speaks of digits, width or length takes the digit
+        // count; any other takes the start number.
+        private static int IntArg(string pn, int start, int digits) =>
+            (pn.Contains("digit") || pn.Contains("width") || pn.Contains("length")) ? digits : start;
+
+        // The alphabet as typed, split on commas, semicolons and spaces.
+        private static List<string> Symbols(string alphabet) =>
+            (alphabet ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
         // Fills a numbering settings object by property name, the same way parameters are matched.
         private static object SeqSettings(Type pt, string prefix, string suffix, int start, int digits, string alphabet)
@@ -409,11 +418,11 @@ namespace DRABEBEX
                     else if (pn.Contains("suffix")) pi.SetValue(o, suffix ?? "", null);
                 }
                 else if (pi.PropertyType == typeof(int))
-                    pi.SetValue(o, (pn.Contains("digit") || pn.Contains("width") || pn.Contains("length")) ? digits : start, null);
+                    pi.SetValue(o, IntArg(pn, start, digits), null);
             }
             var sm = pt.GetMethod("SetSequence", IN);
             if (sm != null)
-                sm.Invoke(o, new object[] { (alphabet ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList() });
+                sm.Invoke(o, new object[] { Symbols(alphabet) });
             return o;
         }
     }
