@@ -61,6 +61,7 @@ namespace DRABEBEX
             }
 
             // ── Resolve parameter name ────────────────────────────────────────
+            void Bind() { using var t = new Transaction(doc, "DRABEBEX Bind Circuit Number Param"); t.Start(); EnsureSharedParameter(doc); t.Commit(); }
             if (_resolvedParam == null)
             {
                 // Runs only on the first use in a session. After that, the stored name is reused
@@ -69,7 +70,7 @@ namespace DRABEBEX
                     doc,
                     fieldName:          "CircuitNumberParam",
                     defaultParamName:   PARAM_NAME_DEFAULT,
-                    createDefaultParam: () => { using var t = new Transaction(doc, "DRABEBEX Bind Circuit Number Param"); t.Start(); AssignCircuitExternalEventHandler.ParamName = PARAM_NAME_DEFAULT; EnsureSharedParameter(doc); t.Commit(); },
+                    createDefaultParam: () => { AssignCircuitExternalEventHandler.ParamName = PARAM_NAME_DEFAULT; Bind(); },
                     candidateCategories: GetTargetCategories(doc),
                     toolLabel:          "Assign Circuit Number");
                 // A null result with a "none" choice means the user opted to go without the
@@ -84,13 +85,7 @@ namespace DRABEBEX
                 _resolvedParam = resolved;
                 AssignCircuitExternalEventHandler.ParamName = resolved;
             }
-            else if (!string.IsNullOrEmpty(_resolvedParam))
-            {
-                using var t = new Transaction(doc, "DRABEBEX Bind Circuit Number Param");
-                t.Start();
-                EnsureSharedParameter(doc);
-                t.Commit();
-            }
+            else if (!string.IsNullOrEmpty(_resolvedParam)) Bind();
 
             // ── Collect candidate elements (no transaction) ───────────────────
             // Electrical equipment (panel/board) instances only; type elements excluded.
