@@ -31,12 +31,10 @@ namespace DRABEBEX
             // Continue rather than propagating out of Revit's callback.
             try
             {
-                fa.DeleteAllWarnings();
                 // DeleteAllWarnings clears only warnings, so anything left at Error severity is
                 // real; Continue hands it back to Revit's standard failure handling to resolve
                 // or roll back.
-                if (fa.GetSeverity() == FailureSeverity.Error)
-                    return FailureProcessingResult.Continue;
+                fa.DeleteAllWarnings();
             }
             catch { }
             return FailureProcessingResult.Continue;
