@@ -681,12 +681,13 @@ namespace DRABEBEX
                     id = du.ToString().ToLowerInvariant();
                 }
                 // The order matters: "millimeter" and "centimeter" both contain "meter", so they
-                // must be tested first.
+                // must be tested first, and feet come before inches, since "feetFractionalInches"
+                // is converted as feet.
                 if (id.Contains("millimeter")) label = "mm";
                 else if (id.Contains("centimeter")) label = "cm";
                 else if (id.Contains("meter")) label = "m";
-                else if (id.Contains("inch")) label = "in";
                 else if (id.Contains("feet") || id.Contains("foot")) label = "ft";
+                else if (id.Contains("inch")) label = "in";
                 else label = "units";
 
                 // A zero, negative or NaN factor would corrupt every entered length, so it falls

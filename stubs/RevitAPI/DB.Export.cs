@@ -68,11 +68,13 @@ namespace Autodesk.Revit.DB
     public class InSessionViewSheetSet : IViewSheetSet { public ViewSet Views { get; set; } = new ViewSet(); }
 
     public enum UnitSystem { Metric, Imperial }
-    /// <summary>The document's units: lengths are shown in millimetres.</summary>
+    /// <summary>The document's units: lengths are shown in millimetres unless set otherwise.</summary>
     public class Units
     {
         public Units(UnitSystem s) { }
-        public FormatOptions GetFormatOptions(ForgeTypeId spec) => new FormatOptions(spec == SpecTypeId.Length ? UnitTypeId.Millimeters : new ForgeTypeId("autodesk.unit.unit:general-1.0.1"));
+        private ForgeTypeId _length = UnitTypeId.Millimeters;
+        public FormatOptions GetFormatOptions(ForgeTypeId spec) => new FormatOptions(spec == SpecTypeId.Length ? _length : new ForgeTypeId("autodesk.unit.unit:general-1.0.1"));
+        public void SetFormatOptions(ForgeTypeId spec, FormatOptions options) { if (spec == SpecTypeId.Length) _length = options.GetUnitTypeId(); }
     }
     public class FormatOptions
     {
@@ -87,6 +89,7 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
         public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
         public static ForgeTypeId Feet => new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
+        public static ForgeTypeId FeetFractionalInches => new ForgeTypeId("autodesk.unit.unit:feetFractionalInches-1.0.1");
         public static ForgeTypeId VoltAmperes => new ForgeTypeId("autodesk.unit.unit:voltAmperes-1.0.1");
     }
     public static class UnitUtils

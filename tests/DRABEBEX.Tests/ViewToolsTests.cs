@@ -25,6 +25,10 @@ namespace DRABEBEX.Tests
             var r2 = m.Plan.GetViewRange();
             r2.SetLevelId(PlanViewPlane.CutPlane, PlanViewRange.Unlimited);
             Assert.Null(AlignedSectionCommand.ClipElevation(m.Doc, m.Plan, r2, PlanViewPlane.CutPlane, true));
+            // feet and fractional inches: the window's lengths are in feet, and labelled so
+            m.Doc.GetUnits().SetFormatOptions(SpecTypeId.Length, new FormatOptions(UnitTypeId.FeetFractionalInches));
+            AlignedSectionCommand.ProjectLengthUnit(m.Doc, out double toFeet, out string label);
+            Assert.Equal((1.0, "ft"), (toFeet, label));
         }
             [Fact]
         public void ViewManagerRows_StageStateWithDeletePrecedence()
