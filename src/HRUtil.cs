@@ -631,11 +631,11 @@ namespace DRABEBEX
                         var inter = new XYZ(p1.start.X + tInt * ax, p1.start.Y + tInt * ay, midZ);
                         pts[i - 1] = (pts[i - 1].start, inter, false, pts[i - 1].originalCurve, 0, false);
                         pts[i + 1] = (inter, pts[i + 1].end, false, pts[i + 1].originalCurve, 0, false);
+                        // The corner replaces the arc, so it is set to "flat" and the
+                        // arc-drawing branch below skips it. Any other arc is drawn.
+                        pts[i] = (pt.start, pt.end, true, pt.originalCurve, pt.newRadius, true);
                     }
                 }
-                // Every arc is set to "flat" here, so the arc-drawing branch below always skips
-                // it. The result is lines only.
-                pts[i] = (pt.start, pt.end, true, pt.originalCurve, pt.newRadius, true);
             }
 
             foreach (var pt in pts)

@@ -81,6 +81,17 @@ namespace DRABEBEX.Tests
             Assert.NotEmpty(drawn);
             // The first branch sits half a spacing (50 mm) off the guide.
             Assert.Contains(drawn, l => System.Math.Abs(System.Math.Abs(l.GetEndPoint(0).Y) - 50 / 304.8) < 1e-6 && System.Math.Abs(l.GetEndPoint(0).Y - l.GetEndPoint(1).Y) < 1e-9);
+
+            // a guide that ends in a bend: the copy follows the bend with an arc
+            m = new Model();
+            guide = m.Line(0, 0, 10, 0);
+            var bend = Arc.Create(new XYZ(10, 0, 0), new XYZ(15, 5, 0), new XYZ(10 + 5 * System.Math.Sqrt(0.5), 5 - 5 * System.Math.Sqrt(0.5), 0));
+            m.Line(5, 0, 5, 8);
+            Model.Quietly(() => res = HomeRunCommand.RunDraw(m.UiDoc, new List<Curve> { guide.GeometryCurve, bend }, new HashSet<ElementId> { guide.Id },
+                new XYZ(15, 5, 0), 100, 0, "Thin Lines"));
+            Assert.Equal(Autodesk.Revit.UI.Result.Succeeded, res);
+            var copy = Assert.Single(Curves(m).Select(c => c.GeometryCurve).OfType<Arc>());
+            Assert.Equal(5 - 50 / 304.8, copy.Radius, 6);
         }
     }
 }
