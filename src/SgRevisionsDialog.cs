@@ -19,6 +19,7 @@ namespace DRABEBEX
         private readonly ObservableCollection<SgRevEditRow> _rows = new ObservableCollection<SgRevEditRow>();
         private readonly List<SgRevEditRow> _deleted = new List<SgRevEditRow>();
         private readonly List<KeyValuePair<ElementId, bool>> _merges = new List<KeyValuePair<ElementId, bool>>();
+        private readonly Dictionary<ElementId, ElementId> _mergeInto = new Dictionary<ElementId, ElementId>();
         private readonly List<string> _seqNames = new List<string>();
         private bool _orderDirty;
         private bool? _origPerSheet;
@@ -321,6 +322,7 @@ namespace DRABEBEX
             // The merge is only queued here and runs at OK / Apply; the row leaves the grid now,
             // so its pending field edits are never written.
             _merges.Add(new KeyValuePair<ElementId, bool>(r.Id, up));
+            _mergeInto[r.Id] = _rows[drv].Id;
             _rows.Remove(r);
             Renumber();
         }
@@ -473,6 +475,25 @@ namespace DRABEBEX
                     catch (Exception ex) { warns.AppendLine("Arc length: " + ex.Message); }
                 }
 
+                // reorder, before the merges, so each merge meets the neighbour it had in the grid
+                if (_orderDirty)
+                {
+                    // Only rows whose Id still resolves to a Revision are passed on, so rows
+                    // deleted earlier in this same transaction never reach Reorder.
+                    List<ElementId> order = _rows.Where(delegate (SgRevEditRow x) { return x.Id != null && _doc.GetElement(x.Id) is Revision; })
+                        .Select(delegate (SgRevEditRow x) { return x.Id; }).ToList();
+                    // A merged revision goes back beside the one it merges into (below it for
+                    // Merge Up, above it for Merge Down), the latest merge first.
+                    for (int k = _merges.Count - 1; k >= 0; k--)
+                    {
+                        int at = order.IndexOf(_mergeInto[_merges[k].Key]);
+                        if (at >= 0) order.Insert(_merges[k].Value ? at + 1 : at, _merges[k].Key);
+                    }
+                    string why = SgRevApi.Reorder(_doc, order);
+                    if (why != null) warns.AppendLine("Move Up / Down: " + why);
+                    else Changed = true;
+                }
+
                 // merges
                 foreach (KeyValuePair<ElementId, bool> m in _merges)
                 {
@@ -486,18 +507,6 @@ namespace DRABEBEX
                         else Changed = true;
                     }
                     catch (Exception ex) { warns.AppendLine("Merge: " + ex.Message); }
-                }
-
-                // reorder
-                if (_orderDirty)
-                {
-                    // Only rows whose Id still resolves to a Revision are passed on, so rows
-                    // deleted or merged away earlier in this same transaction never reach Reorder.
-                    List<ElementId> order = _rows.Where(delegate (SgRevEditRow x) { return x.Id != null && _doc.GetElement(x.Id) is Revision; })
-                        .Select(delegate (SgRevEditRow x) { return x.Id; }).ToList();
-                    string why = SgRevApi.Reorder(_doc, order);
-                    if (why != null) warns.AppendLine("Move Up / Down: " + why);
-                    else Changed = true;
                 }
 
                 tx.Commit();
