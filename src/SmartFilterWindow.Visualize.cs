@@ -453,6 +453,12 @@ namespace DRABEBEX
                         // Text uses the first text note type found in the document.
                         ElementId noteTypeId = new FilteredElementCollector(_doc)
                             .OfClass(typeof(TextNoteType)).FirstElementId();
+                        // Each row's color is a 5 mm box at boxX: a region of the first filled
+                        // region type, painted solid in that color by an override in the legend.
+                        ElementId regionTypeId = new FilteredElementCollector(_doc)
+                            .OfClass(typeof(FilledRegionType)).FirstElementId();
+                        ElementId solid = ClashDetectionCommand.GetSolidFillPatternId(_doc);
+                        double boxMm = DrabebexUnits.ToInternal(5d, "Millimeters", "DUT_MILLIMETERS");
 
                         // Build one line per value (optionally itemized with element count)
                         foreach (var row in _visRows)
@@ -465,6 +471,17 @@ namespace DRABEBEX
                             TextNote.Create(_doc, legend.Id,
                                 new XYZ(boxX + DrabebexUnits.ToInternal(10d, "Millimeters", "DUT_MILLIMETERS"), y, 0),
                                 text, opts);
+                            if (regionTypeId != ElementId.InvalidElementId && row.Brush != null)
+                            {
+                                XYZ[] box = { new XYZ(boxX, y, 0), new XYZ(boxX + boxMm, y, 0), new XYZ(boxX + boxMm, y - boxMm, 0), new XYZ(boxX, y - boxMm, 0) };
+                                var loop = new CurveLoop();
+                                for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(box[i], box[(i + 1) % 4]));
+                                var swatch = FilledRegion.Create(_doc, regionTypeId, legend.Id, new List<CurveLoop> { loop });
+                                var ogs = new OverrideGraphicSettings();
+                                ogs.SetSurfaceForegroundPatternColor(new Autodesk.Revit.DB.Color(row.Brush.Color.R, row.Brush.Color.G, row.Brush.Color.B));
+                                if (solid != null) { ogs.SetSurfaceForegroundPatternId(solid); ogs.SetSurfaceForegroundPatternVisible(true); }
+                                legend.SetElementOverrides(swatch.Id, ogs);
+                            }
                             y -= gapMm;
                         }
                     }
